@@ -526,7 +526,7 @@ public static class PadesSigner
         // edges, and each slot moves it up 100. For example, slot 2 on 612 wide gives x 264, y
         // 228.
         var box = PdfReader.PageBox(data, pageIndex) ?? (0, 0, 612, 792);
-        return new StampRect(box.X + box.W - 320 - 28, box.Y + 28 + slot * 100, 320, 92);
+        return new StampRect(box.X + box.Width - 320 - 28, box.Y + 28 + slot * 100, 320, 92);
     }
 
     private static string OutputPath(string source, string suffix)

@@ -545,7 +545,7 @@ public static class SignatureVerifier
                     issuer = certificate.GetNameInfo(X509NameType.SimpleName, forIssuer: true);
                     expires = certificate.NotAfter;
                     // Changed after means the signing time is later than the certificate's expiry.
-                    changedAfter = (field.Modified ?? DateTime.Now) > certificate.NotAfter;
+                    changedAfter = (field.Modified?.ToLocalTime() ?? DateTime.Now) > certificate.NotAfter;
 
                     // 3. The signature over the attributes must check out with
                     //    the signer key.
@@ -596,10 +596,10 @@ public static class SignatureVerifier
                                 signingCert = der;
                                 var nm = CeiHolder.DisplayName(c3.GetNameInfo(X509NameType.SimpleName, forIssuer: false));
                                 if (!string.IsNullOrEmpty(nm)) name = nm;
-                                else if (string.IsNullOrEmpty(name) || name == field.Name) name = nm;
+                                else if (string.IsNullOrEmpty(name) || name == field.Name) name = CeiHolder.DisplayName(field.Name);
                                 issuer = c3.GetNameInfo(X509NameType.SimpleName, forIssuer: true);
                                 expires = c3.NotAfter;
-                                var signedAt = field.Modified ?? DateTime.Now;
+                                var signedAt = field.Modified?.ToLocalTime() ?? DateTime.Now;
                                 changedAfter = signedAt > c3.NotAfter;
                                 break;
                             }
@@ -618,7 +618,7 @@ public static class SignatureVerifier
                             if (string.IsNullOrEmpty(name)) name = CeiHolder.DisplayName(chosen.GetNameInfo(X509NameType.SimpleName, forIssuer: false));
                             if (string.IsNullOrEmpty(issuer)) issuer = chosen.GetNameInfo(X509NameType.SimpleName, forIssuer: true);
                             expires ??= chosen.NotAfter;
-                            var signedAt = field.Modified ?? DateTime.Now;
+                            var signedAt = field.Modified?.ToLocalTime() ?? DateTime.Now;
                             changedAfter = signedAt > chosen.NotAfter;
                         }
                         catch { }

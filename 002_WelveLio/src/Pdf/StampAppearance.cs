@@ -21,8 +21,9 @@ public static class StampAppearance {
         // widget still gets a BBox of at least that size.
         double w = Math.Max(rect.Width, 96), h = Math.Max(rect.Height, 40);
         string n = Ascii(name);
+        var image = StampThemes.EmbedsPecete(theme) ? StampPecete.Load() : null;
         var (ops, shadings) = theme switch {
-            StampTheme.Standard    => AcrobatFamily(w, h, n, when, meta, pecete: true),
+            StampTheme.Standard    => AcrobatFamily(w, h, n, when, meta, pecete: true, sealLoaded: image != null),
             StampTheme.Initials    => AcrobatFamily(w, h, n, when, meta, pecete: false),
             StampTheme.Certificate => Certificate(w, h, n, when, meta),
             StampTheme.Classic     => Classic(w, h, n, when, meta),
@@ -35,10 +36,9 @@ public static class StampAppearance {
         var extras = new List<(int, string)>();
         string sealRes = "";
         string gsRes = "";
-        // When the image cannot be loaded the resources name no /Pecete or /GS0, while
-        // AcrobatFamily with pecete still paints "/GS0 gs" and "/Pecete Do".
+        // When the image cannot be loaded the resources name no /Pecete or /GS0, and AcrobatFamily
+        // paints neither.
         if (StampThemes.EmbedsPecete(theme)) {
-            var image = StampPecete.Load();
             if (image != null) {
                 // Three consecutive object numbers from firstExtra: the graphics state, the soft
                 // mask, then the image that refers to the mask by number, so firstExtra through
@@ -79,7 +79,7 @@ public static class StampAppearance {
     /// <summary>Acrobat-style layout: the name wrapped in the left half, the signing details in the
     /// right half, and behind them a faint seal image (or monogram) with the site name beneath it,
     /// centred in the widget.</summary>
-    static (List<string> Ops, List<string> Shadings) AcrobatFamily(double w, double h, string name, DateTime when, StampMeta meta, bool pecete) {
+    static (List<string> Ops, List<string> Shadings) AcrobatFamily(double w, double h, string name, DateTime when, StampMeta meta, bool pecete, bool sealLoaded = false) {
         var ops = new List<string>();
         var inner = Math.Max((w - 2 - Kinset) / 2, 24);
         double fs = Math.Min(h * 0.42, 40), ltx = 1, rtx = 1 + inner + Kinset;
@@ -104,7 +104,7 @@ public static class StampAppearance {
         double trY = Math.Max((h - laBlock) / 2, 1), baseY = h - trY - laSize;
         double laX = (w - laSize) / 2;
         double adY = baseY - 1.6 - adobeSize * 0.82;
-        if (pecete) {
+        if (pecete && sealLoaded) {
             ops.Add("q");
             ops.Add("/GS0 gs");
             // The image XObject fills the unit square, so scaling by laSize positions it as a
@@ -112,7 +112,7 @@ public static class StampAppearance {
             ops.Add($"{F(laSize)} 0 0 {F(laSize)} {F(laX)} {F(baseY)} cm");
             ops.Add("/Pecete Do");
             ops.Add("Q");
-        } else {
+        } else if (!pecete) {
             double tiSize = laSize * 0.92;
             double tiW = HelveticaWidth("TS", tiSize, bold: true);
             ops.AddRange(Text("TS", "HeBo", tiSize, (w - tiW) / 2, baseY + laSize * 0.12, "1 0.85 0.85"));

@@ -15,7 +15,7 @@ public static class StampThemes
     public static IReadOnlyList<StampTheme> Visible { get; } = All.Where(t => t != StampTheme.Invisible).ToArray();
 
     /// <summary>
-    /// Keys follow the member name, so WelveLio gives "theme_welvelio_title". Renaming a member
+    /// Keys follow the member name, so Standard gives "theme_standard_title". Renaming a member
     /// breaks its localization keys.
     /// </summary>
     public static string TitleKey(this StampTheme theme) => "theme_" + theme.ToString().ToLowerInvariant() + "_title";
@@ -23,7 +23,7 @@ public static class StampThemes
     public static string SubtitleKey(this StampTheme theme) => "theme_" + theme.ToString().ToLowerInvariant() + "_subtitle";
 
     /// <summary>Arka planını kendi çizen temalar.</summary>
-    public static bool DrawsOwnBackground(this StampTheme theme) => theme is StampTheme.Certificate or StampTheme.WelveLio or StampTheme.Liberty;
+    public static bool DrawsOwnBackground(this StampTheme theme) => theme is StampTheme.Certificate or StampTheme.Notary or StampTheme.Executive;
 
     /// <summary>Pecete izi yalnızca Standart temada gömülür.</summary>
     public static bool EmbedsPecete(this StampTheme theme) => theme == StampTheme.Standard;

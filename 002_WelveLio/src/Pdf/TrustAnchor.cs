@@ -13,4 +13,6 @@ public enum TrustAnchor
     DigiSign,
     TransSped,
     EuTrusted,
+    /// <summary>No recognised anchor.</summary>
+    None,
 }
