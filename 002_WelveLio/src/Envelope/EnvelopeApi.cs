@@ -89,27 +89,27 @@ public sealed class EnvelopeApi
     public async Task<EnvelopeDetail> CreateAsync(
         string token,
         string id,
-        string orderMode,
+        string mode,
         string locale,
         byte[] sealedMetadata,
-        string? titlePlain,
+        string? title,
         int expiresInDays,
-        byte[] initiatorWrap,
+        byte[] myWrap,
         IReadOnlyList<NewSigner> signers,
-        byte[] revision)
+        byte[] document)
     {
         using var form = new MultipartFormDataContent();
         void Add(string name, string value) => form.Add(new StringContent(value, Encoding.UTF8), name);
 
         Add("id", id);
-        Add("order_mode", orderMode);
+        Add("order_mode", mode);
         Add("locale", locale);
         Add("sealed_metadata", EnvelopeCrypto.B64(sealedMetadata));
         Add("expires_in_days", expiresInDays.ToString(CultureInfo.InvariantCulture));
-        Add("initiator_wrap", EnvelopeCrypto.B64(initiatorWrap));
+        Add("initiator_wrap", EnvelopeCrypto.B64(myWrap));
         Add("send", "1");
         // A blank or whitespace title is left out of the form entirely.
-        if (!string.IsNullOrWhiteSpace(titlePlain)) Add("title_plain", titlePlain!);
+        if (!string.IsNullOrWhiteSpace(title)) Add("title_plain", title!);
         // The bracket index is the signer's position in the list, separate from the signing Order.
         // Locale and wrap parts are only added when they are set.
         for (var i = 0; i < signers.Count; i++)
@@ -123,7 +123,7 @@ public sealed class EnvelopeApi
         }
         // The revision goes up as an octet-stream file part named "revision" with file name
         // "blob".
-        form.Add(Blob(revision), "revision", "blob");
+        form.Add(Blob(document), "revision", "blob");
 
         return EnvelopeDetail.From(await SendAsync(HttpMethod.Post, "envelopes", token, form));
     }
@@ -169,13 +169,13 @@ public sealed class EnvelopeApi
         string token,
         string id,
         int baseRevision,
-        byte[] revision,
-        byte[]? sealedDetail)
+        byte[] sealedDocument,
+        byte[]? sealedSignatureInfo)
     {
         using var form = new MultipartFormDataContent();
         form.Add(new StringContent(baseRevision.ToString(CultureInfo.InvariantCulture)), "base_revision");
-        if (sealedDetail is { } d) form.Add(new StringContent(EnvelopeCrypto.B64(d)), "sealed_detail");
-        form.Add(Blob(revision), "revision", "blob");
+        if (sealedSignatureInfo is { } d) form.Add(new StringContent(EnvelopeCrypto.B64(d)), "sealed_detail");
+        form.Add(Blob(sealedDocument), "revision", "blob");
 
         var node = await SendAsync(HttpMethod.Post, $"envelopes/{id}/revisions", token, form);
         // This endpoint nests the envelope under "envelope". CreateAsync instead parses the whole

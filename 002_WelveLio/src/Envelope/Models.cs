@@ -35,3 +35,20 @@ public sealed record SignerInfo(
             KeyPending: keyPending);
     }
 }
+
+/// <summary>
+/// The two mailboxes a list is read from. Sent as the lower-case member name (box=incoming).
+/// </summary>
+public enum EnvelopeBox { Incoming, Outgoing }
+
+/// <summary>
+/// An envelope's state, parsed by member name. Unknown is the 0 member, so a status this build
+/// does not know reads as Unknown.
+/// </summary>
+public enum EnvelopeStatus { Unknown, Sent, Completed, Declined, Cancelled, Expired }
+
+/// <summary>
+/// One signer's state, parsed by member name. Unknown is the 0 member, so a status this build
+/// does not know never reads as Invited.
+/// </summary>
+public enum SignerStatus { Unknown, Invited, Viewed, Signed, Declined }
