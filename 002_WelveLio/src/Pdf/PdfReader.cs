@@ -239,7 +239,7 @@ public sealed class PdfReader
         Prev = dict.Int("Prev"),
         StartXRef = startXRef,
         Encrypted = dict.Value("Encrypt") is not null,
-        IdRaw = dict.Pairs.LastOrDefault(p => p.key == "ID").text is { Length: > 0 } idText
+        IdRaw = dict.Pairs.LastOrDefault(p => p.Key == "ID").Text is { Length: > 0 } idText
             ? Encoding.UTF8.GetString(idText).Trim()
             : dict.Value("ID") is PdfObject idObj ? idObj.Pdf : null
     };
@@ -433,8 +433,19 @@ public sealed class PdfReader
         }
         return -1;
     }
-    // Returns the crop box (or else the media box) of the page at 0-based
-    // index, falling back to US Letter when the page has neither.
+    // Reads a page's array attribute, walking up /Parent when the page inherits it from
+    // the page tree; the depth cap stops a /Parent loop.
+    public IReadOnlyList<PdfObject>? Inherited(PdfDict page, string key)
+    {
+        for (int depth = 0; depth < 64 && page.Array(key) is null; depth++)
+        {
+            if (page.Ref("Parent") is not { } parent) return null;
+            page = Dict(parent);
+        }
+        return page.Array(key);
+    }
+    // Returns the crop box (or else the media box) of the page at 0-based index, its own
+    // or inherited from the page tree, falling back to US Letter when there is neither.
     public static (int X, int Y, int Width, int Height)? PageBox(byte[] data, int pageIndex)
     {
         try
@@ -443,7 +454,7 @@ public sealed class PdfReader
             var pages = reader.PageRefs();
             if (pageIndex < 0 || pageIndex >= pages.Count) return null;
             var dict = reader.Dict(pages[pageIndex]);
-            var box = dict.Array("CropBox") ?? dict.Array("MediaBox");
+            var box = reader.Inherited(dict, "CropBox") ?? reader.Inherited(dict, "MediaBox");
             if (box is null || box.Count < 4) return (0, 0, 612, 792);
             double Num(PdfObject o) => o is PdfInt i ? i.Value : o is PdfReal r && double.TryParse(r.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0;
             double x0 = Num(box[0]), y0 = Num(box[1]), x1 = Num(box[2]), y1 = Num(box[3]);

@@ -44,7 +44,7 @@ public static class SignedStamp
             if (widgetRect is null) return (pages.Count - 1, null);
 
             var box = reader.Dict(pages[visiblePage]);
-            var frame = Numbers(box.Array("CropBox") ?? box.Array("MediaBox")) ?? new[] { 0.0, 0, 612, 792 };
+            var frame = Numbers(reader.Inherited(box, "CropBox") ?? reader.Inherited(box, "MediaBox")) ?? new[] { 0.0, 0, 612, 792 };
             double left = Math.Min(frame[0], frame[2]), bottom = Math.Min(frame[1], frame[3]);
             // Clamped to 1 so a degenerate box cannot divide by zero.
             var width = Math.Max(Math.Abs(frame[2] - frame[0]), 1.0);
