@@ -138,8 +138,8 @@ public sealed class TimeStampAuthority : IDisposable
     }
 
     /// <summary>
-    /// The value bytes of an INTEGER, made minimal. Read by hand because some clients pad the nonce
-    /// with a redundant leading zero, which the strict AsnReader refuses.
+    /// The value bytes of an INTEGER, made minimal. Read by hand so that a nonce padded with a
+    /// redundant leading byte, which the strict AsnReader refuses, is still answered.
     /// </summary>
     private static byte[] IntegerContents(ReadOnlyMemory<byte> tlv)
     {
