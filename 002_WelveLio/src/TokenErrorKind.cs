@@ -23,4 +23,10 @@ public enum TokenErrorKind
 
     /// <summary>Anything else (wrapped into message).</summary>
     SigningFailed,
+
+    /// <summary>One PIN attempt is left; the next wrong one blocks the token.</summary>
+    LastTry,
+
+    /// <summary>The reader or card did not answer an exchange.</summary>
+    Io,
 }

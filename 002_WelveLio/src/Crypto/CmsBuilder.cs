@@ -57,11 +57,18 @@ public static class CmsBuilder
         return Der.Sequence([Der.SignedData, Der.Explicit(0, signedData)]);
     }
     /// <summary>
-    /// RSA output passes through unchanged. ECDSA output starting with a SEQUENCE tag (0x30) is
-    /// taken as DER already, and anything else is encoded as raw r||s.
+    /// RSA output passes through unchanged. ECDSA output that parses as a DER SEQUENCE of two
+    /// INTEGERs spanning the whole buffer is taken as DER already, and anything else is encoded
+    /// as raw r||s (whose first byte may well be 0x30).
     /// </summary>
     public static byte[] SignatureValue(byte[] rawSignature, SignatureAlgorithm algorithm) =>
-        algorithm == SignatureAlgorithm.RsaSha256 ? rawSignature : rawSignature.Length > 0 && rawSignature[0] == 0x30 ? rawSignature : Der.EcdsaDer(rawSignature);
+        algorithm == SignatureAlgorithm.RsaSha256 ? rawSignature : IsDerEcdsa(rawSignature) ? rawSignature : Der.EcdsaDer(rawSignature);
+    private static bool IsDerEcdsa(byte[] signature)
+    {
+        if (DerParser.Sequence(signature) is not { Tag: 0x30 } sequence || sequence.Raw.Length != signature.Length) return false;
+        var body = sequence.Body.AsMemory();
+        return DerParser.Next(ref body) is { Tag: 0x02 } && DerParser.Next(ref body) is { Tag: 0x02 } && body.Length == 0;
+    }
     private static byte[] AttributeBody(byte[] digest, DateTime signingTime, byte[]? certificate)
     {
         var contentType = Der.Sequence([Der.ContentType, Der.Set(Der.DataOid)]);

@@ -27,6 +27,8 @@ public static class Der
         return Wrap(0x31, Concat(sorted));
     }
 
+    public static byte[] Set(params byte[][] parts) => Set((IEnumerable<byte[]>)parts);
+
     public static byte[] Oid(string dotted)
     {
         // Each arc must parse as an int; a non-numeric or larger arc throws instead of returning a
@@ -115,8 +117,8 @@ public static class Der
     }
 
     /// <summary>An AlgorithmIdentifier: SEQUENCE containing the OID and NULL parameters.</summary>
-    public static byte[] Algorithm(byte[] oid, bool nullParams = true) =>
-        nullParams ? Sequence(oid, Null()) : Sequence(oid);
+    public static byte[] Algorithm(byte[] oid, bool withNull = true) =>
+        withNull ? Sequence(oid, Null()) : Sequence(oid);
 
     public static byte[] Wrap(byte tag, byte[] body)
     {
@@ -176,6 +178,33 @@ public static class Der
     public static readonly byte[] MessageDigest = Oid("1.2.840.113549.1.9.4");
     public static readonly byte[] SigningTime = Oid("1.2.840.113549.1.9.5");
     public static readonly byte[] SigningCertificateV2 = Oid("1.2.840.113549.1.9.16.2.47");
+
+    // Universal tags.
+    public const byte TInteger = 0x02;
+    public const byte TOid = 0x06;
+    public const byte TUtf8 = 0x0C;
+    public const byte TNumeric = 0x12;
+    public const byte TPrintable = 0x13;
+    public const byte TIa5 = 0x16;
+    public const byte TUtcTime = 0x17;
+    public const byte TGeneralized = 0x18;
+    public const byte TBmp = 0x1E;
+    public const byte TSequence = 0x30;
+    public const byte TSet = 0x31;
+}
+
+/// <summary>The tags CMS reading compares against.</summary>
+public static class DerTags
+{
+    public const byte Oid = Der.TOid;
+    public const byte OctetString = 0x04;
+    public const byte ConstructedOctetString = 0x24;
+    public const byte UtcTime = Der.TUtcTime;
+    public const byte GeneralizedTime = Der.TGeneralized;
+    public const byte Sequence = Der.TSequence;
+    public const byte Set = Der.TSet;
+    public const byte ContextSpecificConstructedTag0 = 0xA0;
+    public const byte ContextSpecificConstructedTag1 = 0xA1;
 }
 
 /// <summary>A parsed DER TLV.</summary>
@@ -191,6 +220,8 @@ public static class DerParser
         var span = data.AsMemory();
         return Next(ref span);
     }
+
+    public static DerNode? Sequence(Memory<byte> data) => Next(ref data);
 
     public static byte? PeekTag(ReadOnlyMemory<byte> data) => data.Length == 0 ? null : data.Span[0];
 

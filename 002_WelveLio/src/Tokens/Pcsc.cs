@@ -63,13 +63,13 @@ public static class Pcsc
     /// Powers a reader up and returns the card behind it, or null if the reader is empty or busy.
     /// Disposing the result powers it down and releases the context.
     /// </summary>
-    public static Card? Connect(string reader, bool exclusive = false)
+    public static Card? Connect(string reader, bool direct = false)
     {
         if (SCardEstablishContext(ScardScopeUser, 0, 0, out var ctx) != ScardSSuccess) return null;
         // Receives the protocol the card actually negotiated.
         var protocol = 0;
         // T=0 or T=1, never RAW.
-        var share = exclusive ? ScardShareExclusive : ScardShareShared;
+        var share = direct ? ScardShareExclusive : ScardShareShared;
         if (SCardConnect(ctx, reader, share, ScardProtocolT0 | ScardProtocolT1, out var card, ref protocol) != ScardSSuccess)
         {
             // No Card owns the context yet, so it is released here.
@@ -176,12 +176,12 @@ public static class Pcsc
         /// command with data goes out without its Le, so an empty 90 00 is followed by one GET RESPONSE
         /// with the expected length; its answer is used only if it carries a body.
         /// </remarks>
-        public Apdu Send(byte ins, byte p1, byte p2, byte[]? data, int? le)
+        public Apdu Send(byte ins, byte p1, byte p2, byte[]? data = null, int? expectedLength = null)
         {
             var isT0 = _proto == ScardProtocolT0;
-            var send = Encode(ins, p1, p2, data, le, isT0);
+            var send = Encode(ins, p1, p2, data, expectedLength, isT0);
             // Room for at least 256 data bytes plus the two status bytes; Le 300 gives 302.
-            var recv = new byte[Math.Max(le ?? 256, 256) + 2];
+            var recv = new byte[Math.Max(expectedLength ?? 256, 256) + 2];
             var n = recv.Length;
             var pci = isT0 ? IoPciT0 : IoPciT1;
             var r = SCardTransmit(_card, pci, send, send.Length, nint.Zero, recv, ref n);
@@ -204,7 +204,7 @@ public static class Pcsc
             }
 
             // T=0 with data: the Le was not sent, so an empty 90 00 may still owe the body.
-            if (isT0 && data != null && data.Length > 0 && le is { } want)
+            if (isT0 && data != null && data.Length > 0 && expectedLength is { } want)
                 if (sw == 0x9000 && data1.Length == 0 && want > 0)
                 {
                     // If this answer has no body, the original empty 90 00 is returned instead.

@@ -172,6 +172,10 @@ public sealed partial class WindowsCngBackend : ITokenBackend
                || n.EndsWith(".local", StringComparison.Ordinal);
     }
 
+    /// <summary>Whether the trust store finds the certificate qualified (see TrustVerdict.IsQualifiedClaim).</summary>
+    private static bool TrustStoreLooksQualified(X509Certificate2 cert)
+        => Pdf.TrustStore.Evaluate(cert.RawData).IsQualifiedClaim;
+
     private static bool LooksLikeBadPin(CryptographicException ex)
     {
         var msg = ex.Message.ToLowerInvariant();
