@@ -18,5 +18,6 @@ public static class Brand
     /// ".../api/v1/diagnostics".
     /// </summary>
     public static Uri ApiBaseUrl => ApiOverride ?? new($"https://{WebsiteHost}/api/v1/");
-    static Uri? ApiOverride => null;
+    /// <summary>WELVELIO_API points the app at another server, such as a local stand-in.</summary>
+    static Uri? ApiOverride => System.Environment.GetEnvironmentVariable("WELVELIO_API") is { Length: > 0 } url ? new(url) : null;
 }

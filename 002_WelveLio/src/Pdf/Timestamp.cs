@@ -8,8 +8,11 @@ namespace WelveLio.Pdf;
 /// imzanın imzasız özniteliği olarak hazırlanır.</summary>
 public static class Timestamp
 {
-    /// <summary>Sırayla denenen zaman damgası sağlayıcıları.</summary>
-    public static readonly string[] Authorities = ["https://timestamp.sectigo.com", "http://timestamp.digicert.com"];
+    /// <summary>Sırayla denenen zaman damgası sağlayıcıları; WELVELIO_TSA (virgülle ayrılmış) varsa onun listesi.</summary>
+    public static string[] Authorities =>
+        System.Environment.GetEnvironmentVariable("WELVELIO_TSA") is { Length: > 0 } list
+            ? list.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            : ["https://timestamp.sectigo.com", "http://timestamp.digicert.com"];
 
     // 1.2.840.113549.1.9.16.2.14 — signature-time-stamp-token
     public static readonly byte[] AttributeOid = Der.Oid("1.2.840.113549.1.9.16.2.14");
