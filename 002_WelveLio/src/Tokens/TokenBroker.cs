@@ -81,10 +81,12 @@ public sealed class TokenBroker
             catch (Exception e) { SignLog.Line($"[broker] {backend.Id} {e.Message}"); }
         }
         // A card's certificate can also sit in the Windows certificate store (minidrivers install
-        // it there). ONE card must be ONE identity: when a PKCS#11 identity is present, the ctk,
-        // smartcard and CNG identities are dropped.
-        if (found.Any(i => i.BackendId.StartsWith("pkcs11.", StringComparison.Ordinal)))
-            found.RemoveAll(i => i.BackendId is "ctk" or "smartcard" or "cng");
+        // it there). ONE card must be ONE identity: when a PKCS#11 identity is present, the ctk and
+        // smartcard identities are dropped, and so is a CNG identity of a certificate on a PKCS#11
+        // token (PKCS#11 ids end in the thumbprint).
+        var onTokens = found.Where(i => i.BackendId.StartsWith("pkcs11.", StringComparison.Ordinal)).Select(i => "cng." + i.Id[(i.Id.LastIndexOf('.') + 1)..]).ToList();
+        if (onTokens.Count > 0)
+            found.RemoveAll(i => i.BackendId is "ctk" or "smartcard" || onTokens.Contains(i.Id));
         List<SigningIdentity> previous;
         lock (_gate) previous = Identities.ToList();
         // A NEWLY appeared token outranks a selection that is not a token. Mock, CNG and contactless
