@@ -57,7 +57,8 @@ public static class Fixtures
         req.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(req.PublicKey, false));
         var from = DateTimeOffset.UtcNow.AddDays(-1);
         if (ca is null) return req.CreateSelfSigned(from, from.AddYears(2));
-        using var issued = req.Create(ca, from, from.AddYears(2), RandomNumberGenerator.GetBytes(8));
+        using var issued = req.Create(ca.SubjectName, X509SignatureGenerator.CreateForRSA(ca.GetRSAPrivateKey()!, RSASignaturePadding.Pkcs1),
+            from, from.AddYears(2), RandomNumberGenerator.GetBytes(8));
         return key is RSA r ? issued.CopyWithPrivateKey(r) : issued.CopyWithPrivateKey((ECDsa)key);
     }
 
