@@ -27,6 +27,8 @@ public sealed class VaultStore
 
     public bool IsEnabled { get; private set; }
     public bool IsUnlocked => _master != null;
+    /// <summary>The master key while unlocked, for the envelope account key; null when locked.</summary>
+    public byte[]? UnlockedMasterKey => _master;
     public VaultManifest Manifest { get; private set; } = new();
     public int UsedBytes { get; private set; }
     public string? Busy { get; private set; }

@@ -93,6 +93,8 @@ public sealed class StubServer : IAsyncDisposable
         SettingsRoutes.Map(api, state);
         UpdateRoutes.Map(api, state);
         DiagnosticsRoutes.Map(api, state);
+        VaultRoutes.Map(api, state);
+        EnvelopeRoutes.Map(api, state);
         TsaRoutes.Map(app, tsa);
         app.MapFallback(() => Api.Error(StatusCodes.Status404NotFound, "No such route."));
         return app;

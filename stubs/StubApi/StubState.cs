@@ -34,7 +34,7 @@ public sealed record DiagnosticsReport(
     public string Log => Fields.TryGetValue("log", out var log) ? log : "";
 }
 
-public sealed class StubState
+public sealed partial class StubState
 {
     /// <summary>How long a mailed code stays good.</summary>
     public static readonly TimeSpan CodeLifetime = TimeSpan.FromMinutes(15);
