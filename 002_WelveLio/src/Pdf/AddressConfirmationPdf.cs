@@ -7,7 +7,8 @@ namespace WelveLio.Pdf;
 
 /// <summary>
 /// Builds the address-confirmation document as a single-page PDF 1.4. Object numbers are fixed: 1
-/// catalog, 2 pages, 3 page, 4–5 regular font, 6–7 bold font, 8 content, 9 optional photo.
+/// catalog, 2 pages, 3 page, 4–5 regular font, 6–7 bold font, 8 content, 9–10 the fonts' ToUnicode
+/// maps, 11 optional photo.
 /// </summary>
 public static class AddressConfirmationPdf
 {
@@ -72,11 +73,11 @@ public static class AddressConfirmationPdf
         void Bytes(byte[] body) => objects.Add(body);
         Object("<< /Type /Catalog /Pages 2 0 R >>");
         Object("<< /Type /Pages /Count 1 /Kids [3 0 R] >>");
-        var xobjects = portraitImage is null ? "" : " /XObject << /Im1 9 0 R >>";
+        var xobjects = portraitImage is null ? "" : " /XObject << /Im1 11 0 R >>";
         Object("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595.2 841.9] /Resources << /Font << /F1 4 0 R /F2 6 0 R >>" + xobjects + " >> /Contents 8 0 R >>");
-        Object(FontObject(regular, 5));
+        Object(FontObject(regular, 5, 9));
         Bytes(FontFileObject(regular));
-        Object(FontObject(bold, 7));
+        Object(FontObject(bold, 7, 10));
         Bytes(FontFileObject(bold));
         // Text is written as hex glyph ids, so the content stays ASCII and the byte count matches
         // /Length.
@@ -106,17 +107,19 @@ public static class AddressConfirmationPdf
         output.Write(objects[7]);
         output.Write(bytes);
         Write("\nendstream\nendobj\n");
+        foreach (var (number, face) in new[] { (9, regular), (10, bold) })
+            Obj(number, Encoding.ASCII.GetBytes($"<< /Length {face.ToUnicode.Length} >>\nstream\n"), Encoding.ASCII.GetBytes(face.ToUnicode));
         if (portraitObject is not null)
         {
             offsets.Add(output.Position);
-            Write("9 0 obj\n");
+            Write("11 0 obj\n");
             output.Write(portraitObject.Value.Dictionary);
             output.Write(portraitObject.Value.Data);
             Write("\nendstream\nendobj\n");
         }
         var xref = output.Position;
         // /Size is the highest object number plus one for object 0.
-        var count = portraitObject is null ? 9 : 10;
+        var count = portraitObject is null ? 11 : 12;
         // Each xref entry must be exactly 20 bytes, hence the zero-padded 10-digit offsets and
         // trailing space.
         Write($"xref\n0 {count}\n0000000000 65535 f \n");
@@ -140,8 +143,8 @@ public static class AddressConfirmationPdf
     /// With Identity-H and an Identity CIDToGIDMap, each 2-byte code in Tj is a glyph id directly.
     /// Glyphs missing from /W use width 500, and ToUnicode maps ids back to text.
     /// </summary>
-    private static string FontObject(Face face, int fileObject) =>
-        $"<< /Type /Font /Subtype /Type0 /BaseFont /{face.Name} /Encoding /Identity-H /DescendantFonts [<< /Type /Font /Subtype /CIDFontType2 /BaseFont /{face.Name} /CIDSystemInfo << /Registry (Adobe) /Ordering (Identity) /Supplement 0 >> /FontDescriptor << /Type /FontDescriptor /FontName /{face.Name} /Flags 32 /FontBBox [0 -200 1000 900] /ItalicAngle 0 /Ascent 800 /Descent -200 /CapHeight 700 /StemV 80 /FontFile2 {fileObject} 0 R >> /CIDToGIDMap /Identity /DW 500 /W [{face.Widths()}] >>] /ToUnicode << /Length {face.ToUnicode.Length} >>\nstream\n{face.ToUnicode}\nendstream >> >>";
+    private static string FontObject(Face face, int fileObject, int toUnicodeObject) =>
+        $"<< /Type /Font /Subtype /Type0 /BaseFont /{face.Name} /Encoding /Identity-H /DescendantFonts [<< /Type /Font /Subtype /CIDFontType2 /BaseFont /{face.Name} /CIDSystemInfo << /Registry (Adobe) /Ordering (Identity) /Supplement 0 >> /FontDescriptor << /Type /FontDescriptor /FontName /{face.Name} /Flags 32 /FontBBox [0 -200 1000 900] /ItalicAngle 0 /Ascent 800 /Descent -200 /CapHeight 700 /StemV 80 /FontFile2 {fileObject} 0 R >> /CIDToGIDMap /Identity /DW 500 /W [{face.Widths()}] >>] /ToUnicode {toUnicodeObject} 0 R >>";
 
     private static byte[] FontFileObject(Face face)
     {
@@ -314,15 +317,16 @@ public static class AddressConfirmationPdf
         {
             int record = 4 + i * 8;
             int platform = U16(cmap, record), encoding = U16(cmap, record + 2);
-            // Only Windows Unicode subtables count; the last matching record wins.
-            if (platform == 3 && (encoding == 1 || encoding == 10)) table = (int)U32(cmap, record + 4);
+            // Only Windows Unicode subtables in format 4 count (a font's 3/10 table is usually
+            // format 12); the last matching record wins.
+            if (platform == 3 && (encoding == 1 || encoding == 10) && U16(cmap, (int)U32(cmap, record + 4)) == 4) table = (int)U32(cmap, record + 4);
         }
         // Only format 4 is parsed; any other format leaves every character on glyph 0.
         if (table is not int start || U16(cmap, start) != 4) return result;
         int segCount = U16(cmap, start + 6) / 2;
         int end = start + 14, starts = end + segCount * 2 + 2, deltas = starts + segCount * 2, ranges = deltas + segCount * 2;
-        // Only code points 0 to 0x17F are looked up; anything higher stays unmapped.
-        for (int codePoint = 0; codePoint <= 0x17f; codePoint++)
+        // Only code points 0 to 0x21B (through ș and ț) are looked up; anything higher stays unmapped.
+        for (int codePoint = 0; codePoint <= 0x21b; codePoint++)
             for (int i = 0; i < segCount; i++)
             {
                 int stop = U16(cmap, end + i * 2);

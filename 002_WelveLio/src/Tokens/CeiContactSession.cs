@@ -1,6 +1,7 @@
 namespace WelveLio.Tokens;
 
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using WelveLio.Crypto;
 
 /// <summary>
@@ -40,7 +41,7 @@ public static class CeiContactSession
                 {
                     // The connection is disposed on every path, so the chosen reader is released
                     // before the caller reconnects to it.
-                    using var card = Pcsc.Connect(reader, directFallback: false);
+                    using var card = Pcsc.Connect(reader, direct: false);
                     if (card is null) continue;
                     var atr = card.Atr();
                     if (CeiIdentityMap.LooksLikeCeiReader(reader, atr))
@@ -61,7 +62,7 @@ public static class CeiContactSession
         if (pin.Length != 4)
             throw new TokenException(TokenErrorKind.PinRequired, L10n.Get("card_pin"));
         var reader = FirstPresentReader() ?? throw TokenException.NotFound();
-        using var card = Pcsc.Connect(reader, directFallback: false)
+        using var card = Pcsc.Connect(reader, direct: false)
             ?? throw TokenException.NotFound();
         SignLog.Line("[cei] contact identity read start");
         SignLog.Line($"[cei] slot \"{reader}\" ATR {(card.Atr() is { Length: > 0 } atr ? Convert.ToHexString(atr) : "(none)")}");
@@ -103,7 +104,7 @@ public static class CeiContactSession
     public static byte[] ReadHolderCertificate()
     {
         var reader = FirstPresentReader() ?? throw TokenException.NotFound();
-        using var card = Pcsc.Connect(reader, directFallback: false) ?? throw TokenException.NotFound();
+        using var card = Pcsc.Connect(reader, direct: false) ?? throw TokenException.NotFound();
         SignLog.Line($"[cei] contact certificate read on \"{reader}\"");
         PrepareGenPki(card);
         return ReadSigningCertificate(card);
@@ -116,7 +117,7 @@ public static class CeiContactSession
         if (digits.Length != 6)
             throw new TokenException(TokenErrorKind.Unsupported, L10n.Get("token_cei_sign_pin"));
         var reader = FirstPresentReader() ?? throw TokenException.NotFound();
-        using var card = Pcsc.Connect(reader, directFallback: false) ?? throw TokenException.NotFound();
+        using var card = Pcsc.Connect(reader, direct: false) ?? throw TokenException.NotFound();
         SignLog.Line($"[cei] contact sign on \"{reader}\"");
         PrepareGenPki(card);
         // The certificate is read under GenPKI before VERIFY, both to name the holder and to check

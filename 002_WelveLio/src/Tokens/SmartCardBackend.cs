@@ -619,11 +619,11 @@ public sealed class SmartCardBackend : ITokenBackend
             Id: $"smartcard.{slot}.{profile.CertId}",
             CommonName: string.IsNullOrEmpty(profile.CommonName) ? slot : profile.CommonName,
             Issuer: string.IsNullOrEmpty(profile.Issuer) ? "Smart card" : profile.Issuer,
-            NotAfter: profile.NotAfter,
+            ValidUntil: profile.NotAfter,
             Kind: TokenKind.IdPrime,
-            Readable: true,
-            Provider: "smartcard",
-            Warning: false);
+            IsQualified: false,
+            BackendId: "smartcard",
+            IsPlaceholder: false);
     }
 
     private static SigningIdentity Placeholder(string slot, bool unsupported)
@@ -632,11 +632,11 @@ public sealed class SmartCardBackend : ITokenBackend
             Id: "smartcard." + slot + "." + (unsupported ? "unsupported" : "unreadable"),
             CommonName: string.IsNullOrEmpty(slot) ? "certSIGN / SafeNet token" : slot,
             Issuer: unsupported ? "Unsupported card (SafeNet Java applet)" : "Card detected, certificate unreadable",
-            NotAfter: null,
+            ValidUntil: null,
             Kind: TokenKind.IdPrime,
-            Readable: false,
-            Provider: "smartcard",
-            Warning: true);
+            IsQualified: false,
+            BackendId: "smartcard",
+            IsPlaceholder: true);
     }
 
     private static bool IsUnsupportedJava(byte[] atr)
