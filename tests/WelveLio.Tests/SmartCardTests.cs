@@ -17,6 +17,7 @@ public class SmartCardTests : IDisposable
 {
     // The stand-in reads the variable natively, which Environment.SetEnvironmentVariable does not reach.
     [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
+    [DllImport("libc")] private static extern int unsetenv(string name);
 
     private readonly Fixtures.TempDir _cards = new();
     private readonly X509Certificate2 _idPrime = Fixtures.Signer("Ion Ionescu");
@@ -43,7 +44,7 @@ public class SmartCardTests : IDisposable
         Put("cei.0103", Tlv((0x0C, "Str. Ștefan cel Mare nr. 12, Brașov, Jud. Brașov")));
     }
 
-    public void Dispose() => _cards.Dispose();
+    public void Dispose() { unsetenv("WELVELIO_CARDS"); _cards.Dispose(); }
 
     private void Put(string file, string text) => Put(file, Encoding.UTF8.GetBytes(text));
     private void Put(string file, byte[] data) => File.WriteAllBytes(_cards.File(file), data);
