@@ -1,3 +1,8 @@
+using System.Globalization;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.RegularExpressions;
 using WelveLio.Pdf;
 using WelveLio.Tokens;
 
@@ -5,21 +10,183 @@ namespace WelveLio.Tests;
 
 public class SignAndVerifyTests
 {
-    [Fact]
-    public async Task Automatic_signature_with_a_store_certificate_verifies()
+    /// <summary>Signs <paramref name="source"/> with a store certificate and checks the output holds
+    /// one valid signature by that signer over the whole file; returns the signed bytes.</summary>
+    static async Task<byte[]> SignChecked(string source, SignMode mode, StampTheme theme = StampTheme.Standard, X509Certificate2? signer = null, bool ecdsa = false, StampMeta? meta = null)
     {
-        using var dir = new Fixtures.TempDir();
-        using var cert = new Fixtures.InStore(Fixtures.Signer("Ana Popescu"));
-        var source = dir.File("contract.pdf");
-        File.WriteAllBytes(source, Fixtures.Pdf());
+        using var cert = new Fixtures.InStore(signer ?? Fixtures.Signer("Ștefan Popescu", ecdsa: ecdsa));
         var backend = new WindowsCngBackend();
         var identity = (await backend.AvailableIdentitiesAsync()).Single(i => i.Id == "cng." + cert.Certificate.Thumbprint);
 
-        var signed = await PadesSigner.SignAsync(new SignRequest(source, SignMode.Automatic, identity, "", StampMeta.Empty, "_signed", StampTheme.Standard), backend);
+        var signed = await PadesSigner.SignAsync(new SignRequest(source, mode, identity, "", meta ?? StampMeta.Empty, "_signed", theme, Timestamp: TimestampPolicy.Off), backend);
 
         Assert.True(SignedFileCheck.NewestIsValid(signed));
         var result = Assert.Single(SignatureVerifier.Verify(signed));
-        Assert.Equal("Ana Popescu", result.SignerName);
+        Assert.Equal(cert.Certificate.GetNameInfo(X509NameType.SimpleName, false), result.SignerName);
         Assert.True(result.CoversWholeDocument && result.IsTrustworthy);
+        // The container must also pass a strict CMS check, as other readers make it.
+        var bytes = File.ReadAllBytes(signed);
+        var br = Regex.Matches(Encoding.Latin1.GetString(bytes), @"/ByteRange \[(\d+) (\d+) (\d+) (\d+)\]").Last().Groups.Values.Skip(1).Select(g => int.Parse(g.Value)).ToArray();
+        var cms = new SignedCms(new ContentInfo([.. bytes[..br[1]], .. bytes[br[2]..]]), detached: true);
+        cms.Decode(Convert.FromHexString(Encoding.Latin1.GetString(bytes, br[1] + 1, br[2] - br[1] - 2)));
+        cms.CheckSignature(verifySignatureOnly: true);
+        return bytes;
+    }
+
+    static string Source(Fixtures.TempDir dir, byte[] pdf)
+    {
+        var source = dir.File("contract.pdf");
+        File.WriteAllBytes(source, pdf);
+        return source;
+    }
+
+    /// <summary>The last field of the AcroForm (the signature just made) and its /Rect.</summary>
+    static (PdfReader Reader, PdfDict Widget, string Rect) Widget(byte[] pdf)
+    {
+        var reader = new PdfReader(pdf);
+        var form = reader.Dict(reader.Dict(reader.CurrentTrailer.Root).Ref("AcroForm")!.Value);
+        var widget = reader.Dict(form.Refs("Fields").Last());
+        return (reader, widget, string.Join(" ", widget.Array("Rect")!.Select(i => i.Pdf)));
+    }
+
+    /// <summary>The widget's appearance stream, checked to be paintable: q/Q and BT/ET balance and
+    /// every font, image, graphics state and shading it names is in its resources.</summary>
+    static string Stamp(PdfReader reader, PdfDict widget)
+    {
+        var stream = (PdfStream)reader.Object(widget.Value("AP")!.DictValue!.Ref("N")!.Value);
+        var content = Encoding.Latin1.GetString(stream.Data);
+        var tokens = Regex.Replace(content, @"\((?:\\.|[^\\)])*\)", "()").Split((char[])[' ', '\n'], StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(tokens.Count(t => t == "q"), tokens.Count(t => t == "Q"));
+        Assert.Equal(tokens.Count(t => t == "BT"), tokens.Count(t => t == "ET"));
+        var resources = stream.Dict.Value("Resources")!.DictValue!;
+        var kinds = new Dictionary<string, string> { ["Tf"] = "Font", ["Do"] = "XObject", ["gs"] = "ExtGState", ["sh"] = "Shading" };
+        foreach (Match m in Regex.Matches(content, @"/(\w+)\s+(?:[\d.]+\s+)?(Tf|Do|gs|sh)\b"))
+            Assert.NotNull(resources.Value(kinds[m.Groups[2].Value])?.DictValue?.Value(m.Groups[1].Value));
+        // Every text line sits inside the box, its capitals (0.7 of the size) included.
+        var height = double.Parse(stream.Dict.Array("BBox")![3].Pdf, CultureInfo.InvariantCulture);
+        foreach (Match m in Regex.Matches(content, @"([\d.]+) Tf ([-\d.]+) ([-\d.]+) Td"))
+            Assert.InRange(double.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture), 0, height - 0.7 * double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture));
+        return content;
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Automatic_signature_with_a_store_certificate_verifies(bool ecdsa)
+    {
+        using var dir = new Fixtures.TempDir();
+
+        var signed = await SignChecked(Source(dir, Fixtures.Pdf()), SignMode.Automatic, ecdsa: ecdsa);
+
+        var (reader, widget, rect) = Widget(signed);
+        // 320x92, 28 pt in from the right and bottom edges of the A4 box the page inherits from /Pages.
+        Assert.Equal("247.000 28.000 567.000 120.000", rect);
+        // No seal image sits beside the tests, so the Standard stamp must paint none.
+        Assert.Null(StampPecete.Load());
+        Assert.DoesNotContain("/Pecete", Stamp(reader, widget));
+        Assert.Equal("Ștefan Popescu", Assert.Single(ExistingSignatures.Scan(signed)).Name);
+    }
+
+    [Fact]
+    public async Task Placed_signature_lands_on_the_given_page_and_rectangle()
+    {
+        using var dir = new Fixtures.TempDir();
+
+        var signed = await SignChecked(Source(dir, Fixtures.Pdf(2)), SignMode.Placed(1, new StampRect(100, 200, 240, 80)));
+
+        var (reader, widget, rect) = Widget(signed);
+        Assert.Equal("100.000 200.000 340.000 280.000", rect);
+        Assert.Equal(reader.PageRefs()[1], widget.Ref("P"));
+        Assert.Contains(reader.Dict(reader.PageRefs()[1]).Refs("Annots"), r => reader.Dict(r) == widget);
+    }
+
+    [Fact]
+    public async Task Invisible_signature_has_no_appearance()
+    {
+        using var dir = new Fixtures.TempDir();
+
+        var (_, widget, rect) = Widget(await SignChecked(Source(dir, Fixtures.Pdf()), SignMode.Invisible));
+
+        Assert.Equal("0.000 0.000 0.000 0.000", rect);
+        Assert.Null(widget.Value("AP"));
+    }
+
+    public static TheoryData<StampTheme> VisibleThemes => [.. StampThemes.Visible];
+
+    [Theory]
+    [MemberData(nameof(VisibleThemes))]
+    public async Task Every_visible_theme_draws_a_stamp_that_reads_back(StampTheme theme)
+    {
+        using var dir = new Fixtures.TempDir();
+
+        var placed = SignMode.Placed(0, new StampRect(60, 60, 300, 90));
+        var (reader, widget, _) = Widget(await SignChecked(Source(dir, Fixtures.Pdf()), placed, theme, meta: new StampMeta("I agree", "Cluj")));
+
+        var stamp = Stamp(reader, widget);
+        Assert.Contains("Popescu", stamp, StringComparison.OrdinalIgnoreCase);
+        // A label without text would show as its dotted key.
+        Assert.DoesNotContain("stamp.", stamp);
+    }
+
+    [Fact]
+    public async Task An_empty_field_is_signed_in_place()
+    {
+        using var dir = new Fixtures.TempDir();
+        var prepared = PadesSigner.PrepareFields(Fixtures.Pdf(2), [new EnvelopeField("Client", 1, new StampRect(50, 60, 200, 70))]);
+
+        var signed = await SignChecked(Source(dir, prepared), SignMode.Field("Client"));
+
+        var (reader, widget, rect) = Widget(signed);
+        Assert.Equal("Client", widget.String("T"));
+        Assert.Equal(reader.PageRefs()[1], widget.Ref("P"));
+        Assert.Equal("50.000 60.000 250.000 130.000", rect);
+        Stamp(reader, widget);
+        var again = new SignRequest(dir.File("contract_signed.pdf"), SignMode.Field("Client"), null!, "", StampMeta.Empty, "_signed", StampTheme.Standard);
+        await Assert.ThrowsAsync<PdfSignException>(() => PadesSigner.SignAsync(again, new WindowsCngBackend()));
+    }
+
+    [Fact]
+    public async Task A_signed_pdf_changed_afterwards_is_reported_as_changed()
+    {
+        using var dir = new Fixtures.TempDir();
+        var signed = await SignChecked(Source(dir, Fixtures.Pdf()), SignMode.Invisible);
+
+        var changed = PadesSigner.PrepareFields(signed, [new EnvelopeField("Later", 0, new StampRect(50, 50, 200, 60))]);
+
+        var results = SignatureVerifier.Verify(changed);
+        Assert.False(Assert.Single(results).CoversWholeDocument);
+        Assert.Equal(VerifyVerdict.ChangedAfter, VerifyVerdicts.Of(results));
+        Assert.False(SignedFileCheck.NewestIsValid(changed));
+    }
+
+    [Fact]
+    public void A_pdf_with_only_an_empty_field_has_no_signatures()
+    {
+        var pdf = PadesSigner.PrepareFields(Fixtures.Pdf(), [new EnvelopeField("Client", 0, new StampRect(50, 50, 200, 60))]);
+
+        Assert.Equal(0, SignatureVerifier.SignatureCount(pdf));
+        Assert.Empty(ExistingSignatures.Scan(pdf));
+        Assert.Throws<InvalidOperationException>(() => SignatureVerifier.Verify(pdf));
+    }
+
+    [Fact]
+    public async Task Trust_comes_from_the_anchors_in_the_configured_folder()
+    {
+        using var dir = new Fixtures.TempDir();
+        using var trusted = new Fixtures.TempDir();
+        using var other = new Fixtures.TempDir();
+        using var ca = Fixtures.Ca();
+        File.WriteAllBytes(trusted.File("ca.cer"), ca.RawData);
+        File.WriteAllBytes(other.File("ca.cer"), Fixtures.Ca("Unknown CA").RawData);
+        var signed = await SignChecked(Source(dir, Fixtures.Pdf()), SignMode.Invisible, signer: Fixtures.Signer("Ana Popescu", ca));
+        try
+        {
+            TrustStore.Configure(trusted.Path);
+            Assert.Equal(VerifyVerdict.Ok, VerifyVerdicts.Of(SignatureVerifier.Verify(signed)));
+
+            TrustStore.Configure(other.Path);
+            Assert.Equal(VerifyVerdict.Untrusted, VerifyVerdicts.Of(SignatureVerifier.Verify(signed)));
+        }
+        finally { TrustStore.Configure(null); }
     }
 }

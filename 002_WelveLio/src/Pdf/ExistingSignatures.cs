@@ -22,8 +22,9 @@ public static class ExistingSignatures
         {
             int offset = text.IndexOf("/Type /Sig", search, StringComparison.Ordinal);
             if (offset < 0) break;
-            // Only the 800 characters after each match are searched for a name.
-            int end = Math.Min(text.Length, offset + 800);
+            // The name is searched up to the end of the object, since /Contents may come before it;
+            // without an endobj, only the 800 characters after the match.
+            int end = text.IndexOf("endobj", offset, StringComparison.Ordinal) is var e and >= 0 ? e : Math.Min(text.Length, offset + 800);
             var chunk = text[offset..end];
             var name = Capture(chunk, "/Name") ?? Capture(chunk, "/Reason") ?? $"Signature {number + 1}";
             // Ids count from 0, fallback names from 1.
@@ -39,6 +40,9 @@ public static class ExistingSignatures
         int index = text.IndexOf(key, StringComparison.Ordinal);
         if (index < 0) return null;
         var segment = text[index..];
+        // A name outside Latin-1 is written as a UTF-16 hex string, <FEFF…>.
+        if (segment[key.Length..].TrimStart().StartsWith("<FEFF", StringComparison.OrdinalIgnoreCase) && segment.IndexOf('>') is var gt and > 0)
+            try { return Encoding.BigEndianUnicode.GetString(Convert.FromHexString(segment[(segment.IndexOf('<') + 5)..gt])); } catch (FormatException) { }
         int open = segment.IndexOf('(');
         int close = open >= 0 ? segment.IndexOf(')', open) : -1;
         // An empty literal returns "", which stops the fallback chain.

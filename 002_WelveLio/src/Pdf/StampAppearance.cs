@@ -89,12 +89,17 @@ public static class StampAppearance {
         // once (16.8 × 1.2 = 20.16 ≤ 36).
         while (fs > 7) { nl = WrapAcrobat(name, fs, inner - 2, 0.52, 4); if (nl.Count * fs * RowGamma <= h - 4) break; fs -= 0.4; }
 
-        // The details follow the name's final size; fs = 16.8 gives ss ≈ 8.96, never below 5.
-        double ss = Math.Max(fs / 1.874, 5);
-        var al = WrapAcrobat($"Digitally signed by {name}", ss, inner - 2, 0.52, 5);
-        al.AddRange(WrapAcrobat($"Date: {AdobeDate(when)}", ss, inner - 2, 0.52, 3));
-        if (meta.Reason.Length > 0) al.AddRange(WrapAcrobat($"Reason: {Ascii(meta.Reason)}", ss, inner - 2, 0.52, 2));
-        if (meta.Location.Length > 0) al.AddRange(WrapAcrobat($"Location: {Ascii(meta.Location)}", ss, inner - 2, 0.52, 2));
+        // The details start at the name's final size (fs = 16.8 gives ss ≈ 8.96) and shrink the
+        // same way until their lines fit within h − 4, never below 5.
+        double ss = Math.Max(fs / 1.874, 5) + 0.4;
+        List<string> al;
+        do {
+            ss = Math.Max(ss - 0.4, 5);
+            al = WrapAcrobat($"Digitally signed by {name}", ss, inner - 2, 0.52, 5);
+            al.AddRange(WrapAcrobat($"Date: {AdobeDate(when)}", ss, inner - 2, 0.52, 3));
+            if (meta.Reason.Length > 0) al.AddRange(WrapAcrobat($"Reason: {Ascii(meta.Reason)}", ss, inner - 2, 0.52, 2));
+            if (meta.Location.Length > 0) al.AddRange(WrapAcrobat($"Location: {Ascii(meta.Location)}", ss, inner - 2, 0.52, 2));
+        } while (ss > 5 && al.Count * ss * RowGamma > h - 4);
 
         string site = Ascii("signer.example");
         double laSize = Math.Min(h * 0.68, w * 0.28), adobeSize = Math.Max(4.2, laSize * 0.22);

@@ -35,7 +35,7 @@ public static class TrustStore
     /// Tells the store where the certificates live.
     /// </summary>
     /// <param name="trustDirectory">The <c>Trust</c> directory, or <c>null</c> to go back to the defaults.</param>
-    public static void Configure(string? trustDirectory) => _trustDirectory = trustDirectory;
+    public static void Configure(string? trustDirectory) { _trustDirectory = trustDirectory; _package = null; }
 
     /// <summary>The loaded bundle, read the first time it is asked for.</summary>
     private static Package? _package;
@@ -406,8 +406,7 @@ public static class TrustStore
     /// <returns>The package.</returns>
     private static Package LoadPackage()
     {
-        // Runs once per process through Loaded. A Configure call after that changes where RootDer
-        // and SubCaDer are read from, but not this bundle.
+        // Runs through Loaded once, and again after each Configure call.
         var entries = new List<Entry>();
         var seen = new HashSet<string>(StringComparer.Ordinal);
         foreach (var der in BundledCertificateDers())
