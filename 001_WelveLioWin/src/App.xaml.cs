@@ -166,6 +166,9 @@ public partial class App : Application
 
         // Tokens start only on an ordinary launch, after every early return above.
         Model.Tokens.Start();
+        // So does the update check; the window offers what it finds (it does nothing where
+        // AppUpdate.Enabled is off).
+        AppUpdate.Current.Start();
 
         // The app offers itself as a sealing tool to everything else.
         if (AppChannel.AllowsShellRegistration)

@@ -81,7 +81,7 @@ public sealed class AppModel
     }
 
     public bool BatchBlockedByCard =>
-        Tokens.Selected?.Kind is TokenKind.SlovakEid or TokenKind.CzechEid;
+        Tokens.Selected?.Kind is TokenKind.CeiNfc or TokenKind.CeiContact;
 
     /// <summary>Zeptá se na PIN, pak teprve dávku pouští (<see cref="RunBatchAsync"/>).</summary>
     public void RequestBatchSign()
@@ -158,7 +158,7 @@ public sealed class AppModel
                 // The position is 1-based, for example "batch signed 3/12".
                 SignLog.Line($"batch signed {BatchItems.IndexOf(item) + 1}/{BatchItems.Count}");
             }
-            catch (TokenException t) when (t.Kind == TokenErrorKind.LastPinAttempt)
+            catch (TokenException t) when (t.Kind == TokenErrorKind.LastTry)
             {
                 SignLog.Line("batch paused: last PIN attempt");
                 item.State = BatchState.Waiting; pausedLastAttempt = true;
@@ -172,9 +172,8 @@ public sealed class AppModel
                 item.State = BatchState.Failed; item.Error = HumanError.Text(e);
                 // Only these card-level errors stop the batch. Any other exception fails just this
                 // row, and the loop goes on to the next file.
-                if (e is TokenException t && t.Kind is TokenErrorKind.CardUnreadable
-                    or TokenErrorKind.TokenRemoved or TokenErrorKind.TokenLocked
-                    or TokenErrorKind.NoCertificate or TokenErrorKind.NoIdentity)
+                if (e is TokenException t && t.Kind is TokenErrorKind.Io
+                    or TokenErrorKind.NotFound or TokenErrorKind.Blocked)
                     BatchStopReason = HumanError.Text(e);
             }
             Raise();
@@ -307,7 +306,7 @@ public sealed class AppModel
                 Settings.Meta, Settings.Theme);
             SignLog.Line("envelope sign ok");
         }
-        catch (TokenException t) when (t.Kind == TokenErrorKind.LastPinAttempt)
+        catch (TokenException t) when (t.Kind == TokenErrorKind.LastTry)
         {
             SignLog.Line("envelope sign paused: last PIN attempt");
             pausedLastAttempt = true;
@@ -459,7 +458,7 @@ public sealed class AppModel
             if (!string.IsNullOrEmpty(StoreShotSigner)) return StoreShotSigner!;
             // For Czech eID the holder name wins over the certificate common name, if it is
             // non-empty.
-            if (Tokens.Selected is { Kind: TokenKind.CzechEid } &&
+            if (Tokens.Selected is { Kind: TokenKind.CeiContact } &&
                 WelveLio.Crypto.CeiHolder.Name is { Length: > 0 } holder) return holder;
             if (Tokens.Selected is { IsPlaceholder: false } id) return id.CommonName;
             // A display name containing '@' is never shown.
@@ -625,7 +624,7 @@ public sealed class AppModel
         Verified = false;
         // Only a non-automatic style with visible signatures goes to the placing step.
         if (!Settings.VisibleSignature) { RequestSign(SignMode.Invisible); return; }
-        if (Style == SignStyle.Automatic) RequestSign(SignMode.Automatic);
+        if (Style == SignStyle.Auto) RequestSign(SignMode.Automatic);
         else
         {
             Phase = AppPhase.Placing;
@@ -790,7 +789,7 @@ public sealed class AppModel
             if (Settings.AutoFileSigned) await Vault.FileAsync(signed);
             Phase = AppPhase.Signed;
         }
-        catch (TokenException t) when (t.Kind == TokenErrorKind.LastPinAttempt)
+        catch (TokenException t) when (t.Kind == TokenErrorKind.LastTry)
         {
             SignLog.Line("sign paused: last PIN attempt");
             // The chosen destination is kept so the retry writes to the same file, including a

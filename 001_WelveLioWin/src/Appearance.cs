@@ -62,12 +62,18 @@ internal static class Brandkit
     public static Color Window => IsDark ? Color.FromArgb(0xF8, 0x3E, 0x39, 0x34) : Color.FromArgb(0xC8, 0xF7, 0xF4, 0xF0);
     public static Color Sidebar => IsDark ? Color.FromArgb(0xF2, 0x34, 0x30, 0x2C) : Color.FromArgb(0xBE, 0xF3, 0xEE, 0xE8);
     public static Color Hairline => IsDark ? Color.FromArgb(0x48, 0xF6, 0xF0, 0xE8) : Color.FromArgb(0x1E, 0, 0, 0);
-    public static Color Accent => IsDark ? Hex(0xF28A9A) : Hex(0xB3203A);
+    /// <summary>The line round a framed block (the page preview), as light as the hairline.</summary>
+    public static Color Rule => Hairline;
+    public static Color Accent => IsDark ? Hex(0x8EC4E6) : Hex(0x0F4C81);     // interactive primary (--primary): iris ink / sky
     /// <summary>Filled-accent fill (e.g. the unread badge) — deepened in light mode so
     /// white content text sits ≥4.5:1 on top.</summary>
-    public static Color AccentFill => IsDark ? Hex(0xD23B52) : Hex(0xB3203A);
+    public static Color AccentFill => IsDark ? Hex(0x2A7FC4) : Hex(0x0F4C81); // ACTION fill, white-labelled
     public static Color AccentFillDeep => IsDark ? Hex(0x8F1426) : Hex(0x7A1426);
-    public static Color AccentWash => IsDark ? Color.FromArgb(0x38, 0xF2, 0x8A, 0x9A) : Color.FromArgb(0x18, 0xB3, 0x20, 0x3A);
+    /// <summary>
+    /// This uses the same RGB as Accent in each theme, only faded: 0x8EC4E6 is 142,196,230 and
+    /// 0x0F4C81 is 15,76,129.
+    /// </summary>
+    public static Color AccentWash => IsDark ? Color.FromArgb(64, 142, 196, 230) : Color.FromArgb(28, 15, 76, 129);
     public static Color GoldInk => IsDark ? GoldLift : SealGoldInk;
     public static Color Success => IsDark ? Hex(0x5FDB90) : Hex(0x1B7A48);
     public static Color Warning => IsDark ? Hex(0xE8B04A) : Hex(0xA8660D);

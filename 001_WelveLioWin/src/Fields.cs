@@ -54,6 +54,33 @@ internal static class Fields
         return box;
     }
 
+    // ---- Text
+    /// <summary>A page's title with the line under it.</summary>
+    public static StackPanel PageHeading(string title, string subtitle) => new()
+    {
+        Spacing = 4,
+        Margin = new(0, 0, 0, 10),
+        Children =
+        {
+            new TextBlock { Text = title, FontSize = 26, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, Foreground = Brandkit.Brush(Brandkit.Ink) },
+            new TextBlock { Text = subtitle, FontSize = 14, Opacity = 0.72, TextWrapping = TextWrapping.Wrap, Foreground = Brandkit.Brush(Brandkit.Ink) },
+        },
+    };
+
+    /// <summary>A quiet paragraph: hints and explanations.</summary>
+    public static TextBlock Note(string text) => new()
+    {
+        Text = text, FontSize = 13, Opacity = 0.65, TextWrapping = TextWrapping.Wrap,
+        Margin = new(0, 0, 0, 12), Foreground = Brandkit.Brush(Brandkit.Ink),
+    };
+
+    /// <summary>A small label above a control.</summary>
+    public static TextBlock Caption(string text) => new()
+    {
+        Text = text, FontSize = 12, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, Opacity = 0.7,
+        Foreground = Brandkit.Brush(Brandkit.Ink),
+    };
+
     // ---- Buttons
     public static Button Primary(string label) => new()
     {
@@ -77,6 +104,15 @@ internal static class Fields
         BorderBrush = Brandkit.Brush(Brandkit.Hairline),
         BorderThickness = new(1),
     };
+
+    /// <summary>Quiet, sized to its label: the page-level commands that sit side by side.</summary>
+    public static Button Button(string label)
+    {
+        var button = Quiet(label);
+        button.HorizontalAlignment = HorizontalAlignment.Left;
+        button.Padding = new(16, 8, 16, 8);
+        return button;
+    }
 
     public static Button Danger(string label)
     {

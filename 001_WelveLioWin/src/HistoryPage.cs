@@ -3,7 +3,6 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media.Imaging;
-using WelveLio.Core;
 
 namespace WelveLio.Win;
 
@@ -472,7 +471,7 @@ internal sealed class HistoryPage : IDisposable
         {
             DocumentHistory.RenameResult.Renamed => null,
             DocumentHistory.RenameResult.Empty => "history_rename_empty",
-            DocumentHistory.RenameResult.Taken => "history_rename_exists",
+            DocumentHistory.RenameResult.Exists => "history_rename_exists",
             _ => "history_rename_failed",
         };
         if (error == null)

@@ -254,10 +254,10 @@ internal sealed class PlacePage : IDisposable
         // horizontal reach through StampMetrics.Sized.
         return corner switch
         {
-            DragKind.NW => new StampRect(right - sized.Width, top - sized.Height, sized.Width, sized.Height),
-            DragKind.NE => new StampRect(stamp.X, top - sized.Height, sized.Width, sized.Height),
-            DragKind.SW => new StampRect(right - sized.Width, stamp.Y, sized.Width, sized.Height),
-            _ => new StampRect(stamp.X, stamp.Y, sized.Width, sized.Height),
+            DragKind.NW => new StampRect(right - sized.Width, stamp.Y, sized.Width, sized.Height),
+            DragKind.NE => new StampRect(stamp.X, stamp.Y, sized.Width, sized.Height),
+            DragKind.SW => new StampRect(right - sized.Width, top - sized.Height, sized.Width, sized.Height),
+            _ => new StampRect(stamp.X, top - sized.Height, sized.Width, sized.Height),
         };
     }
 
@@ -269,7 +269,7 @@ internal sealed class PlacePage : IDisposable
         // resized from a width derived from the box height.
         var sized = StampMetrics.Sized(stamp.X, stamp.Y, Math.Min(stamp.Width, maxWidth));
         if (sized.Height > box.Height)
-            sized = StampMetrics.Sized(sized.X, sized.Y, box.Height * StampMetrics.Ratio);
+            sized = StampMetrics.Sized(sized.X, sized.Y, box.Height * StampMetrics.Aspect);
         // Math.Clamp throws when the max is below the min. The shrinking above must leave the
         // stamp no larger than the box for this to hold.
         var x = Math.Clamp(sized.X, box.X, box.X + box.Width - sized.Width);
@@ -336,7 +336,7 @@ internal sealed class PlacePage : IDisposable
             Minimum = StampMetrics.MinWidth,
             Maximum = 520,
             StepFrequency = 5,
-            Value = Math.Clamp(_model.PendingStamp?.Width ?? StampMetrics.DefaultWidth, StampMetrics.MinWidth, 520),
+            Value = Math.Clamp(_model.PendingStamp?.Width ?? StampMetrics.Width, StampMetrics.MinWidth, 520),
         };
         _size.ValueChanged += SizeChanged;
         sizing.Children.Add(_size);

@@ -200,7 +200,7 @@ internal static class SettingsSheet
                     })));
             stack.Children.Add(Group(
                 Row(L10n.Get("settings_about"),
-                    string.Format(L10n.Get("about_developed"), Brand.Publisher),
+                    string.Format(L10n.Get("about_developed"), Brand.LegalEntity),
                     "\uE946", Color.FromArgb(255, 120, 120, 120), () =>
                     {
                         Push("about", L10n.Get("settings_about"),
@@ -915,14 +915,14 @@ internal static class SettingsSheet
         column.Children.Add(medallion);
         column.Children.Add(new TextBlock
         {
-            Text = Brand.Name,
+            Text = Brand.DisplayName,
             FontSize = 28, FontWeight = FontWeights.SemiBold,
             HorizontalAlignment = HorizontalAlignment.Center,
             Foreground = Brandkit.Brush(Brandkit.Ink),
         });
         column.Children.Add(new TextBlock
         {
-            Text = string.Format(L10n.Get("about_developed"), Brand.Publisher),
+            Text = string.Format(L10n.Get("about_developed"), Brand.LegalEntity),
             FontSize = 13,
             HorizontalAlignment = HorizontalAlignment.Center,
             Foreground = Brandkit.Brush(Brandkit.GoldInk),
@@ -1006,7 +1006,7 @@ internal static class SettingsSheet
             store.Click += (_, _) =>
             {
                 _ = Windows.System.Launcher.LaunchUriAsync(
-                    new System.Uri("ms-windows-store://pdp/?productid=YOUR_STORE_PRODUCT_ID"));
+                    new System.Uri(AppChannel.StoreProtocol));
             };
             updates.Children.Add(store);
         }

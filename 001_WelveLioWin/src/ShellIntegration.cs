@@ -166,7 +166,7 @@ public static class ShellIntegration
     {
         using var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\WelveLio");
         key.SetValue("DisplayName", "WelveLio");
-        key.SetValue("DisplayVersion", "1.0.0 (78)");
+        key.SetValue("DisplayVersion", $"{Brand.Version} ({Brand.Build})");
         key.SetValue("Publisher", "TORROREL SRL");
         key.SetValue("InstallLocation", Path.GetDirectoryName(exe) ?? "");
         key.SetValue("DisplayIcon", IconPath(exe));
@@ -296,7 +296,7 @@ public static class ShellIntegration
     /// <summary>
     /// Doubled quotes are VBScript's escape inside string literals.
     /// </summary>
-    private static string EscapeVbs(string value) => value.Replace("\\", "\\\\").Replace("\"", "\"\"");
+    private static string EscapeVbs(string value) => value.Replace("\"", "\"\"");
 
     private static void NotifyAssociationsChanged()
     {

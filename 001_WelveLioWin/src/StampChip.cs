@@ -35,8 +35,8 @@ internal static class StampChip
         var chip = theme switch
         {
             StampTheme.Certificate => Certificate(display, meta, s),
-            StampTheme.Acrobat => AcrobatFamily(display, meta, s, pecete: true),
-            StampTheme.AcrobatFreetext => AcrobatFamily(display, meta, s, pecete: false),
+            StampTheme.Standard => AcrobatFamily(display, meta, s, pecete: true),
+            StampTheme.Initials => AcrobatFamily(display, meta, s, pecete: false),
             StampTheme.Classic => Classic(display, meta, s),
             StampTheme.Monoline => Monoline(display, meta, s),
             StampTheme.Notary => Notary(display, meta, s),
@@ -79,7 +79,7 @@ internal static class StampChip
         FrameworkElement glyph;
         if (pecete)
         {
-            glyph = Medallion.Build(mark);
+            glyph = Medallion.Build(mark) ?? new Grid();
         }
         else
         {

@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
-using WelveLio.Core;
 using WelveLio.Pdf;
 using Windows.UI;
 
@@ -21,8 +20,9 @@ internal static class StampStage
     /// <summary>
     /// Tilt is in degrees and becomes the RotateTransform angle. The chip is added as a child of
     /// the returned container, so it must not already have a parent.
+    /// White lays the chip on plain white paper instead of the desk.
     /// </summary>
-    public static FrameworkElement Wrap(FrameworkElement chip, StampTheme theme, double tilt = 0, bool wide = false)
+    public static FrameworkElement Wrap(FrameworkElement chip, StampTheme theme, double tilt = 0, bool wide = false, bool white = false)
     {
         string label = L10n.Get(StampThemes.TitleKey(theme));
         string stageName = string.Format(L10n.Get("a11y_stamp_preview"), label);
@@ -30,7 +30,7 @@ internal static class StampStage
         // The chip and whichever container is returned both carry this same preview name.
         AutomationProperties.SetAccessibilityView(chip, AccessibilityView.Content);
 
-        if (theme == StampTheme.Watermark)
+        if (theme == StampTheme.Invisible)
         {
             // No shadow and no desk slab for this theme: centring the chip is the whole composition,
             // and the plain container carries the same preview name the desk would.
@@ -78,6 +78,7 @@ internal static class StampStage
             BorderThickness = new Thickness(1),
         };
 
+        if (white) desk.Background = new SolidColorBrush(Colors.White);
         AutomationProperties.SetName(desk, stageName);
         return desk;
     }

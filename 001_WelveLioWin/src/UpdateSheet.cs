@@ -43,11 +43,11 @@ internal static class UpdateSheet
         });
 
         // Placeholders are replaced by plain string substitution, so a missing {n} in the
-        // translation just leaves that value out rather than throwing; {2} and {3} are filled with
-        // fixed literals, not values from release.
+        // translation just leaves that value out rather than throwing; {2} and {3} are this build's
+        // own version and build.
         var line = L10n.Get("update_body")
             .Replace("{0}", release.Version).Replace("{1}", release.Build)
-            .Replace("{2}", "1.0.0").Replace("{3}", "78");
+            .Replace("{2}", Brand.Version).Replace("{3}", Brand.Build);
         stack.Children.Add(new TextBlock
         {
             Text = line, FontSize = 14, Opacity = 0.72, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center,
