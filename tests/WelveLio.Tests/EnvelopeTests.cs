@@ -5,7 +5,7 @@ namespace WelveLio.Tests;
 
 public class EnvelopeTests
 {
-    static EnvelopeStore.Draft Draft(Online online, bool sequential, params string[] emails)
+    internal static EnvelopeStore.Draft Draft(Online online, bool sequential, params string[] emails)
     {
         System.IO.File.WriteAllBytes(online.File("lease.pdf"), Fixtures.Pdf());
         return new(online.File("lease.pdf"), "lease.pdf", "Lease", null,

@@ -19,7 +19,7 @@ public class SmartCardTests : IDisposable
     [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
     [DllImport("libc")] private static extern int unsetenv(string name);
 
-    private readonly Fixtures.TempDir _cards = new();
+    internal readonly Fixtures.TempDir _cards = new();
     private readonly X509Certificate2 _idPrime = Fixtures.Signer("Ion Ionescu");
     private static readonly byte[] Attrs = [0x31, 0x03, 0x02, 0x01, 0x07];
 
