@@ -15,8 +15,9 @@ public sealed class StubUser
     public string LastName { get; set; } = "";
     public string Phone { get; set; } = "";
     public string SyncMode { get; set; } = "auto";
-    /// <summary>Whether GET me reports the Envelopes licence (features.envelopes).</summary>
-    public bool Envelopes { get; set; } = true;
+    /// <summary>Whether GET me reports the paid Envelopes licence (features.envelopes). Unpaid
+    /// unless a test's own call grants it (here, or through StubState.GrantEnvelopes).</summary>
+    public bool Envelopes { get; set; }
 }
 
 /// <summary>A bearer token and what the client said about its device when it signed in.</summary>
@@ -47,6 +48,7 @@ public sealed partial class StubState
     private readonly Dictionary<int, Dictionary<string, JsonElement>> _settings = new();
     private readonly Dictionary<int, string?> _settingsDevice = new();
     private readonly List<DiagnosticsReport> _reports = new();
+    private readonly HashSet<string> _envelopeGrants = new(StringComparer.Ordinal);
     private int _nextUserId = 1;
 
     public StubState(string? releasesDir) => ReleasesDir = releasesDir;
@@ -98,6 +100,12 @@ public sealed partial class StubState
         lock (_gate) return _users.Values.FirstOrDefault(u => u.Email == NormalizeEmail(email));
     }
 
+    /// <summary>For a test: the account made for this address on its first sign-in holds the Envelopes licence.</summary>
+    public void GrantEnvelopes(string email)
+    {
+        lock (_gate) _envelopeGrants.Add(NormalizeEmail(email));
+    }
+
     /// <summary>Finds the account for the address, making it on first sign-in, and opens a session.</summary>
     public (StubUser User, StubSession Session) SignIn(string email, JsonElement? device)
     {
@@ -106,7 +114,7 @@ public sealed partial class StubState
             var user = _users.Values.FirstOrDefault(u => u.Email == email);
             if (user is null)
             {
-                user = new StubUser { Id = _nextUserId++, Email = email };
+                user = new StubUser { Id = _nextUserId++, Email = email, Envelopes = _envelopeGrants.Contains(email) };
                 _users[user.Id] = user;
             }
             var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))

@@ -112,8 +112,10 @@ public class AppModelTests
         var ana = await online.UserAsync("ana@example.com");
         var model = await Model(online, cert);
         model.Settings.Reason = "I approve this document";   // signed out: stays here until the sign-in seeds the empty cloud
+        online.Stub.State.GrantEnvelopes("bogdan@example.com");
         await model.Account.RequestCodeAsync("bogdan@example.com");
         await model.Account.VerifyCodeAsync(online.Stub.LastCode("bogdan@example.com")!);
+        Assert.True(model.ContractsAvailable);
         async Task<string?> CloudAfter(string? old)
         {
             string? Cloud() => online.Stub.Settings("bogdan@example.com")?.GetValueOrDefault("sign.reason");

@@ -46,11 +46,14 @@ public class CloudTests
         Assert.False(session.IsSignedIn);
 
         await session.VerifyCodeAsync(code[..3] + " " + code[3..]);
-        Assert.True(session.IsSignedIn && session.HasEnvelopes);
+        Assert.True(session.IsSignedIn);
+        Assert.False(session.HasEnvelopes);   // the stand-in answers unpaid
         Assert.Equal("ana@example.ro", session.User!.Email);
+        stub.State.FindUser("ana@example.ro")!.Envelopes = true;
         var restored = new AccountSession();
-        for (var i = 0; i < 250 && !restored.IsSignedIn; i++) await Task.Delay(20);
+        for (var i = 0; i < 250 && !restored.HasEnvelopes; i++) await Task.Delay(20);
         Assert.Equal(session.User, restored.User);
+        Assert.True(restored.HasEnvelopes);
 
         await restored.SignOutAsync();
         Assert.False(restored.IsSignedIn);
