@@ -456,7 +456,7 @@ public sealed class AppModel
         get
         {
             if (!string.IsNullOrEmpty(StoreShotSigner)) return StoreShotSigner!;
-            // For Czech eID the holder name wins over the certificate common name, if it is
+            // For the identity card (CEI) the holder name wins over the certificate common name, if it is
             // non-empty.
             if (Tokens.Selected is { Kind: TokenKind.CeiContact } &&
                 WelveLio.Crypto.CeiHolder.Name is { Length: > 0 } holder) return holder;

@@ -346,7 +346,7 @@ public sealed class MainWindow : Window
             var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Margin = new Thickness(0, 14, 0, 0) };
             if (opened.Detail.Me is { Status: SignerStatus.Invited or SignerStatus.Viewed })
                 actions.Children.Add(Action(Fields.Primary(L10n.Get("action_sign")), () => _model.RequestEnvelopeSign(opened)));
-            actions.Children.Add(Action(Fields.Button(L10n.Get("action_open")), () => _ = Windows.System.Launcher.LaunchUriAsync(new Uri(opened.FilePath))));
+            actions.Children.Add(Action(Fields.Button(L10n.Get("action_open")), () => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(opened.FilePath) { UseShellExecute = true })));
             actions.Children.Add(Action(Fields.Button(L10n.Get("action_done")), () => { _contract = null; Refresh(); }));
             stack.Children.Add(actions);
             return Scroll(stack);

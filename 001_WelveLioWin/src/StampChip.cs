@@ -79,7 +79,7 @@ internal static class StampChip
         FrameworkElement glyph;
         if (pecete)
         {
-            glyph = Medallion.Build(mark) ?? new Grid();
+            glyph = Medallion.Build(mark);
         }
         else
         {

@@ -30,8 +30,7 @@ internal static class SettingsRoutes
                     return Api.Error(StatusCodes.Status422UnprocessableEntity, $"Setting {p.Name} must be a string, number or boolean.");
                 map[p.Name] = p.Value.Clone();
             }
-            // The current client sends device_uuid; an older one sent updated_by.
-            state.PutSettings(user.Id, map, Api.Text(b, "device_uuid") ?? Api.Text(b, "updated_by"));
+            state.PutSettings(user.Id, map);
             return Results.Ok(new { settings = map });
         });
     }

@@ -46,7 +46,6 @@ public sealed partial class StubState
     private readonly Dictionary<int, StubUser> _users = new();
     private readonly Dictionary<string, StubSession> _sessions = new(StringComparer.Ordinal);
     private readonly Dictionary<int, Dictionary<string, JsonElement>> _settings = new();
-    private readonly Dictionary<int, string?> _settingsDevice = new();
     private readonly List<DiagnosticsReport> _reports = new();
     private readonly HashSet<string> _envelopeGrants = new(StringComparer.Ordinal);
     private int _nextUserId = 1;
@@ -150,7 +149,6 @@ public sealed partial class StubState
             foreach (var token in _sessions.Where(p => p.Value.UserId == userId).Select(p => p.Key).ToList())
                 _sessions.Remove(token);
             _settings.Remove(userId);
-            _settingsDevice.Remove(userId);
             _codes.Remove(user.Email);
         }
     }
@@ -165,19 +163,9 @@ public sealed partial class StubState
     }
 
     /// <summary>Replaces the account's settings as a whole: the client always pushes its full snapshot.</summary>
-    public void PutSettings(int userId, Dictionary<string, JsonElement> settings, string? device)
+    public void PutSettings(int userId, Dictionary<string, JsonElement> settings)
     {
-        lock (_gate)
-        {
-            _settings[userId] = new Dictionary<string, JsonElement>(settings, StringComparer.Ordinal);
-            _settingsDevice[userId] = device;
-        }
-    }
-
-    /// <summary>The device id sent with the last settings push, if any.</summary>
-    public string? SettingsDevice(int userId)
-    {
-        lock (_gate) return _settingsDevice.TryGetValue(userId, out var d) ? d : null;
+        lock (_gate) _settings[userId] = new Dictionary<string, JsonElement>(settings, StringComparer.Ordinal);
     }
 
     // ── diagnostics ─────────────────────────────────────────────────────────────────────────────

@@ -22,8 +22,5 @@ internal static class TsaRoutes
                 return Api.Error(StatusCodes.Status413PayloadTooLarge, "The request is too large.");
             return Results.Bytes(tsa.Respond(body.ToArray()), "application/timestamp-reply");
         });
-
-        // GET /tsa/ca.cer -> the root the TSA certificate chains to (DER), e.g. for openssl ts -verify -CAfile.
-        app.MapGet("/tsa/ca.cer", () => Results.Bytes(tsa.RootCertificate.RawData, "application/pkix-cert"));
     }
 }
