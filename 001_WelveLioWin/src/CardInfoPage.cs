@@ -28,6 +28,7 @@ internal static class CardInfoPage
             busy.IsActive = true;
             result.Children.Clear();
             // The token scans stay off the reader while the card is being read.
+            var held = model.Tokens.HoldScans;
             model.Tokens.HoldScans = true;
             try
             {
@@ -54,7 +55,7 @@ internal static class CardInfoPage
             }
             finally
             {
-                model.Tokens.HoldScans = false;
+                model.Tokens.HoldScans = held;
                 pin.Password = "";
                 read.IsEnabled = true;
                 busy.IsActive = false;

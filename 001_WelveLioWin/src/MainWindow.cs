@@ -447,6 +447,8 @@ public sealed class MainWindow : Window
         await _dialogs.WaitAsync();
         try
         {
+            // At launch the window's content may not be loaded yet, and a dialog needs its XamlRoot.
+            for (var i = 0; i < 40 && _root.XamlRoot is null; i++) await Task.Delay(50);
             var dialog = new ContentDialog
             {
                 Title = title,
@@ -460,6 +462,8 @@ public sealed class MainWindow : Window
             Fields.Theme(dialog);
             return await dialog.ShowAsync();
         }
+        // Another page's dialog is open (only one may be): this one counts as closed.
+        catch (Exception e) { SignLog.Line("[dialog] " + e.Message); return ContentDialogResult.None; }
         finally { _dialogs.Release(); }
     }
 

@@ -1,7 +1,6 @@
 using Microsoft.UI.Xaml.Media.Imaging;
 using WelveLio.Pdf;
 using Windows.Data.Pdf;
-using Windows.Storage;
 using Windows.Storage.Streams;
 
 namespace WelveLio.Win;
@@ -75,8 +74,14 @@ internal static class PdfPreview
         catch { return null; }
     }
 
-    private static async Task<PdfDocument> Load(string path) =>
-        await PdfDocument.LoadFromFileAsync(await StorageFile.GetFileFromPathAsync(Path.GetFullPath(path)));
+    /// <summary>From a copy in memory: a document loaded from the file keeps it open, and a rename,
+    /// replace or delete of a previewed file would meet the lock.</summary>
+    private static async Task<PdfDocument> Load(string path)
+    {
+        var stream = new InMemoryRandomAccessStream();
+        await stream.WriteAsync(System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeBufferExtensions.AsBuffer(await File.ReadAllBytesAsync(path)));
+        return await PdfDocument.LoadFromStreamAsync(stream);
+    }
 
     private static uint Index(PdfDocument document, int page) =>
         (uint)Math.Clamp(page, 0, Math.Max(0, (int)document.PageCount - 1));
