@@ -7,20 +7,9 @@ namespace WelveLio.Tests;
 /// <summary>The jobs that talk to WelveLio's web API and a time-stamp authority, against the in-process stand-in.</summary>
 public class CloudTests
 {
-    /// <summary>Sets environment variables until disposed: WELVELIO_API/WELVELIO_TSA, and XDG_DATA_HOME as the
-    /// device's local app data (token, device id, settings, log).</summary>
-    sealed class Env : IDisposable
-    {
-        readonly Dictionary<string, string?> _saved = new();
-        public Env(params (string Name, string? Value)[] vars) => Set(vars);
-        public void Set(params (string Name, string? Value)[] vars)
-        {
-            foreach (var (n, v) in vars) { _saved.TryAdd(n, Environment.GetEnvironmentVariable(n)); Environment.SetEnvironmentVariable(n, v); }
-        }
-        public void Dispose() { foreach (var (n, v) in _saved) Environment.SetEnvironmentVariable(n, v); }
-    }
-
-    static Env Device(StubServer stub, Fixtures.TempDir dir) =>
+    /// <summary>WELVELIO_API/WELVELIO_TSA at the stand-in, and XDG_DATA_HOME as the device's local app data
+    /// (token, device id, settings, log).</summary>
+    static Fixtures.Env Device(StubServer stub, Fixtures.TempDir dir) =>
         new(("WELVELIO_API", stub.ApiBase.ToString()), ("WELVELIO_TSA", stub.TsaUrl.ToString()), ("XDG_DATA_HOME", dir.Path));
 
     static async Task<AccountSession> SignIn(StubServer stub, string email)
@@ -144,8 +133,7 @@ public class CloudTests
     {
         var source = dir.File(name);
         File.WriteAllBytes(source, Fixtures.Pdf());
-        var backend = new WindowsCngBackend();
-        var identity = (await backend.AvailableIdentitiesAsync()).Single(i => i.Id == "cng." + cert.Certificate.Thumbprint);
+        var (backend, identity) = await cert.IdentityAsync();
         return await PadesSigner.SignAsync(new SignRequest(source, SignMode.Automatic, identity, "", StampMeta.Empty, "_signed", StampTheme.Standard, null, policy), backend);
     }
 
@@ -168,7 +156,7 @@ public class CloudTests
     public async Task Without_a_reachable_authority_only_a_required_time_stamp_fails()
     {
         using var dir = new Fixtures.TempDir();
-        using var env = new Env(("WELVELIO_TSA", "http://127.0.0.1:9/"), ("XDG_DATA_HOME", dir.Path));
+        using var env = new Fixtures.Env(("WELVELIO_TSA", "http://127.0.0.1:9/"), ("XDG_DATA_HOME", dir.Path));
         using var cert = new Fixtures.InStore(Fixtures.Signer("Ana Popescu"));
 
         await Assert.ThrowsAsync<TimestampUnavailableException>(() => Sign(dir, cert, "a.pdf", TimestampPolicy.Required));

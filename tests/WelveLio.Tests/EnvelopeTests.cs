@@ -18,7 +18,7 @@ public class EnvelopeTests
     {
         await using var online = await Online.StartAsync();
         using var cert = new Fixtures.InStore(Fixtures.Signer("Bogdan Ionescu"));
-        var (backend, identity) = await Online.IdentityAsync(cert);
+        var (backend, identity) = await cert.IdentityAsync();
         var ana = await online.UserAsync("ana@example.com");
         var bogdan = await online.UserAsync("bogdan@example.com");
         await bogdan.Envelopes.EnsureAccountKeyAsync();
@@ -42,7 +42,7 @@ public class EnvelopeTests
     {
         await using var online = await Online.StartAsync();
         using var cert = new Fixtures.InStore(Fixtures.Signer("Cara Dobre"));
-        var (backend, identity) = await Online.IdentityAsync(cert);
+        var (backend, identity) = await cert.IdentityAsync();
         var ana = await online.UserAsync("ana@example.com");
         var bogdan = await online.UserAsync("bogdan@example.com");
         var cara = await online.UserAsync("cara@example.com");

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using WelveLio.Tokens;
 
 namespace WelveLio.Tests;
 
@@ -77,12 +78,31 @@ public static class Fixtures
             store.Add(Certificate);
         }
 
+        /// <summary>The store backend and the identity it lists for this certificate.</summary>
+        public async Task<(WindowsCngBackend Backend, SigningIdentity Identity)> IdentityAsync()
+        {
+            var backend = new WindowsCngBackend();
+            return (backend, (await backend.AvailableIdentitiesAsync()).Single(i => i.Id == "cng." + Certificate.Thumbprint));
+        }
+
         public void Dispose()
         {
             using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
             store.Remove(Certificate);
         }
+    }
+
+    /// <summary>Sets environment variables until disposed, then puts back what they were.</summary>
+    public sealed class Env : IDisposable
+    {
+        readonly Dictionary<string, string?> _saved = new();
+        public Env(params (string Name, string? Value)[] vars) => Set(vars);
+        public void Set(params (string Name, string? Value)[] vars)
+        {
+            foreach (var (n, v) in vars) { _saved.TryAdd(n, Environment.GetEnvironmentVariable(n)); Environment.SetEnvironmentVariable(n, v); }
+        }
+        public void Dispose() { foreach (var (n, v) in _saved) Environment.SetEnvironmentVariable(n, v); }
     }
 
     /// <summary>A fresh temporary folder, deleted when disposed.</summary>

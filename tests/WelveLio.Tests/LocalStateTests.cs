@@ -4,16 +4,6 @@ namespace WelveLio.Tests;
 
 public class LocalStateTests
 {
-    /// <summary>Points LocalApplicationData at a temporary folder until disposed (on Linux .NET reads
-    /// XDG_DATA_HOME on each call).</summary>
-    sealed class DataHome : IDisposable
-    {
-        readonly string? _was = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        public Fixtures.TempDir Dir { get; } = new();
-        public DataHome() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Dir.Path);
-        public void Dispose() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", _was); Dir.Dispose(); }
-    }
-
     [Fact]
     public void The_signed_copy_is_named_after_the_source_and_keeps_both_on_a_clash()
     {
@@ -34,11 +24,12 @@ public class LocalStateTests
     [Fact]
     public void Sign_settings_are_saved_and_read_back()
     {
-        using var home = new DataHome();
+        using var home = new Fixtures.TempDir();
+        using var env = new Fixtures.Env(("XDG_DATA_HOME", home.Path));   // LocalApplicationData, read on each call
         var settings = new SignSettings { Reason = " I agree ", LocationMode = LocationMode.Fixed, Location = "Cluj", Theme = StampTheme.Notary, DefaultStyle = SignStyle.Auto, Suffix = "  " };
 
         var again = new SignSettings();
-        Assert.True(File.Exists(Path.Combine(home.Dir.Path, "WelveLio", "settings.json")));
+        Assert.True(File.Exists(Path.Combine(home.Path, "WelveLio", "settings.json")));
         Assert.Equal(new StampMeta("I agree", "Cluj"), again.Meta);
         Assert.Equal((StampTheme.Notary, SignStyle.Auto, "_signed"), (again.Theme, again.DefaultStyle, again.SafeSuffix));
         again.LocationMode = LocationMode.NotSet;
@@ -48,7 +39,8 @@ public class LocalStateTests
     [Fact]
     public void The_sign_log_records_only_while_diagnostics_are_on()
     {
-        using var home = new DataHome();
+        using var home = new Fixtures.TempDir();
+        using var env = new Fixtures.Env(("XDG_DATA_HOME", home.Path));
         var settings = new SignSettings();
 
         SignLog.Line("before");

@@ -15,8 +15,7 @@ public class SignAndVerifyTests
     static async Task<byte[]> SignChecked(string source, SignMode mode, StampTheme theme = StampTheme.Standard, X509Certificate2? signer = null, bool ecdsa = false, StampMeta? meta = null)
     {
         using var cert = new Fixtures.InStore(signer ?? Fixtures.Signer("Ștefan Popescu", ecdsa: ecdsa));
-        var backend = new WindowsCngBackend();
-        var identity = (await backend.AvailableIdentitiesAsync()).Single(i => i.Id == "cng." + cert.Certificate.Thumbprint);
+        var (backend, identity) = await cert.IdentityAsync();
 
         var signed = await PadesSigner.SignAsync(new SignRequest(source, mode, identity, "", meta ?? StampMeta.Empty, "_signed", theme, Timestamp: TimestampPolicy.Off), backend);
 

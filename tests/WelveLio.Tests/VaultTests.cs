@@ -9,8 +9,7 @@ namespace WelveLio.Tests;
 /// each "device" or user gets its own local data folder (XDG_DATA_HOME: token, device id, vault key).</summary>
 internal sealed class Online : IAsyncDisposable
 {
-    static readonly string[] Vars = ["WELVELIO_API", "WELVELIO_TSA", "XDG_DATA_HOME"];
-    readonly string?[] _saved = Vars.Select(Environment.GetEnvironmentVariable).ToArray();
+    readonly Fixtures.Env _env = new();
     readonly Fixtures.TempDir _dir = new();
     public StubServer Stub { get; private init; } = null!;
 
@@ -19,15 +18,14 @@ internal sealed class Online : IAsyncDisposable
     public static async Task<Online> StartAsync()
     {
         var online = new Online { Stub = await StubServer.StartAsync() };
-        Environment.SetEnvironmentVariable("WELVELIO_API", online.Stub.ApiBase.ToString());
-        Environment.SetEnvironmentVariable("WELVELIO_TSA", online.Stub.TsaUrl.ToString());
+        online._env.Set(("WELVELIO_API", online.Stub.ApiBase.ToString()), ("WELVELIO_TSA", online.Stub.TsaUrl.ToString()));
         return online;
     }
 
     public string File(string name) => _dir.File(name);
 
     public void Device(string name) =>
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(_dir.File(name)).FullName);
+        _env.Set(("XDG_DATA_HOME", Directory.CreateDirectory(_dir.File(name)).FullName));
 
     /// <summary>Signs in on a device of its own and turns the vault on.</summary>
     public async Task<User> UserAsync(string email)
@@ -43,15 +41,9 @@ internal sealed class Online : IAsyncDisposable
         return new User(account, vault, new EnvelopeStore(() => account.Token, () => vault.UnlockedMasterKey), code);
     }
 
-    public static async Task<(WindowsCngBackend, SigningIdentity)> IdentityAsync(Fixtures.InStore cert)
-    {
-        var backend = new WindowsCngBackend();
-        return (backend, (await backend.AvailableIdentitiesAsync()).Single(i => i.Id == "cng." + cert.Certificate.Thumbprint));
-    }
-
     public async ValueTask DisposeAsync()
     {
-        for (var i = 0; i < Vars.Length; i++) Environment.SetEnvironmentVariable(Vars[i], _saved[i]);
+        _env.Dispose();
         await Stub.DisposeAsync();
         _dir.Dispose();
     }
@@ -64,7 +56,7 @@ public class VaultTests
     {
         await using var online = await Online.StartAsync();
         using var cert = new Fixtures.InStore(Fixtures.Signer("Ana Popescu"));
-        var (backend, identity) = await Online.IdentityAsync(cert);
+        var (backend, identity) = await cert.IdentityAsync();
         var ana = await online.UserAsync("ana@example.com");
         System.IO.File.WriteAllBytes(online.File("lease.pdf"), Fixtures.Pdf());
         var signed = await PadesSigner.SignAsync(new SignRequest(online.File("lease.pdf"), SignMode.Automatic, identity, "", StampMeta.Empty, "_signed", StampTheme.Standard), backend);
