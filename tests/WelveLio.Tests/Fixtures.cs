@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -92,6 +93,18 @@ public static class Fixtures
             store.Remove(Certificate);
         }
     }
+
+    /// <summary>Sets (null: removes) a variable in the process's native environment, for native code that
+    /// reads it with getenv (the SoftHSM module, the winscard.dll stand-in): .NET's
+    /// Environment.SetEnvironmentVariable does not reach it on Linux.</summary>
+    public static void NativeEnv(string name, string? value)
+    {
+        if (value is null) unsetenv(name);
+        else setenv(name, value, 1);
+    }
+
+    [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
+    [DllImport("libc")] private static extern int unsetenv(string name);
 
     /// <summary>Sets environment variables until disposed, then puts back what they were.</summary>
     public sealed class Env : IDisposable

@@ -20,9 +20,6 @@ public sealed class SoftHsm : IDisposable
     private readonly Fixtures.TempDir _dir = new();
     public X509Certificate2 Certificate { get; }
 
-    // SoftHSM reads SOFTHSM2_CONF with getenv; .NET's SetEnvironmentVariable does not reach it on Linux.
-    [DllImport("libc.so.6")] private static extern int setenv(string name, string value, int overwrite);
-
     // Pkcs11Interop binds dlopen to "libdl", which glibc 2.34+ only ships as libdl.so.2.
     static SoftHsm() => NativeLibrary.SetDllImportResolver(typeof(Pkcs11InteropFactories).Assembly,
         (lib, _, _) => lib == "libdl" ? NativeLibrary.Load("libdl.so.2") : IntPtr.Zero);
@@ -31,13 +28,13 @@ public sealed class SoftHsm : IDisposable
     {
         var conf = _dir.File("softhsm2.conf");
         File.WriteAllText(conf, $"directories.tokendir = {Directory.CreateDirectory(_dir.File("tokens")).FullName}\n");
-        setenv("SOFTHSM2_CONF", conf, 1);
+        Fixtures.NativeEnv("SOFTHSM2_CONF", conf);
         Environment.SetEnvironmentVariable("SOFTHSM2_CONF", conf);
         Environment.SetEnvironmentVariable("WELVELIO_PKCS11_SAFENET", "/usr/lib/softhsm/libsofthsm2.so");
         Process.Start("softhsm2-util", ["--init-token", "--free", "--label", "WelveLio", "--so-pin", "5678", "--pin", Pin])!.WaitForExit();
 
         using var ca = Fixtures.Ca();
-        Certificate = Fixtures.Signer(name, ecdsa ? null : ca, ecdsa); // Fixtures.Signer issues RSA certificates only
+        Certificate = Fixtures.Signer(name, ca, ecdsa);
         var f = new Pkcs11InteropFactories();
         var a = f.ObjectAttributeFactory;
         using var lib = f.Pkcs11LibraryFactory.LoadPkcs11Library(f, "/usr/lib/softhsm/libsofthsm2.so", AppType.MultiThreaded);

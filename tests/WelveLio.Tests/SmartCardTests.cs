@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -15,17 +14,13 @@ namespace WelveLio.Tests;
 /// </summary>
 public class SmartCardTests : IDisposable
 {
-    // The stand-in reads the variable natively, which Environment.SetEnvironmentVariable does not reach.
-    [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
-    [DllImport("libc")] private static extern int unsetenv(string name);
-
     internal readonly Fixtures.TempDir _cards = new();
     private readonly X509Certificate2 _idPrime = Fixtures.Signer("Ion Ionescu");
     private static readonly byte[] Attrs = [0x31, 0x03, 0x02, 0x01, 0x07];
 
     public SmartCardTests()
     {
-        setenv("WELVELIO_CARDS", _cards.Path, 1);
+        Fixtures.NativeEnv("WELVELIO_CARDS", _cards.Path);
         CeiHolder.Forget();
         LastPinAttempt.Reset();
         Put("idprime.key.pem", _idPrime.GetRSAPrivateKey()!.ExportPkcs8PrivateKeyPem());
@@ -44,7 +39,7 @@ public class SmartCardTests : IDisposable
         Put("cei.0103", Tlv((0x0C, "Str. Ștefan cel Mare nr. 12, Brașov, Jud. Brașov")));
     }
 
-    public void Dispose() { unsetenv("WELVELIO_CARDS"); _cards.Dispose(); }
+    public void Dispose() { Fixtures.NativeEnv("WELVELIO_CARDS", null); _cards.Dispose(); }
 
     private void Put(string file, string text) => Put(file, Encoding.UTF8.GetBytes(text));
     private void Put(string file, byte[] data) => File.WriteAllBytes(_cards.File(file), data);

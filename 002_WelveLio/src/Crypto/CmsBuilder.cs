@@ -65,9 +65,9 @@ public static class CmsBuilder
         algorithm == SignatureAlgorithm.RsaSha256 ? rawSignature : IsDerEcdsa(rawSignature) ? rawSignature : Der.EcdsaDer(rawSignature);
     private static bool IsDerEcdsa(byte[] signature)
     {
-        if (DerParser.Sequence(signature) is not { Tag: 0x30 } sequence || sequence.Raw.Length != signature.Length) return false;
+        if (DerParser.Sequence(signature) is not { Tag: Der.TSequence } sequence || sequence.Raw.Length != signature.Length) return false;
         var body = sequence.Body.AsMemory();
-        return DerParser.Next(ref body) is { Tag: 0x02 } && DerParser.Next(ref body) is { Tag: 0x02 } && body.Length == 0;
+        return DerParser.Next(ref body) is { Tag: Der.TInteger } && DerParser.Next(ref body) is { Tag: Der.TInteger } && body.Length == 0;
     }
     private static byte[] AttributeBody(byte[] digest, DateTime signingTime, byte[]? certificate)
     {
