@@ -392,9 +392,17 @@ public sealed class AppModel
             SchedulePush();
             Changed?.Invoke();
         };
-        Account.OnSignedIn = () => { _ = PullSettingsAsync(); _ = Vault.RefreshAsync(); };
+        Account.OnSignedIn = () => { _ = PullSettingsAsync(); _ = RefreshVaultAsync(); };
         _ = PullSettingsAsync();
-        _ = Vault.RefreshAsync();
+        _ = RefreshVaultAsync();
+    }
+
+    /// <summary>At start and after sign-in, while the Account page's storage switch is on, an enabled
+    /// vault whose key this device holds opens with it (EnableIfNeededAsync's path, never a setup).</summary>
+    private async Task RefreshVaultAsync()
+    {
+        await Vault.RefreshAsync();
+        if (Settings.VaultVisible && Vault.IsEnabled && Vault.HasLocalKey && !Vault.IsUnlocked) await Vault.UnlockAsync();
     }
 
     /// <summary>

@@ -105,7 +105,7 @@ public class AppModelTests
     }
 
     [Fact]
-    public async Task Signed_in_settings_reach_the_cloud_an_envelope_is_signed_and_deleting_the_account_clears_the_device()
+    public async Task Signed_in_settings_reach_the_cloud_an_envelope_is_signed_the_vault_reopens_after_a_restart_and_deleting_the_account_clears_the_device()
     {
         await using var online = await Online.StartAsync();
         using var cert = new Fixtures.InStore(Fixtures.Signer("Bogdan Ionescu"));
@@ -141,6 +141,11 @@ public class AppModelTests
         await Pin(model);
         Assert.Null(outcome?.Error);
         Assert.Equal(EnvelopeStatus.Completed, outcome?.Detail.Status);
+
+        var restarted = new AppModel();   // a restart on this device, the storage switch left on
+        for (var i = 0; i < 100 && !(restarted.Vault.IsUnlocked && restarted.ContractsAvailable); i++) await Task.Delay(50);
+        await restarted.RefreshContractsAsync();
+        Assert.Equal(id, Assert.Single(restarted.ContractLists[EnvelopeBox.Incoming]).Id);
 
         Assert.True(await model.DeleteAccountAsync());
         Assert.False(model.Account.IsSignedIn || model.Vault.IsUnlocked || model.Vault.HasLocalKey || model.Settings.VaultVisible);
