@@ -479,7 +479,8 @@ internal static class SettingsSheet
 
         var location = Fields.Text(L10n.Get("settings_location"),
             L10n.Get("settings_location_place"), model.Settings.Location);
-        location.TextChanged += (_, _) => model.Settings.Location = location.Text ?? "";
+        // A typed location is signed (Fixed); an emptied field signs none (NotSet).
+        location.TextChanged += (_, _) => { model.Settings.Location = location.Text ?? ""; model.Settings.LocationMode = location.Text is { Length: > 0 } ? LocationMode.Fixed : LocationMode.NotSet; };
 
         panel.Children.Add(mode);
         panel.Children.Add(reason);

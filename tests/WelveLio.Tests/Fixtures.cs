@@ -9,12 +9,14 @@ namespace WelveLio.Tests;
 /// <summary>Keys, certificates and small PDFs that the tests make for themselves.</summary>
 public static class Fixtures
 {
-    /// <summary>A minimal PDF with the given number of A4 pages; the box sits on /Pages (inherited).</summary>
-    public static byte[] Pdf(int pages = 1)
+    /// <summary>A minimal PDF with the given number of A4 pages; the box sits on /Pages (inherited).
+    /// With <paramref name="textFields"/>, a form of that many text fields on the first page.</summary>
+    public static byte[] Pdf(int pages = 1, int textFields = 0)
     {
+        var fields = Enumerable.Range(3 + 2 * pages, textFields).ToList();
         var objects = new List<string>
         {
-            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Catalog /Pages 2 0 R" + (textFields > 0 ? $" /AcroForm << /Fields [{string.Join(" ", fields.Select(n => $"{n} 0 R"))}] >>" : "") + " >>",
             "<< /Type /Pages /MediaBox [0 0 595 842] /Count " + pages + " /Kids [" +
                 string.Join(" ", Enumerable.Range(0, pages).Select(i => $"{3 + 2 * i} 0 R")) + "] >>",
         };
@@ -24,6 +26,8 @@ public static class Fixtures
             objects.Add($"<< /Type /Page /Parent 2 0 R /Contents {4 + 2 * i} 0 R /Resources << /Font << /F1 << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> >> >> >>");
             objects.Add($"<< /Length {text.Length} >>\nstream\n{text}\nendstream");
         }
+        foreach (var n in fields)
+            objects.Add($"<< /FT /Tx /T (Text{n}) /Type /Annot /Subtype /Widget /P 3 0 R /Rect [72 {n * 30} 272 {n * 30 + 20}] >>");
         var sb = new StringBuilder("%PDF-1.7\n");
         var offsets = new List<int>();
         for (var i = 0; i < objects.Count; i++)

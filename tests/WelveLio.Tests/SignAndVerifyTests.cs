@@ -87,6 +87,23 @@ public class SignAndVerifyTests
     }
 
     [Fact]
+    public async Task Automatic_stamps_on_a_form_stack_by_its_signatures_not_its_fields()
+    {
+        using var dir = new Fixtures.TempDir();
+        using var cert = new Fixtures.InStore(Fixtures.Signer("Ana Popescu"));
+        var (backend, identity) = await cert.IdentityAsync();
+        var source = Source(dir, Fixtures.Pdf(textFields: 8));
+        var rects = new List<string>();
+        for (var i = 0; i < 2; i++)
+        {
+            source = await PadesSigner.SignAsync(new SignRequest(source, SignMode.Automatic, identity, "", StampMeta.Empty, "_signed", StampTheme.Standard, Timestamp: TimestampPolicy.Off), backend);
+            rects.Add(Widget(File.ReadAllBytes(source)).Rect);
+        }
+        // Slot 0 on the A4 page, then one slot (100 pt) up.
+        Assert.Equal(["247.000 28.000 567.000 120.000", "247.000 128.000 567.000 220.000"], rects);
+    }
+
+    [Fact]
     public async Task Placed_signature_lands_on_the_given_page_and_rectangle()
     {
         using var dir = new Fixtures.TempDir();

@@ -38,9 +38,9 @@ public static class PadesSigner
                 break;
             case var m when m.Kind == SignModeKind.Automatic:
                 pageIndex = Math.Max(0, pageRefs.Count - 1);
-                // The existing field count picks a stacking slot so that automatic stamps do not
-                // overlap.
-                stampRect = DefaultRect(original, pageIndex, existingRefs.Count);
+                // The count of signatures already in the document (signature fields holding a /V)
+                // picks a stacking slot so that automatic stamps do not overlap.
+                stampRect = DefaultRect(original, pageIndex, existingRefs.Count(r => IsSigned(r, reader)));
                 break;
             case var m when m.Kind == SignModeKind.Field:
             {
@@ -369,6 +369,13 @@ public static class PadesSigner
     }
 
     // Collects field names from the whole field tree, not just the roots.
+    private static bool IsSigned(PdfRef field, PdfReader reader)
+    {
+        // Unreadable objects are skipped, as in FindField.
+        try { var dict = reader.Dict(field); return dict.Name("FT") == "Sig" && dict.Value("V") is not null; }
+        catch { return false; }
+    }
+
     private static HashSet<string> FieldNames(List<PdfRef> refs, PdfReader reader)
     {
         var names = new HashSet<string>();
