@@ -368,7 +368,6 @@ public static class PadesSigner
         return [];
     }
 
-    // Collects field names from the whole field tree, not just the roots.
     private static bool IsSigned(PdfRef field, PdfReader reader)
     {
         // Unreadable objects are skipped, as in FindField.
@@ -376,6 +375,7 @@ public static class PadesSigner
         catch { return false; }
     }
 
+    // Collects field names from the whole field tree, not just the roots.
     private static HashSet<string> FieldNames(List<PdfRef> refs, PdfReader reader)
     {
         var names = new HashSet<string>();
