@@ -102,6 +102,8 @@ public sealed class AppModel
         _batchAwaitingPin = false;
         _envelopeSign = null;
         Pin = "";
+        ShowPin = false;
+        Raise();
     }
 
     private bool _batchAwaitingPin;
@@ -127,6 +129,7 @@ public sealed class AppModel
         Tokens.HoldScans = true; Raise();
         var mode = BatchInvisible ? SignMode.Invisible : SignMode.Automatic;
         var pausedLastAttempt = false;
+        var wrongPin = false;
         try
         {
         foreach (var item in BatchItems)
@@ -166,6 +169,13 @@ public sealed class AppModel
                 // run continues from this row.
                 break;
             }
+            catch (TokenException t) when (t.Kind == TokenErrorKind.PinIncorrect)
+            {
+                // The same wrong PIN would spend one more try on every later row, so the run stops
+                // here. This row and the later ones stay Queued for a run with a newly typed PIN.
+                item.State = BatchState.Queued; ErrorMessage = HumanError.Text(t); wrongPin = true;
+                break;
+            }
             catch (Exception e)
             {
                 SignLog.Line($"batch fail {e}");
@@ -188,7 +198,7 @@ public sealed class AppModel
             BatchRunning = false;
             // A paused batch is not finished; it finishes only when a run gets through without a
             // pause.
-            BatchFinished = !pausedLastAttempt;
+            BatchFinished = !pausedLastAttempt && !wrongPin;
             // AskLastTry re-enters this whole method on confirmation, and the row filter above
             // restricts that run to the rows still open.
             if (pausedLastAttempt) AskLastTry(RunBatchAsync);

@@ -433,12 +433,7 @@ public sealed class MainWindow : Window
             _model.Pin = pin.Password;
             await _model.ConfirmPinAsync();
         }
-        else
-        {
-            _model.ShowPin = false;
-            _model.CancelPin();
-            _model.Raise();
-        }
+        else _model.CancelPin();
     }
 
     /// <summary>One dialog at a time over the window; a button left null is not shown.</summary>

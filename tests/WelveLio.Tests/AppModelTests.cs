@@ -83,6 +83,43 @@ public class AppModelTests
         Assert.Equal(L10n.Get("verify_none"), model.VerifyError);   // the verifier looks for signature fields, not a parse
     }
 
+    [Fact]
+    public async Task Cancelling_the_pin_prompt_closes_it()
+    {
+        await using var online = await Online.StartAsync();
+        using var cert = new Fixtures.InStore(Fixtures.Signer("Ana Popescu"));
+        var model = await Model(online, cert);
+        foreach (var f in new[] { "a.pdf", "b.pdf" }) File.WriteAllBytes(online.File(f), Fixtures.Pdf());
+        model.OpenMany([online.File("a.pdf"), online.File("b.pdf")]);
+        model.RequestBatchSign();
+        var raised = false;
+        model.Changed += () => raised = true;
+        model.CancelPin();
+        Assert.Equal((false, true), (model.ShowPin, raised));
+    }
+
+    [LinuxFact]
+    public async Task A_wrong_pin_stops_the_batch_after_one_try_and_a_new_pin_signs_the_rest()
+    {
+        await using var online = await Online.StartAsync();
+        using var cards = new SmartCardTests();
+        var model = await Model(online);
+        model.Tokens.Select(model.Tokens.Identities.Single(i => i.Kind == TokenKind.IdPrime));
+        string[] files = ["a.pdf", "b.pdf", "c.pdf"];
+        foreach (var f in files) File.WriteAllBytes(online.File(f), Fixtures.Pdf());
+
+        model.OpenMany(files.Select(online.File));
+        model.RequestBatchSign();
+        await Pin(model, "0000");
+        Assert.Equal("2", File.ReadAllText(cards._cards.File("idprime.tries.11")));
+        Assert.Equal((false, false, HumanError.Text(TokenException.PinWrong(2))), (model.ShowLastTry, model.BatchFinished, model.ErrorMessage));
+        Assert.All(model.BatchItems, i => Assert.Equal(BatchState.Queued, i.State));
+        model.RequestBatchSign();
+        await Pin(model, "1234");
+        Assert.All(model.BatchItems, i => Assert.Equal(BatchState.Signed, i.State));
+        Assert.Equal("3", File.ReadAllText(cards._cards.File("idprime.tries.11")));
+    }
+
     [LinuxFact]
     public async Task At_one_try_left_the_pin_waits_for_the_last_try_prompt_then_signs()
     {
