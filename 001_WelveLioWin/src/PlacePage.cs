@@ -26,6 +26,7 @@ internal sealed class PlacePage : IDisposable
     private (int X, int Y, int Width, int Height) _box = (0, 0, 612, 792);    // the page in points
     private string? _loadedPath;
     private int _loadedPage = -1;
+    private int _loads;
     private bool _dragging;
     private DragKind _drag = DragKind.Move;
     private readonly Border[] _handles;
@@ -94,6 +95,7 @@ internal sealed class PlacePage : IDisposable
         // same page while this one is in flight.
         _loadedPath = path;
         _loadedPage = page;
+        var load = ++_loads;
         try
         {
             var bytes = File.ReadAllBytes(path);
@@ -112,7 +114,10 @@ internal sealed class PlacePage : IDisposable
             _box = (0, 0, 612, 792);
             _pageLabel.Text = "";
         }
-        _pageImage.Source = await PdfPreview.PageAsync(path, page, 880u);
+        var image = await PdfPreview.PageAsync(path, page, 880u);
+        // A later load (a second quick flip) owns the box and label now; its page is the one shown.
+        if (load != _loads) return;
+        _pageImage.Source = image;
         LayoutStamp();
     }
 
@@ -120,6 +125,8 @@ internal sealed class PlacePage : IDisposable
     {
         var path = _model.SourcePath;
         if (path == null) return;
+        // As in LoadPage: a file removed meanwhile has no page to flip to.
+        if (!File.Exists(path)) return;
         var count = PdfPreview.PageCount(path);
         // When the count is 0 or 1 the target clamps to 0, and the early return below skips the
         // reload.
