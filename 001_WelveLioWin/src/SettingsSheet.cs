@@ -908,7 +908,7 @@ internal static class SettingsSheet
         };
         var column = new StackPanel { Spacing = 8 };
 
-        // Medallion.Build may return null. The null is still added to the column, which only
+        // Medallion.Build never returns null: without its artwork it gives an empty square, which only
         // leaves an empty slot.
         var medallion = Medallion.Build(120, true);
         if (medallion != null)

@@ -29,7 +29,7 @@ internal static class UpdateSheet
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
         };
 
-        // Medallion.Build can return null; the null-forgiving add passes that null straight to
+        // Medallion.Build never returns null (an empty square without its artwork), so no null reaches
         // Children.Add.
         var seal = Medallion.Build(92, true);
         if (seal is not null) { seal.HorizontalAlignment = HorizontalAlignment.Center; }
