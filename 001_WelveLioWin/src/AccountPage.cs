@@ -430,6 +430,7 @@ internal sealed class AccountPage : IDisposable
     {
         var parts = name.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (parts.Length >= 2) return $"{char.ToUpperInvariant(parts[0][0])}{char.ToUpperInvariant(parts[^1][0])}";
+        name = parts.Length == 1 ? parts[0] : "";
         if (name.Length >= 2) return name[..2].ToUpperInvariant();
         return name.Length == 1 ? name.ToUpperInvariant() : "?";
     }

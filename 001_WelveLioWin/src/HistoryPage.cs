@@ -306,7 +306,7 @@ internal sealed class HistoryPage : IDisposable
                 // success.
                 var file = new MenuFlyoutItem { Text = L10n.Get(_filed.Contains(record.Id) ? "history_filed" : "history_file") };
                 file.IsEnabled = !_filed.Contains(record.Id);
-                file.Click += async (_, _) => { if (await _model.Vault.FileAsync(record.Path)) _filed.Add(record.Id); };
+                file.Click += async (_, _) => { if (await _model.Vault.FileAsync(record.Path)) { _filed.Add(record.Id); file.Text = L10n.Get("history_filed"); file.IsEnabled = false; } };
                 menu.Items.Add(file);
             }
             menu.Items.Add(new MenuFlyoutSeparator());
@@ -374,6 +374,8 @@ internal sealed class HistoryPage : IDisposable
                 // Fire-and-forget. Duplicate starts are absorbed by the guard at the top of
                 // LoadPreview.
                 if (_showPreview) _ = LoadPreview(record);
+                // A load that has begun shows its spinner; the caller assigns what this returns.
+                if (_loadingPreview == record.Id.ToString()) return PreviewBody();
             }
             content = notSet;
         }

@@ -44,7 +44,7 @@ public static class ShellIntegration
         WriteVerb(@"Software\Classes\SystemFileAssociations\document\shell\" + Verb, title, exe, command);
         // The catch-all * root only applies where the AppliesTo filter matches a pdf extension.
         // Without it, the verb would appear on every file.
-        WriteVerb(@"Software\Classes\*\shell\" + Verb, title, exe, command, "System.FileExtension:=\"pdf\"");
+        WriteVerb(@"Software\Classes\*\shell\" + Verb, title, exe, command, "System.FileExtension:=\".pdf\"");
         WriteVerb(@"Software\Classes\" + ProgId + @"\shell\" + Verb, title, exe, command);
 
         using (var progId = Registry.CurrentUser.CreateSubKey(@"Software\Classes\" + ProgId))
@@ -281,7 +281,9 @@ public static class ShellIntegration
             var psi = new System.Diagnostics.ProcessStartInfo("wscript.exe", "\"" + script + "\"") { CreateNoWindow = true, UseShellExecute = false };
             // The wait is capped at four seconds. A hung wscript can't block registration, but the
             // shortcut may not exist yet when this returns.
-            System.Diagnostics.Process.Start(psi)?.WaitForExit(4000);
+            using var process = System.Diagnostics.Process.Start(psi);
+            // Once wscript has run it, the script is not needed any more.
+            if (process?.WaitForExit(4000) == true) File.Delete(script);
         }
         catch (Exception ex) { SignLog.Line("[shell] shortcut " + ex.Message); }
     }
