@@ -1,8 +1,11 @@
+using System.Formats.Asn1;
 using System.Globalization;
+using System.Numerics;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
+using WelveLio.Crypto;
 using WelveLio.Pdf;
 using WelveLio.Tokens;
 
@@ -204,5 +207,19 @@ public class SignAndVerifyTests
             Assert.Equal(VerifyVerdict.Untrusted, VerifyVerdicts.Of(SignatureVerifier.Verify(signed)));
         }
         finally { TrustStore.Configure(null); }
+    }
+
+    [Fact]
+    public void A_raw_p384_signature_whose_r_starts_with_0x30_is_encoded_as_der()
+    {
+        var raw = Enumerable.Range(0x30, 96).Select(b => (byte)b).ToArray();
+
+        var der = new AsnReader(CmsBuilder.SignatureValue(raw, SignatureAlgorithm.EcdsaSha384), AsnEncodingRules.DER);
+
+        var sequence = der.ReadSequence();
+        der.ThrowIfNotEmpty();
+        Assert.Equal(new BigInteger(raw[..48], isUnsigned: true, isBigEndian: true), sequence.ReadInteger());
+        Assert.Equal(new BigInteger(raw[48..], isUnsigned: true, isBigEndian: true), sequence.ReadInteger());
+        sequence.ThrowIfNotEmpty();
     }
 }
