@@ -23,6 +23,8 @@ public static class DiagnosticsReporter
     {
         // Names shorter than three characters once trimmed are left in the text.
         var text = log;
+        // A null entry (an unset account name or e-mail) has nothing to hide.
+        names = names.OfType<string>();
         // Longest first, so a profile path is hidden before its own user name.
         foreach (var name in names.Where(n => n!.Trim().Length >= 3)
                                   .OrderByDescending(n => n!.Length))

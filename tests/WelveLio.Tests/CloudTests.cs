@@ -129,6 +129,10 @@ public class CloudTests
         finally { SignLog.IsRecording = false; }
     }
 
+    [Fact]
+    public void Redaction_skips_a_null_name() =>
+        Assert.Equal("sign as «redacted»", DiagnosticsReporter.Redact("sign as Ana Popescu", [null, "Ana Popescu"]));
+
     static async Task<string> Sign(Fixtures.TempDir dir, Fixtures.InStore cert, string name, TimestampPolicy policy)
     {
         var source = dir.File(name);
