@@ -82,4 +82,18 @@ public class EnvelopeTests
         Assert.Equal("Lease", opened.Metadata.Title);
         Assert.StartsWith("%PDF", System.IO.File.ReadAllText(opened.FilePath));
     }
+
+    [Fact]
+    public async Task A_mistyped_share_link_leaves_the_envelope_to_the_right_one()
+    {
+        await using var online = await Online.StartAsync();
+        var ana = await online.UserAsync("ana@example.com");
+        var dana = await online.UserAsync("dana@example.com");
+        var (id, link) = await ana.Envelopes.CreateAsync(Draft(online, true, "dana@example.com"));
+        await dana.Envelopes.EnsureAccountKeyAsync();   // after the envelope, so only the link opens it
+
+        await Assert.ThrowsAsync<VaultCryptoException>(() => dana.Envelopes.OpenAsync(id, new byte[32]));
+        var opened = await dana.Envelopes.OpenAsync(id, EnvelopeCrypto.KeyFromFragment(link.Split('#')[1]));
+        Assert.Equal("Lease", opened.Metadata.Title);
+    }
 }

@@ -233,6 +233,9 @@ public sealed class EnvelopeStore
         // storing the wrap fails.
         if (linkKey is not null && detail.MyWrap is null && detail.MySignerId is { } signerId)
         {
+            // A corrupted or mistyped link key fails to open the metadata here, before it is cached
+            // or wrapped for this account.
+            Metadata(detail.SealedMetadata, linkKey);
             _keys[id] = linkKey;
             try { await _api.StoreWrapsAsync(token, id, new[] { (signerId, EnvelopeCrypto.Wrap(linkKey, account.PublicKey, id)) }); }
             catch { }
