@@ -129,6 +129,9 @@ public sealed class VaultStore
         Busy = L10n.Get("vault_busy_enabling");
         Error = null;
         Raise();
+        // Set once the key wrap is stored: from then on its code is the only way back in, so it is
+        // handed back even when what follows fails.
+        string? stored = null;
         try
         {
             var wraps = await _api.KeyWraps(token);
@@ -155,6 +158,7 @@ public sealed class VaultStore
                 ["iterations"] = iterations,
                 ["salt"] = Convert.ToBase64String(salt)
             });
+            stored = RecoveryCode.Grouped(code);
             // If the keychain write fails, the vault still opens for this session; next launch
             // needs the recovery code.
             try { _keys.Store(master); } catch { }
@@ -180,6 +184,7 @@ public sealed class VaultStore
             // above is this code's.
             return RecoveryCode.Grouped(code);
         }
+        catch (Exception e) when (stored != null) { Error = e.Message; return stored; }
         catch (Exception e) { Error = e.Message; return null; }
         finally { Busy = null; Raise(); }
     }
@@ -200,7 +205,9 @@ public sealed class VaultStore
             StoredObjects = state.Objects;
             if (state.Manifest is { } manifest) Adopt(manifest);
         }
-        catch (Exception e) { Error = e.Message; }
+        // Without the server's state the device does not know its list, and a commit on an empty one
+        // would replace it: it stays locked until the next unlock.
+        catch (Exception e) { Error = e.Message; _master = null; }
         finally { Busy = null; Raise(); }
     }
 
@@ -409,6 +416,8 @@ public sealed class VaultStore
         // no result.
         var filed = Manifest.Nodes.Count;
         await AddFileAsync(path);
+        // A conflict takes up the other device's list, which can have grown without this file.
+        if (Error != null) return false;
         return Manifest.Nodes.Count > filed;
     }
 
@@ -490,6 +499,7 @@ public sealed class VaultStore
     private async Task CommitAsync(VaultManifest next)
     {
         // Set before the push, so a failed push leaves the local manifest ahead of the server's.
+        // A conflict instead replaces it with the server's (PushAsync).
         Manifest = next;
         await PushAsync(replaceOnConflict: true);
     }
@@ -501,16 +511,17 @@ public sealed class VaultStore
             throw new InvalidOperationException(L10n.Get("vault_error_signedOut"));
         var sealedManifest = VaultCrypto.Seal(Manifest.Encoded(), _master);
         try { _version = await _api.PutManifest(token, sealedManifest, _version); }
-        catch (VaultConflictException e)
+        catch (VaultConflictException)
         {
             if (!replaceOnConflict) throw;
             // The other device wrote in between. VaultStore deliberately has no merge: two devices
             // renaming in the same moment is not something that happens in practice, and refusing a
             // write is worse than one of them losing a rename.
-            _version = e.Version;
-            // The retry uses the server's version, so this write overwrites the other device's
-            // change. A second conflict propagates.
-            _version = await _api.PutManifest(token, sealedManifest, _version);
+            // But a write over the other's manifest also loses what it added, such as a file filed
+            // there: the local manifest is replaced by the server's and the conflict reported, so
+            // the edit is made again on top of it.
+            await RefreshAsync();
+            throw;
         }
     }
 

@@ -97,13 +97,68 @@ public class VaultTests
         Assert.Equal(["Leases", "Rent.txt"], ana.Vault.Manifest.ChildrenOf(null).Select(n => n.Name));
         Assert.True(ana.Vault.Manifest.Node(file.Id)!.Favorite);
 
-        // The second device moves the version on; the first, one version behind, meets the conflict
-        // and writes over it.
+        // The second device moves the version on; the first, one version behind, meets the conflict,
+        // takes up the second's manifest and reports it; the remove made again goes through.
         await second.RenameAsync(second.Manifest.Nodes.Single(n => n.Kind == VaultNodeKind.Folder), "Old");
+        await Assert.ThrowsAsync<VaultConflictException>(() => ana.Vault.RemoveAsync(ana.Vault.Manifest.Node(file.Id)!));
         await ana.Vault.RemoveAsync(ana.Vault.Manifest.Node(file.Id)!);
         Assert.Null(ana.Vault.Error);
         Assert.Equal(0, ana.Vault.StoredObjects);
         await second.RefreshAsync();
-        Assert.Equal("Leases", Assert.Single(second.Manifest.Nodes).Name);
+        Assert.Equal("Old", Assert.Single(second.Manifest.Nodes).Name);
+    }
+
+    [Fact]
+    public async Task A_file_filed_on_another_device_is_not_written_over()
+    {
+        await using var online = await Online.StartAsync();
+        var ana = await online.UserAsync("ana@example.com");
+        online.Device("second");
+        var second = new VaultStore(() => ana.Account.Token);
+        await second.UnlockWithRecoveryAsync(ana.RecoveryCode);
+        System.IO.File.WriteAllText(online.File("a.txt"), "a");
+        System.IO.File.WriteAllText(online.File("b.txt"), "b");
+        Assert.True(await second.FileAsync(online.File("a.txt")));
+
+        Assert.False(await ana.Vault.FileAsync(online.File("b.txt")));   // one version behind
+        Assert.Equal(L10n.Get("vault_error_conflict"), ana.Vault.Error);
+        Assert.True(await ana.Vault.FileAsync(online.File("b.txt")), ana.Vault.Error);
+        await second.RefreshAsync();
+        Assert.Equal(["a.txt", "b.txt"], second.Manifest.ChildrenOf(null).Select(n => n.Name));
+    }
+
+    [Fact]
+    public async Task A_setup_whose_manifest_push_fails_still_hands_back_its_code()
+    {
+        await using var online = await Online.StartAsync();
+        var ana = await online.UserAsync("ana@example.com");
+        var calls = 0;
+        // Signed out after the key wrap is stored (the third token read is the manifest push's).
+        var vault = new VaultStore(() => ++calls < 3 ? ana.Account.Token : null);
+
+        var code = await vault.StartOverAsync();
+
+        Assert.NotNull(code);
+        online.Device("second");
+        var second = new VaultStore(() => ana.Account.Token);
+        await second.UnlockWithRecoveryAsync(code);
+        Assert.True(second.IsUnlocked, second.Error);
+    }
+
+    [Fact]
+    public async Task Unlocking_with_the_device_key_while_the_server_is_unreachable_stays_locked()
+    {
+        await using var online = await Online.StartAsync();
+        var ana = await online.UserAsync("ana@example.com");
+        System.IO.File.WriteAllText(online.File("notes.txt"), "rent is due");
+        Assert.True(await ana.Vault.FileAsync(online.File("notes.txt")));
+        ana.Vault.Lock();
+
+        using (new Fixtures.Env(("WELVELIO_API", "http://127.0.0.1:9/api/v1/")))
+            await ana.Vault.UnlockAsync();
+
+        Assert.False(ana.Vault.IsUnlocked);
+        await ana.Vault.UnlockAsync();
+        Assert.Equal("notes.txt", Assert.Single(ana.Vault.Manifest.Nodes).Name);
     }
 }
