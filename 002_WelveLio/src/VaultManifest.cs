@@ -23,7 +23,7 @@ public sealed class VaultManifest
     public IEnumerable<VaultNode> ChildrenOf(string? parent) =>
         Nodes.Where(n => n.Parent == parent)
              .OrderBy(n => n.Kind == VaultNodeKind.Folder ? 0 : 1)
-             .ThenBy(n => n.Name, StringComparer.CurrentCultureIgnoreCase);
+             .ThenBy(n => n.Name, StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Newest first, across every folder, so a favourite deep in the tree still shows here.

@@ -55,7 +55,7 @@ public sealed record EnvelopeMetadata(string Title, string Message,
         // Order.
         return new EnvelopeMetadata(
             Title: root.Str("title") ?? "",
-            Message: root.Str("message"),
+            Message: root.Str("message") ?? "",
             FileName: root.Str("fileName") ?? "",
             Pages: root?["pages"] is null ? 1 : root.Int("pages"),
             Signers: ((root?["signers"] as JsonArray) ?? [])

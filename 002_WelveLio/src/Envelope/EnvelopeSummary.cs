@@ -27,7 +27,7 @@ public sealed record EnvelopeSummary(
             Id: json.Str("id") ?? "",
             Status: Json.Enum<EnvelopeStatus>(json.Str("status")),
             IsInitiator: json.Str("role") == "initiator",
-            Initiator: Json.Person(json?["initiator"]),
+            Initiator: json?["initiator"] is { } initiator ? Json.Person(initiator) : null,
             TitlePlain: json.Str("title_plain"),
             Signers: Json.Signers(json?["signers"]),
             SentAt: EnvelopeDates.Parse(json.Str("sent_at")),
