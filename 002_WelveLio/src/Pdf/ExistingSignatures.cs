@@ -22,6 +22,8 @@ public static class ExistingSignatures
         {
             int offset = text.IndexOf("/Type /Sig", search, StringComparison.Ordinal);
             if (offset < 0) break;
+            // Longer type names that start the same (/SigRef, /SigFieldLock) are not signatures.
+            if (offset + 10 < text.Length && char.IsLetterOrDigit(text[offset + 10])) { search = offset + 10; continue; }
             // The name is searched up to the end of the object, since /Contents may come before it;
             // without an endobj, only the 800 characters after the match.
             int end = text.IndexOf("endobj", offset, StringComparison.Ordinal) is var e and >= 0 ? e : Math.Min(text.Length, offset + 800);
