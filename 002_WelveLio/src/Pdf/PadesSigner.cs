@@ -116,6 +116,8 @@ public static class PadesSigner
 
         // SigFlags 3 sets both SignaturesExist and AppendOnly.
         var field = acroForm.Dict.Setting("Fields", new PdfArray([.. existingRefs.Concat([fieldRef]).Select(r => (PdfObject)new PdfRefObj(r))])).Setting("SigFlags", new PdfInt(3));
+        // A reused field is already in the field tree, so only SigFlags is set.
+        if (reused.HasValue) field = acroForm.Dict.Setting("SigFlags", new PdfInt(3));
         var page = reader.Dict(pageRef).Setting("Annots", new PdfArray([.. pageAnnots.Concat([fieldRef]).Select(r => (PdfObject)new PdfRefObj(r))]));
 
         var objects = new List<(PdfRef Ref, string Pdf)>
