@@ -172,6 +172,9 @@ public sealed class PdfReader
         scanner.ScanKeyword();
         scanner.SkipWhitespaceAndComments();
         var dict = scanner.ScanObject() as PdfDict ?? throw new PdfSignException("Trailer is not a dictionary.");
+        // A hybrid file's trailer points at an xref stream holding the section's compressed
+        // objects; the table's own entries win.
+        if (dict.Int("XRefStm") is int stm) foreach (var (num, loc) in ParseXRefStream(stm).locations) locations.TryAdd(num, loc);
         return (TrailerFrom(dict, startXRef), locations, freeNumbers, dict.Value("XRefStm") is not null);
     }
     private (PdfReader.Trailer trailer, Dictionary<int, PdfReader.Location> locations, List<int> freeNumbers, bool isHybrid) ParseXRefStream(int offset)
