@@ -75,7 +75,7 @@ public sealed record PdfName(string Value) : PdfObject
             : "<FEFF" + Convert.ToHexString(Encoding.BigEndianUnicode.GetBytes(s)) + ">";
 }
 
-/// <summary>A literal string, its bytes read as UTF-8.</summary>
+/// <summary>A literal string: UTF-16BE after a byte order mark, otherwise one char per byte.</summary>
 public sealed record PdfString(string Value) : PdfObject
 {
     public override string Pdf => PdfName.TextString(Value);

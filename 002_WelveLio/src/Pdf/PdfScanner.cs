@@ -263,7 +263,11 @@ public struct PdfScanner(byte[] data, int index)
             if (b == (byte)'\\' && Index < _data.Length)
             {
                 byte e = _data[Index++];
-                // Escapes other than n, r, t, b and f keep the escaped byte, so \( and \\ add a
+                // A backslash before an end of line continues the string; one to three octal digits
+                // give the byte of that value.
+                if (e is (byte)'\r' or (byte)'\n') { if (e == (byte)'\r' && Index < _data.Length && _data[Index] == (byte)'\n') Index++; continue; }
+                if (e is >= (byte)'0' and <= (byte)'7') { int v = e - '0'; for (int k = 0; k < 2 && Index < _data.Length && _data[Index] is >= (byte)'0' and <= (byte)'7'; k++) v = v * 8 + _data[Index++] - '0'; out_.Add((byte)v); continue; }
+                // Other escapes than n, r, t, b and f keep the escaped byte, so \( and \\ add a
                 // literal '(' or '\'.
                 out_.Add(e switch { (byte)'n' => (byte)'\n', (byte)'r' => (byte)'\r', (byte)'t' => (byte)'\t', (byte)'b' => 8, (byte)'f' => 12, var x => x });
                 continue;
@@ -283,7 +287,10 @@ public struct PdfScanner(byte[] data, int index)
             }
             out_.Add(b);
         }
-        return Encoding.UTF8.GetString(out_.ToArray());
+        // A byte order mark makes it UTF-16BE text; other bytes map one to one (PDFDocEncoding is
+        // Latin-1 for the letters), so binary strings keep their bytes.
+        if (out_ is [0xFE, 0xFF, ..]) return Encoding.BigEndianUnicode.GetString(out_.ToArray(), 2, out_.Count - 2);
+        return Encoding.Latin1.GetString(out_.ToArray());
     }
 
     private byte[] ScanHexString()
