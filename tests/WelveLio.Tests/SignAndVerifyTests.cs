@@ -205,4 +205,53 @@ public class SignAndVerifyTests
         }
         finally { TrustStore.Configure(null); }
     }
+
+    // Reading and signing odd but valid PDFs.
+
+    [Fact]
+    public async Task An_empty_field_in_a_form_without_sigflags_is_signed_once()
+    {
+        using var dir = new Fixtures.TempDir();
+        var prepared = PadesSigner.PrepareFields(Fixtures.Pdf(), [new EnvelopeField("Client", 0, new StampRect(50, 60, 200, 70))]);
+        var withoutFlags = Encoding.Latin1.GetBytes(Encoding.Latin1.GetString(prepared).Replace("/SigFlags 3", "/SigFlags 0"));
+
+        var signed = await SignChecked(Source(dir, withoutFlags), SignMode.Field("Client"));
+
+        var reader = new PdfReader(signed);
+        Assert.Single(reader.Dict(reader.Dict(reader.CurrentTrailer.Root).Ref("AcroForm")!.Value).Refs("Fields"));
+    }
+
+    [Fact]
+    public async Task A_hybrid_pdf_with_its_page_tree_in_an_object_stream_is_signed()
+    {
+        using var dir = new Fixtures.TempDir();
+        var text = Encoding.Latin1.GetString(Fixtures.Pdf());
+        var prev = Regex.Match(text, @"startxref\n(\d+)").Groups[1].Value;
+        // The update: a new catalog in the table, its page tree (object 5) only in object stream 6,
+        // listed by the xref stream (object 7) the trailer names in /XRefStm.
+        var sb = new StringBuilder(text);
+        var catalog = sb.Length;
+        sb.Append("1 0 obj\n<< /Type /Catalog /Pages 5 0 R >>\nendobj\n");
+        const string pages = "5 0 << /Type /Pages /MediaBox [0 0 595 842] /Count 1 /Kids [3 0 R] >>";
+        var objStm = sb.Length;
+        sb.Append($"6 0 obj\n<< /Type /ObjStm /N 1 /First 4 /Length {pages.Length} >>\nstream\n{pages}\nendstream\nendobj\n");
+        var xrefStm = sb.Length;
+        string Row(int type, int a, int b) => $"{(char)type}{(char)(a >> 8)}{(char)(a & 0xff)}{(char)b}";
+        var rows = Row(2, 6, 0) + Row(1, objStm, 0) + Row(1, xrefStm, 0);
+        sb.Append($"7 0 obj\n<< /Type /XRef /Size 8 /W [1 2 1] /Index [5 3] /Length {rows.Length} >>\nstream\n{rows}\nendstream\nendobj\n");
+        var xref = sb.Length;
+        sb.Append($"xref\n0 2\n0000000000 65535 f \n{catalog:D10} 00000 n \ntrailer\n<< /Size 8 /Root 1 0 R /Prev {prev} /XRefStm {xrefStm} >>\nstartxref\n{xref}\n%%EOF\n");
+
+        var signed = await SignChecked(Source(dir, Encoding.Latin1.GetBytes(sb.ToString())), SignMode.Automatic);
+
+        Assert.Equal("247.000 28.000 567.000 120.000", Widget(signed).Rect);
+    }
+
+    [Fact]
+    public void A_certified_signature_with_a_reference_dictionary_counts_once()
+    {
+        var pdf = Encoding.Latin1.GetBytes("7 0 obj\n<< /Type /Sig /Filter /Adobe.PPKLite /Name (Ana Popescu) /Reference [<< /Type /SigRef /TransformMethod /DocMDP /TransformParams << /Type /TransformParams /P 2 /V /1.2 >> >>] >>\nendobj\n");
+
+        Assert.Equal("Ana Popescu", Assert.Single(ExistingSignatures.Scan(pdf)).Name);
+    }
 }
