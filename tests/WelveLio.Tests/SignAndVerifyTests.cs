@@ -205,4 +205,18 @@ public class SignAndVerifyTests
         }
         finally { TrustStore.Configure(null); }
     }
+
+    [Fact]
+    public async Task Classic_stamp_shrinks_a_long_name_rather_than_dropping_words()
+    {
+        using var dir = new Fixtures.TempDir();
+        const string name = "Ana Maria Elena Popescu Ionescu";
+
+        var placed = SignMode.Placed(0, new StampRect(60, 60, 300, 90));
+        var (reader, widget, _) = Widget(await SignChecked(Source(dir, Fixtures.Pdf()), placed, StampTheme.Classic, signer: Fixtures.Signer(name)));
+
+        // The name cell is the only text set in the italic serif.
+        var lines = Regex.Matches(Stamp(reader, widget), @"/TiIt [\d.]+ Tf [-\d.]+ [-\d.]+ Td \((.*?)\) Tj").Select(m => m.Groups[1].Value);
+        Assert.Equal(name, string.Join(" ", lines));
+    }
 }

@@ -547,9 +547,9 @@ public static class StampAppearance {
         if (maxWidth <= size) return "";
         int fits = (int)(maxWidth / (size * 0.52));
         if (s.Length <= fits) return s;
-        // With the ellipsis the result is fits + 2 characters; when three or fewer fit, nothing is
+        // With the ellipsis the result is fits characters; when three or fewer fit, nothing is
         // shown at all.
-        return fits <= 3 ? "" : s[..(fits - 1)] + "...";
+        return fits <= 3 ? "" : s[..(fits - 3)] + "...";
     }
 
     /// <summary>Shrink a one-line string until it fits its allotted width (floor at 70%).</summary>
@@ -561,7 +561,7 @@ public static class StampAppearance {
         int fits = (int)(maxWidth / (size * factor));
         // With three or fewer characters of room the text is cut with no ellipsis, but at least
         // one character is kept.
-        return fits <= 3 ? (s[..Math.Max(fits, 1)], size) : (s[..(fits - 1)] + "...", size);
+        return fits <= 3 ? (s[..Math.Max(fits, 1)], size) : (s[..(fits - 3)] + "...", size);
     }
 
     /// <summary>Fit prose that may legitimately need several lines: shrink the font until the text
@@ -573,11 +573,16 @@ public static class StampAppearance {
         for (; candidate > floor; candidate -= 0.25) {
             int perLine = (int)(maxWidth / (candidate * factor));
             var lines = Split(s, perLine, maxLines);
+            // Words left over past maxLines lines call for a smaller size.
+            if (string.Concat(lines).Replace(" ", "").Length < s.Replace(" ", "").Length) continue;
             if (lines.All(l => l.Length * candidate * factor <= maxWidth)) return (lines, candidate);
         }
         int fits = Math.Max((int)(maxWidth / (candidate * factor)), 4);
         // Uses the last candidate size tried; lines still longer than fits end in an ellipsis.
-        return (Split(s, fits, maxLines).Select(l => l.Length > fits ? l[..(fits - 1)] + "..." : l).ToList(), candidate);
+        var cut = Split(s, fits, maxLines);
+        // So does the last line when words were left over.
+        if (string.Concat(cut).Replace(" ", "").Length < s.Replace(" ", "").Length) cut[^1] = cut[^1][..Math.Min(cut[^1].Length, fits - 3)] + "...";
+        return (cut.Select(l => l.Length > fits ? l[..(fits - 3)] + "..." : l).ToList(), candidate);
     }
 
     static List<string> Split(string s, int perLine, int maxLines) {
@@ -615,9 +620,9 @@ public static class StampAppearance {
         if (current.Length > 0) parts.Add(current);
         if (parts.Count > limit) parts = parts.Take(limit).ToList();
         // When the shown parts are shorter than the source, text was lost, so the last part is cut
-        // to perLine − 1 characters and marked with "...".
+        // to perLine − 3 characters and marked with "...".
         if (parts.Count == limit && s.Length > string.Join(" ", parts).Length)
-            parts[^1] = parts[^1][..Math.Min(parts[^1].Length, Math.Max(perLine - 1, 1))] + "...";
+            parts[^1] = parts[^1][..Math.Min(parts[^1].Length, Math.Max(perLine - 3, 1))] + "...";
         return parts;
     }
 
