@@ -201,6 +201,8 @@ static class PngRgba
                 height = ReadInt(data, offset + 4);
                 bitDepth = data[offset + 8];
                 colorType = data[offset + 9];
+                // Interlaced (Adam7) data is not stored row by row, so it is refused.
+                if (data[offset + 12] != 0) return null;
             }
             else if (type == "IDAT") idat.Write(chunk);
             else if (type == "IEND") break;
