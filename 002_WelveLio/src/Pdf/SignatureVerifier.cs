@@ -765,13 +765,15 @@ public static class SignatureVerifier
     /// <summary>Text of the named field's PDF string: either the UTF-16BE form or the (…) literal form.</summary>
     private static string? Capture(string text, string key)
     {
-        // Uses the first occurrence of the key. Any <hex> after it is tried first, but only text
+        // Uses the first occurrence of the key. A <hex> right after it is tried first, but only text
         // starting FE FF is accepted.
         int at = text.IndexOf(key, StringComparison.Ordinal);
         if (at < 0) return null;
         var tail = text[at..];
         // UTF-16BE hex form first: <FEFF…>
         var hex = Regex.Match(tail, "<([0-9A-Fa-f]+)>");
+        // A <hex> string further on belongs to a later field, such as /Reason after /Name.
+        if (hex.Success && !string.IsNullOrWhiteSpace(tail[key.Length..hex.Index])) hex = Match.Empty;
         if (hex.Success)
         {
             try
