@@ -1,16 +1,18 @@
 /*
  * Stand-in for winscard.dll, the Windows PC/SC interface that Tokens/Pcsc.cs calls, for the tests
  * on Linux. It exports the SCard* functions in the Windows shapes Pcsc.cs declares (LONG and DWORD
- * as 32-bit ints, UTF-16 strings, pointer-sized handles, an 8-byte SCARD_IO_REQUEST) and shows two
+ * as 32-bit ints, UTF-16 strings, pointer-sized handles, an 8-byte SCARD_IO_REQUEST) and shows three
  * readers, each holding a card that answers the APDUs the core sends and signs with OpenSSL:
  *   "Stand-in IDPrime Reader 0"  IDPrime-style card, RSA PKCS#1 v1.5 (MSE SET, PSO HASH, PSO CDS)
  *   "Stand-in CEI Reader 1"      CEI contact card, ECDSA P-384 (MSE SET, INTERNAL AUTHENTICATE)
+ *   "Stand-in IDPrime Reader 2"  a second IDPrime-style card, from the idprime2.* files
  * The cards' contents are files in the folder named by WELVELIO_CARDS (unset: no readers):
  *   idprime.key.pem idprime.cert.der  idprime.pin.11 (user PIN)
  *   cei.key.pem cei.cert.der  cei.pin.01 (4 digits, E.DATA)  cei.pin.05 (6 digits, signing)
  *   cei.0101 cei.0102 cei.0103 ... (the E.DATA files as stored on the card)
- * A card is present while its certificate file exists. PIN retry counters (3 tries) are kept in
- * <card>.tries.<ref> in the same folder, so they outlive a connection.
+ * A card is present while its certificate file exists (without it, SCardStatus answers "removed").
+ * PIN retry counters (3 tries) are kept in <card>.tries.<ref> in the same folder, so they outlive a
+ * connection.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -26,11 +28,13 @@
 #define E_UNKNOWN_READER ((int32_t)0x80100009)
 #define E_NO_SMARTCARD ((int32_t)0x8010000C)
 #define E_NO_READERS ((int32_t)0x8010002E)
+#define W_REMOVED_CARD ((int32_t)0x80100069)
 #define MAX_TRIES 3
 
 enum { IDPRIME, CEI };
-static const char *Readers[] = { "Stand-in IDPrime Reader 0", "Stand-in CEI Reader 1" };
-static const char *Cards[] = { "idprime", "cei" };
+static const char *Readers[] = { "Stand-in IDPrime Reader 0", "Stand-in CEI Reader 1", "Stand-in IDPrime Reader 2" };
+static const char *Cards[] = { "idprime", "cei", "idprime2" };
+#define READERS 3
 /* The ATRs IdPrimeSigning.IsIdPrime940 and CeiIdentityMap.MatchesContactAtr know. */
 static const uint8_t AtrIdPrime[] = { 0x3B, 0x7F, 0x96, 0x00, 0x00, 0x80, 0x31, 0x80, 0x65, 0xB0, 0x85, 0x03, 0x00, 0xEF, 0x12, 0x0F, 0xFF, 0x82, 0x90, 0x00 };
 static const uint8_t AtrCei[] = { 0x3B, 0xFF, 0x96, 0x00, 0x00, 0x81, 0x31, 0xFE, 0x43, 0x80, 0x31, 0x80, 0x65, 0xB0, 0x86, 0x42, 0x01, 0x12, 0x0F, 0xFF, 0x82, 0x90, 0x00, 0x1D };
@@ -45,7 +49,7 @@ enum { NONE = -1, APPLET_IDPRIME = 0, APPLET_ROOT, APPLET_EDATA, APPLET_GENPKI }
 #define IDPRIME_KEY 0x81 /* the key in container 0, named by the key map */
 
 typedef struct {
-    int card, applet, verified[256], key, alg, hashed;
+    int card, reader, applet, verified[256], key, alg, hashed;
     char dir[1024];
     uint8_t *file, hash[32];
     int fileLength;
@@ -54,7 +58,7 @@ typedef struct {
 static uint8_t *slurp(const Session *s, const char *name, int *length)
 {
     char path[1200];
-    snprintf(path, sizeof path, "%s/%s.%s", s->dir, Cards[s->card], name);
+    snprintf(path, sizeof path, "%s/%s.%s", s->dir, Cards[s->reader], name);
     FILE *f = fopen(path, "rb");
     if (!f) return NULL;
     fseek(f, 0, SEEK_END);
@@ -70,7 +74,7 @@ static int tries(const Session *s, int ref, int set)
 {
     char name[32], path[1200];
     snprintf(name, sizeof name, "tries.%02X", ref);
-    snprintf(path, sizeof path, "%s/%s.%s", s->dir, Cards[s->card], name);
+    snprintf(path, sizeof path, "%s/%s.%s", s->dir, Cards[s->reader], name);
     if (set >= 0) {
         FILE *f = fopen(path, "w");
         if (f) { fprintf(f, "%d", set); fclose(f); }
@@ -89,7 +93,7 @@ static int tries(const Session *s, int ref, int set)
 static int sign(const Session *s, const uint8_t *in, int inLength, uint8_t *out, int *outLength)
 {
     char path[1200];
-    snprintf(path, sizeof path, "%s/%s.key.pem", s->dir, Cards[s->card]);
+    snprintf(path, sizeof path, "%s/%s.key.pem", s->dir, Cards[s->reader]);
     FILE *f = fopen(path, "r");
     if (!f) return 0;
     EVP_PKEY *key = PEM_read_PrivateKey(f, NULL, NULL, NULL);
@@ -218,7 +222,7 @@ static int apdu(Session *s, const uint8_t *c, int n, uint8_t *out, int *outLengt
 
 static int reader_index(const uint16_t *name)
 {
-    for (int r = 0; r < 2; r++) {
+    for (int r = 0; r < READERS; r++) {
         int i = 0;
         while (Readers[r][i] && name[i] == (uint16_t)Readers[r][i]) i++;
         if (!Readers[r][i] && !name[i]) return r;
@@ -240,10 +244,10 @@ API int32_t SCardListReadersW(intptr_t ctx, const uint16_t *groups, uint16_t *re
     (void)ctx; (void)groups;
     if (!getenv("WELVELIO_CARDS")) return E_NO_READERS;
     int need = 1;
-    for (int r = 0; r < 2; r++) need += (int)strlen(Readers[r]) + 1;
+    for (int r = 0; r < READERS; r++) need += (int)strlen(Readers[r]) + 1;
     if (!readers) { *length = need; return 0; }
     if (*length < need) { *length = need; return E_INSUFFICIENT_BUFFER; }
-    for (int r = 0; r < 2; r++)
+    for (int r = 0; r < READERS; r++)
         for (const char *p = Readers[r]; ; p++) { *readers++ = (uint8_t)*p; if (!*p) break; }
     *readers = 0;
     *length = need;
@@ -257,7 +261,8 @@ API int32_t SCardConnectW(intptr_t ctx, const uint16_t *reader, int32_t share, i
     int r = reader_index(reader), length;
     if (!dir || r < 0) return E_UNKNOWN_READER;
     Session *s = calloc(1, sizeof *s);
-    s->card = r;
+    s->card = r == 1 ? CEI : IDPRIME;
+    s->reader = r;
     s->applet = s->key = s->alg = NONE;
     snprintf(s->dir, sizeof s->dir, "%s", dir);
     uint8_t *cert = slurp(s, "cert.der", &length);
@@ -297,6 +302,10 @@ API int32_t SCardStatusW(intptr_t card, uint16_t *reader, int32_t *readerLength,
 {
     (void)reader; (void)readerLength;
     if (!card) return E_INVALID_HANDLE;
+    int length;
+    uint8_t *cert = slurp((Session *)card, "cert.der", &length);
+    if (!cert) return W_REMOVED_CARD;
+    free(cert);
     int cei = ((Session *)card)->card == CEI;
     int n = cei ? (int)sizeof AtrCei : (int)sizeof AtrIdPrime;
     if (*atrLength < n) return E_INSUFFICIENT_BUFFER;

@@ -164,7 +164,8 @@ public static class Pcsc
             // real length.
             int state = 0, proto = 0, atrLen = 32, readerLen = 0;
             var atr = new byte[32];
-            SCardStatus(_card, null, ref readerLen, ref state, ref proto, atr, ref atrLen);
+            // A failed status call (card removed or reset) leaves no ATR to return.
+            if (SCardStatus(_card, null, ref readerLen, ref state, ref proto, atr, ref atrLen) != ScardSSuccess) return [];
             return atr[..Math.Max(0, atrLen)];
         }
 
