@@ -69,6 +69,58 @@ public class SmartCardTests : IDisposable
     }
 
     [LinuxFact]
+    public async Task Second_of_two_idprime_cards_gives_its_own_certificate_and_signature()
+    {
+        var second = Fixtures.Signer("Maria Pop");
+        Put("idprime2.key.pem", second.GetRSAPrivateKey()!.ExportPkcs8PrivateKeyPem());
+        Put("idprime2.cert.der", second.RawData);
+        Put("idprime2.pin.11", "1234");
+        var backend = new SmartCardBackend();
+        var identity = (await backend.AvailableIdentitiesAsync())[1];
+        Assert.Equal("Maria Pop", identity.CommonName);
+        Assert.Equal(second.RawData, await backend.CertificateAsync(identity));
+        var signature = await backend.SignAuthenticatedAttributesAsync(Attrs, identity, "1234");
+        Assert.Equal(second.RawData, signature.CertificateDer);
+        Assert.True(TokenSignatureCheck.Matches(second.RawData, Attrs, signature.CmsOrRaw, signature.Algorithm));
+    }
+
+    [LinuxFact]
+    public async Task IdPrime_card_swapped_for_another_in_the_same_reader_is_read_afresh()
+    {
+        var backend = new SmartCardBackend();
+        Assert.Equal("Ion Ionescu", Assert.Single(await backend.AvailableIdentitiesAsync()).CommonName);
+        var other = Fixtures.Signer("Maria Pop");
+        Put("idprime.key.pem", other.GetRSAPrivateKey()!.ExportPkcs8PrivateKeyPem());
+        Put("idprime.cert.der", other.RawData);
+        var identity = Assert.Single(await backend.AvailableIdentitiesAsync());
+        Assert.Equal("Maria Pop", identity.CommonName);
+        Assert.Equal(other.RawData, await backend.CertificateAsync(identity));
+    }
+
+    [LinuxFact]
+    public async Task IdPrime_certificate_read_waits_while_another_card_job_holds_the_reader_gate()
+    {
+        var backend = new SmartCardBackend();
+        var identity = Assert.Single(await backend.AvailableIdentitiesAsync());
+        Task<byte[]?> read;
+        lock (Pcsc.Gate)
+        {
+            read = backend.CertificateAsync(identity);
+            Thread.Sleep(300);
+            Assert.False(read.IsCompleted);
+        }
+        Assert.Equal(_idPrime.RawData, await read);
+    }
+
+    [LinuxFact]
+    public void Atr_of_a_card_pulled_after_connecting_is_empty()
+    {
+        using var card = Pcsc.Connect("Stand-in IDPrime Reader 0")!;
+        File.Delete(_cards.File("idprime.cert.der"));
+        Assert.Empty(card.Atr());
+    }
+
+    [LinuxFact]
     public async Task IdPrime_wrong_pin_counts_down_and_the_last_try_waits_for_consent()
     {
         var backend = new SmartCardBackend();

@@ -103,11 +103,14 @@ public static class CeiContactSession
 
     public static byte[] ReadHolderCertificate()
     {
-        var reader = FirstPresentReader() ?? throw TokenException.NotFound();
-        using var card = Pcsc.Connect(reader, direct: false) ?? throw TokenException.NotFound();
-        SignLog.Line($"[cei] contact certificate read on \"{reader}\"");
-        PrepareGenPki(card);
-        return ReadSigningCertificate(card);
+        lock (Pcsc.Gate)
+        {
+            var reader = FirstPresentReader() ?? throw TokenException.NotFound();
+            using var card = Pcsc.Connect(reader, direct: false) ?? throw TokenException.NotFound();
+            SignLog.Line($"[cei] contact certificate read on \"{reader}\"");
+            PrepareGenPki(card);
+            return ReadSigningCertificate(card);
+        }
     }
 
     public static TokenSignature Sign(byte[] signedAttrs, string pin)
@@ -116,20 +119,23 @@ public static class CeiContactSession
         var digits = new string(pin.Where(char.IsDigit).ToArray());
         if (digits.Length != 6)
             throw new TokenException(TokenErrorKind.Unsupported, L10n.Get("token_cei_sign_pin"));
-        var reader = FirstPresentReader() ?? throw TokenException.NotFound();
-        using var card = Pcsc.Connect(reader, direct: false) ?? throw TokenException.NotFound();
-        SignLog.Line($"[cei] contact sign on \"{reader}\"");
-        PrepareGenPki(card);
-        // The certificate is read under GenPKI before VERIFY, both to name the holder and to check
-        // the signature afterwards.
-        var certificate = ReadSigningCertificate(card);
-        CeiHolder.Remember(certificate);          // the name comes off the cert, read before any PIN
-        // Signing is refused unless the PIN at reference 05 verifies. A wrong or blocked PIN
-        // throws before any key is selected.
-        VerifyPin(card, 0x05, digits);
-        var digest = SHA384.HashData(signedAttrs);
-        return new TokenSignature(ComputeSignature(card, digest, certificate), certificate,
-            WelveLio.Pdf.TrustStore.Intermediates(certificate), SignatureAlgorithm.EcdsaSha384);
+        lock (Pcsc.Gate)
+        {
+            var reader = FirstPresentReader() ?? throw TokenException.NotFound();
+            using var card = Pcsc.Connect(reader, direct: false) ?? throw TokenException.NotFound();
+            SignLog.Line($"[cei] contact sign on \"{reader}\"");
+            PrepareGenPki(card);
+            // The certificate is read under GenPKI before VERIFY, both to name the holder and to check
+            // the signature afterwards.
+            var certificate = ReadSigningCertificate(card);
+            CeiHolder.Remember(certificate);          // the name comes off the cert, read before any PIN
+            // Signing is refused unless the PIN at reference 05 verifies. A wrong or blocked PIN
+            // throws before any key is selected.
+            VerifyPin(card, 0x05, digits);
+            var digest = SHA384.HashData(signedAttrs);
+            return new TokenSignature(ComputeSignature(card, digest, certificate), certificate,
+                WelveLio.Pdf.TrustStore.Intermediates(certificate), SignatureAlgorithm.EcdsaSha384);
+        }
     }
 
     /// <summary>

@@ -66,21 +66,25 @@ public sealed class SmartCardBackend : ITokenBackend
     {
         return await Task.Run(() =>
         {
-            // The first reader whose supported card yields a profile answers. Errors on one reader
-            // move on to the next.
-            foreach (var slot in Pcsc.ListReaders())
+            lock (Pcsc.Gate)
             {
-                try
+                // The identity's reader answers when its supported card yields a profile. Errors on one reader
+                // move on to the next.
+                foreach (var slot in Pcsc.ListReaders())
                 {
-                    using var card = Pcsc.Connect(slot, direct: false);
-                    if (card == null) continue;
-                    var atr = card.Atr();
-                    if (CeiIdentityMap.MatchesContactAtr(atr) || IsUnsupportedJava(atr)) continue;
-                    return LoadProfile(card, slot, Hex(atr), atr).CertificateDer;
+                    if (!identity.Id.StartsWith("smartcard." + slot + ".", StringComparison.Ordinal)) continue;
+                    try
+                    {
+                        using var card = Pcsc.Connect(slot, direct: false);
+                        if (card == null) continue;
+                        var atr = card.Atr();
+                        if (CeiIdentityMap.MatchesContactAtr(atr) || IsUnsupportedJava(atr)) continue;
+                        return LoadProfile(card, slot, Hex(atr), atr).CertificateDer;
+                    }
+                    catch { }
                 }
-                catch { }
+                return null;
             }
-            return null;
         });
     }
 
@@ -102,10 +106,11 @@ public sealed class SmartCardBackend : ITokenBackend
         {
             lock (Pcsc.Gate)
             {
-                // The first reader with a non-CEI card is used. Its errors propagate instead of
+                // The identity's reader is used. Its errors propagate instead of
                 // moving on to the next reader.
                 foreach (var slot in Pcsc.ListReaders())
                 {
+                    if (!identity.Id.StartsWith("smartcard." + slot + ".", StringComparison.Ordinal)) continue;
                     // A direct connection is tried first, then a shared one.
                     using var card = Pcsc.Connect(slot, direct: true) ?? Pcsc.Connect(slot, direct: false);
                     if (card == null) continue;
@@ -159,6 +164,11 @@ public sealed class SmartCardBackend : ITokenBackend
     private CardProfile LoadProfile(Pcsc.Card card, string slotName, string atrHex, byte[] atr)
     {
         var key = slotName + "|" + atrHex;
+        // Another card of the same model gives the same ATR in the same reader, so a profile cached
+        // for the pair is dropped once the card in the reader no longer holds its certificate.
+        CardProfile? known;
+        lock (_lock) _profiles.TryGetValue(key, out known);
+        if (known != null && !HoldsCertificate(card, known)) lock (_lock) _profiles.Remove(key);
         lock (_lock)
         {
             // A successful profile is cached for the reader and ATR pair with no expiry. A failure
@@ -186,6 +196,15 @@ public sealed class SmartCardBackend : ITokenBackend
             lock (_lock) _failures[key] = DateTime.UtcNow;
             throw;
         }
+    }
+
+    /// <summary>
+    /// Whether the card holds the certificate the profile was read from; an error on the card says no.
+    /// </summary>
+    private static bool HoldsCertificate(Pcsc.Card card, CardProfile profile)
+    {
+        try { return DecodeCertificate(ReadFile(card, profile.CertFileId)) is { } der && der.AsSpan().SequenceEqual(profile.CertificateDer); }
+        catch { return false; }
     }
 
     private CardProfile ReadProfile(Pcsc.Card card, byte[] atr)
