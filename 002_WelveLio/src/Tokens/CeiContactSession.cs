@@ -172,6 +172,7 @@ public static class CeiContactSession
     /// </summary>
     private static void VerifyAuthPin(Pcsc.Card card, string pin)
     {
+        TokenException? blocked = null;
         foreach (var reference in CeiIdentityMap.EdataPinRefs)
         {
             try
@@ -181,8 +182,11 @@ public static class CeiContactSession
                 return;
             }
             catch (TokenException ex) when (ex.Kind == TokenErrorKind.PinIncorrect) { throw; }
+            catch (TokenException ex) when (ex.Kind == TokenErrorKind.Blocked) { blocked = ex; }
             catch (TokenException) { SignLog.Line($"[cei] EDATA PIN ref {reference:X2} unused or rejected before check"); }
         }
+        // A blocked PIN found on the way is what the person is told, not a generic refusal.
+        if (blocked != null) throw blocked;
         throw new TokenException(TokenErrorKind.SigningFailed,
             "The card did not accept the 4-digit PIN on any known reference.");
     }

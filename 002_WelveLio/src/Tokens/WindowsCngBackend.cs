@@ -61,7 +61,8 @@ public sealed partial class WindowsCngBackend : ITokenBackend
     {
         // An empty certificate never matches, so the store is not opened.
         if (certificateDer.Length == 0) return null;
-        // A TokenException passes through unchanged; other failures end in null.
+        // A TokenException passes through unchanged, except the wrong-PIN one SignWith makes of a
+        // rejected PIN; other failures end in null.
         try
         {
             using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
@@ -72,6 +73,11 @@ public sealed partial class WindowsCngBackend : ITokenBackend
             if (cert is null) return null; // mapped to nothing -- signing with another identity would be wrong
             SignLog.Line("[cng] matching store certificate, signing after PC/SC HASH failed");
             return SignWith(cert, signedAttrsSet);
+        }
+        catch (TokenException e) when (e.Kind == TokenErrorKind.PinIncorrect)
+        {
+            SignLog.Line("[cng] fallback PIN rejected; keeping the PC/SC error");
+            return null;
         }
         catch (TokenException) { throw; }
         catch (CryptographicException e) when (LooksLikeBadPin(e))
@@ -87,7 +93,7 @@ public sealed partial class WindowsCngBackend : ITokenBackend
         try
         {
             // An RSA key is tried first, then ECDSA.
-            var rsa = cert.GetRSAPrivateKey();
+            using var rsa = cert.GetRSAPrivateKey();
             if (rsa is not null)
             {
                 // SignData hashes the whole SignedAttributes set itself with SHA-256 before PKCS#1
@@ -96,7 +102,7 @@ public sealed partial class WindowsCngBackend : ITokenBackend
                     new TokenSignature(rsa.SignData(signedAttrsSet, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1), cert.RawData, [], SignatureAlgorithm.RsaSha256),
                     signedAttrsSet, "cng");
             }
-            var ecdsa = cert.GetECDsaPrivateKey();
+            using var ecdsa = cert.GetECDsaPrivateKey();
             if (ecdsa is not null)
             {
                 // Hash the SignedAttributes here, then sign the digest.
