@@ -570,18 +570,20 @@ public static class StampAppearance {
         if (maxWidth <= 0 || s.Length == 0) return (new List<string> { s }, size);
         double floor = size * 0.62;
         double candidate = size;
+        // Split drops the words past its last line, so fewer letters than the source has means a loss.
+        int letters = s.Replace(" ", "").Length;
         for (; candidate > floor; candidate -= 0.25) {
             int perLine = (int)(maxWidth / (candidate * factor));
             var lines = Split(s, perLine, maxLines);
             // Words left over past maxLines lines call for a smaller size.
-            if (string.Concat(lines).Replace(" ", "").Length < s.Replace(" ", "").Length) continue;
+            if (string.Concat(lines).Replace(" ", "").Length < letters) continue;
             if (lines.All(l => l.Length * candidate * factor <= maxWidth)) return (lines, candidate);
         }
         int fits = Math.Max((int)(maxWidth / (candidate * factor)), 4);
         // Uses the last candidate size tried; lines still longer than fits end in an ellipsis.
         var cut = Split(s, fits, maxLines);
         // So does the last line when words were left over.
-        if (string.Concat(cut).Replace(" ", "").Length < s.Replace(" ", "").Length) cut[^1] = cut[^1][..Math.Min(cut[^1].Length, fits - 3)] + "...";
+        if (string.Concat(cut).Replace(" ", "").Length < letters) cut[^1] = cut[^1][..Math.Min(cut[^1].Length, fits - 3)] + "...";
         return (cut.Select(l => l.Length > fits ? l[..(fits - 3)] + "..." : l).ToList(), candidate);
     }
 
