@@ -48,7 +48,7 @@ namespace WelveLio
                         uuid = AccountSession.DeviceUuid,
                         name = Environment.MachineName,
                         os = "windows",
-                        app_version = "1.0.10",
+                        app_version = Brand.Version,
                     },
                 });
             if (!response.IsSuccessStatusCode)

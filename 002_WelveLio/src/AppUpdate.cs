@@ -77,7 +77,7 @@ public sealed class AppUpdate
             var lang = UiLanguage();
             var uri = new Uri(Brand.ApiBaseUrl, $"app/update?platform=windows&arch={Uri.EscapeDataString(arch)}&lang={lang}");
             using var req = new HttpRequestMessage(HttpMethod.Get, uri);
-            req.Headers.TryAddWithoutValidation("User-Agent", $"WelveLio/{"1.0.10"} (Windows; {arch}; {"86"})");
+            req.Headers.TryAddWithoutValidation("User-Agent", $"WelveLio/{Brand.Version} (Windows; {arch}; {Brand.Build})");
             using var res = await _http.SendAsync(req);
             if (res.StatusCode == System.Net.HttpStatusCode.NoContent)
             {
@@ -129,7 +129,7 @@ public sealed class AppUpdate
         System.IO.Directory.CreateDirectory(destDir);
 
         using var req = new HttpRequestMessage(HttpMethod.Get, release.Url);
-        req.Headers.TryAddWithoutValidation("User-Agent", $"WelveLio/{"1.0.10"} (Windows; {release.Arch}; {"86"})");
+        req.Headers.TryAddWithoutValidation("User-Agent", $"WelveLio/{Brand.Version} (Windows; {release.Arch}; {Brand.Build})");
         using var res = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cancel);
         res.EnsureSuccessStatusCode();
 
@@ -191,8 +191,8 @@ public sealed class AppUpdate
         var exe = System.IO.Directory.EnumerateFiles(staging, "WelveLio.exe", System.IO.SearchOption.AllDirectories).FirstOrDefault();
         if (exe is null) throw new InvalidOperationException("The update archive has no WelveLio.exe.");
         var source = System.IO.Path.GetDirectoryName(exe)!;
-        var support = AppContext.BaseDirectory;
-        var target = support.TrimEnd(System.IO.Path.DirectorySeparatorChar);
+        var baseDirectory = AppContext.BaseDirectory;
+        var target = baseDirectory.TrimEnd(System.IO.Path.DirectorySeparatorChar);
         var script = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "welvelio-apply-update.cmd");
         var pid = Environment.ProcessId;
         System.IO.File.WriteAllText(script, $"""
@@ -208,8 +208,8 @@ start "" "{System.IO.Path.Combine(target, "WelveLio.exe")}"
     }
 
     public static bool IsNewer(string version, string build) =>
-        CompareVersion(version, "1.0.10") > 0
-        || (CompareVersion(version, "1.0.10") == 0 && CompareBuild(build, "86") > 0);
+        CompareVersion(version, Brand.Version) > 0
+        || (CompareVersion(version, Brand.Version) == 0 && CompareBuild(build, Brand.Build) > 0);
 
     public static string CurrentArch() => RuntimeInformation.ProcessArchitecture switch
     {

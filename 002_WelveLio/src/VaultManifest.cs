@@ -91,15 +91,14 @@ public sealed class VaultManifest
     public List<VaultNode> Subtree(string id)
     {
         var found = new List<VaultNode>();
-        var queue = new List<string> { id };
-        while (queue.Count > 0)
+        var toVisit = new List<string> { id };
+        while (toVisit.Count > 0)
         {
-            // Takes from the end, so this is a stack, not a queue.
-            var current = queue[^1];
-            queue.RemoveAt(queue.Count - 1);
+            var current = toVisit[^1];
+            toVisit.RemoveAt(toVisit.Count - 1);
             if (Node(current) is not { } node) continue;
             found.Add(node);
-            queue.AddRange(Nodes.Where(n => n.Parent == current).Select(n => n.Id));
+            toVisit.AddRange(Nodes.Where(n => n.Parent == current).Select(n => n.Id));
         }
         return found;
     }
