@@ -460,22 +460,22 @@ namespace WelveLio.Crypto
             var mem = attrsBody.AsMemory();
             while (mem.Length > 0)
             {
-                var nodeOpt = DerParser.Next(ref mem);
-                if (nodeOpt == null || nodeOpt.Value.Tag != DerTags.Sequence)
+                var attrNode = DerParser.Next(ref mem);
+                if (attrNode == null || attrNode.Value.Tag != DerTags.Sequence)
                 {
                     break;
                 }
-                var reader = nodeOpt.Value.Body.AsMemory();
-                var nodeOpt1 = DerParser.Next(ref reader);
-                var nodeOpt2 = DerParser.Next(ref reader);
-                if (nodeOpt1 == null || nodeOpt2 == null
-                    || DecodeOid(nodeOpt1.Value) != oid)
+                var reader = attrNode.Value.Body.AsMemory();
+                var attrType = DerParser.Next(ref reader);
+                var attrValues = DerParser.Next(ref reader);
+                if (attrType == null || attrValues == null
+                    || DecodeOid(attrType.Value) != oid)
                 {
                     continue;
                 }
                 // Values sit in a SET or a [0] wrapper; any other node is taken as a single
                 // value. Each value is yielded as its raw TLV.
-                var setNode = nodeOpt2.Value;
+                var setNode = attrValues.Value;
                 var innerRaw = setNode.Tag == DerTags.Set || setNode.Tag == DerTags.ContextSpecificConstructedTag0
                     ? setNode.Body.AsMemory() : setNode.Raw.AsMemory();
                 while (innerRaw.Length > 0)

@@ -33,21 +33,21 @@ internal static class X509Name
         var set = root.Value.Body.AsMemory();
         while (true)
         {
-            var n1 = DerParser.Next(ref set);
-            if (n1 == null) break;
+            var rdn = DerParser.Next(ref set);
+            if (rdn == null) break;
             // Non-SET elements are skipped. A SET may hold several attributes, and each one is
             // read.
-            if (n1.Value.Tag != Der.TSet) continue;        // one RDN per set
-            var b = n1.Value.Body.AsMemory();
+            if (rdn.Value.Tag != Der.TSet) continue;        // one RDN per set
+            var rdnBody = rdn.Value.Body.AsMemory();
             while (true)
             {
-                var n2 = DerParser.Next(ref b);
-                if (n2 == null) break;
-                if (n2.Value.Tag != Der.TSequence) continue;
-                var b2 = n2.Value.Body.AsMemory();
+                var attr = DerParser.Next(ref rdnBody);
+                if (attr == null) break;
+                if (attr.Value.Tag != Der.TSequence) continue;
+                var attrBody = attr.Value.Body.AsMemory();
 
-                var oid = DerParser.Next(ref b2);
-                var value = DerParser.Next(ref b2);
+                var oid = DerParser.Next(ref attrBody);
+                var value = DerParser.Next(ref attrBody);
                 if (oid == null || value == null ||
                     oid.Value.Tag != Der.TOid) continue;
 
@@ -56,12 +56,12 @@ internal static class X509Name
                 // value already found.
                 if (string.IsNullOrEmpty(txt)) continue;
 
-                var o = oid.Value.Raw;
+                var oidDer = oid.Value.Raw;
                 // When an attribute repeats, the last occurrence wins.
-                if (o.SequenceEqual(OidCn)) cn = txt;
-                else if (o.SequenceEqual(OidSn)) sn = txt;
-                else if (o.SequenceEqual(OidGn)) gn = txt;
-                else if (o.SequenceEqual(OidSerial)) serial = txt;
+                if (oidDer.SequenceEqual(OidCn)) cn = txt;
+                else if (oidDer.SequenceEqual(OidSn)) sn = txt;
+                else if (oidDer.SequenceEqual(OidGn)) gn = txt;
+                else if (oidDer.SequenceEqual(OidSerial)) serial = txt;
             }
         }
 
@@ -136,11 +136,11 @@ internal static class X509Name
         {
             // The last '+' or '-' starts the zone offset, and everything from it onward is
             // dropped.
-            var sign = s.FindLastIndex(c => c is '+' or '-');
-            if (sign >= 0)
+            var signIndex = s.FindLastIndex(c => c is '+' or '-');
+            if (signIndex >= 0)
             {
-                var sgn = s[sign] == '-' ? -1 : 1;
-                var tz = new string(s.Skip(sign + 1)
+                var sgn = s[signIndex] == '-' ? -1 : 1;
+                var tz = new string(s.Skip(signIndex + 1)
                                       .Where(char.IsAsciiDigit).ToArray());
                 if (tz.Length >= 2)
                 {
@@ -154,7 +154,7 @@ internal static class X509Name
                     // into 09:30 UTC.
                     offset = sgn * (hh * 3600 + mm * 60);
                 }
-                s.RemoveRange(sign, s.Count - sign);
+                s.RemoveRange(signIndex, s.Count - signIndex);
             }
         }
 
@@ -171,28 +171,28 @@ internal static class X509Name
                 ? v : null;
         }
 
-        int year, o;
+        int year, monthStart;
         if (twoDigitYear)
         {
             if (Number(0, 2) is not int yy) return null;
             // Example: 49 gives 2049, and 50 gives 1950.
             year = yy >= 50 ? 1900 + yy : 2000 + yy;
-            o = 2;
+            monthStart = 2;
         }
         else
         {
             if (Number(0, 4) is not int yyyy) return null;
             year = yyyy;
-            o = 4;
+            monthStart = 4;
         }
 
-        if (Number(o, 2) is not int month) return null;
-        if (Number(o + 2, 2) is not int day) return null;
+        if (Number(monthStart, 2) is not int month) return null;
+        if (Number(monthStart + 2, 2) is not int day) return null;
         // Missing time parts default to 0. Digits past the seconds, such as fractions, are
         // ignored.
-        int hour = Number(o + 4, 2) ?? 0;
-        int minute = Number(o + 6, 2) ?? 0;
-        int second = Number(o + 8, 2) ?? 0;
+        int hour = Number(monthStart + 4, 2) ?? 0;
+        int minute = Number(monthStart + 6, 2) ?? 0;
+        int second = Number(monthStart + 8, 2) ?? 0;
 
         // Out-of-range fields such as month 13 make the constructor throw, and that becomes null.
         try

@@ -40,11 +40,11 @@ public static class EnvelopeCrypto
         // A fresh ephemeral pair is made for every wrap, so wrapping the same key twice gives
         // different bytes. Its public point goes first so the recipient can redo the agreement.
         var ephemeralPublic = EncodePoint(ephemeral.ExportParameters(false).Q);
-        var sealed2 = VaultCrypto.Seal(envelopeKey, wrapping);
+        var sealedKey = VaultCrypto.Seal(envelopeKey, wrapping);
 
-        var output = new byte[ephemeralPublic.Length + sealed2.Length];
+        var output = new byte[ephemeralPublic.Length + sealedKey.Length];
         ephemeralPublic.CopyTo(output, 0);
-        sealed2.CopyTo(output, ephemeralPublic.Length);
+        sealedKey.CopyTo(output, ephemeralPublic.Length);
         return output;
     }
 

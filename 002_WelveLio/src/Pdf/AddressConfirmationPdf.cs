@@ -333,8 +333,8 @@ public static class AddressConfirmationPdf
                 // Segments are sorted by end code; the first one ending at or after the code point
                 // decides, and a start above it means unmapped.
                 if (codePoint > stop) continue;
-                int start16 = U16(cmap, starts + i * 2);
-                if (codePoint < start16) break;
+                int startCode = U16(cmap, starts + i * 2);
+                if (codePoint < startCode) break;
                 short delta = (short)U16(cmap, deltas + i * 2);
                 int rangeOffset = U16(cmap, ranges + i * 2);
                 int glyph;
@@ -343,7 +343,7 @@ public static class AddressConfirmationPdf
                 else
                 {
                     // idRangeOffset is relative to its own slot in the array.
-                    int offset = ranges + i * 2 + rangeOffset + (codePoint - start16) * 2;
+                    int offset = ranges + i * 2 + rangeOffset + (codePoint - startCode) * 2;
                     if (offset + 1 >= cmap.Length) break;
                     int raw = U16(cmap, offset);
                     glyph = raw == 0 ? 0 : raw + delta & 0xffff;

@@ -504,8 +504,8 @@ public static class SignatureVerifier
                 //    the SHA of bytes we actually extracted — not internal
                 //    consistency, which any signer can fake by editing the octets.
                 byte[]? claimed = null;
-                var dg = first.SignedAttributes.OfType<Pkcs9MessageDigest>().FirstOrDefault();
-                if (dg is not null) claimed = dg.MessageDigest;
+                var digestAttribute = first.SignedAttributes.OfType<Pkcs9MessageDigest>().FirstOrDefault();
+                if (digestAttribute is not null) claimed = digestAttribute.MessageDigest;
                 else
                 {
                     foreach (var attr in first.SignedAttributes)
@@ -557,7 +557,7 @@ public static class SignatureVerifier
                 }
             }
             // Every bundled certificate goes to trust evaluation as a possible chain member.
-            foreach (var c2 in signedCms.Certificates.Cast<X509Certificate2>()) chainExtra.Add(c2.RawData);
+            foreach (var bundledCert in signedCms.Certificates.Cast<X509Certificate2>()) chainExtra.Add(bundledCert.RawData);
         }
         catch (Exception e) { problems.Add(e.Message); }
 
@@ -590,17 +590,17 @@ public static class SignatureVerifier
                         {
                             try
                             {
-                                using var c3 = new X509Certificate2(der);
-                                if (!CmsVerify.SignatureMatchesCertificate(field.Cms, c3, toVerify)) continue;
+                                using var candidate = new X509Certificate2(der);
+                                if (!CmsVerify.SignatureMatchesCertificate(field.Cms, candidate, toVerify)) continue;
                                 integrity = true;
                                 signingCert = der;
-                                var nm = CeiHolder.DisplayName(c3.GetNameInfo(X509NameType.SimpleName, forIssuer: false));
+                                var nm = CeiHolder.DisplayName(candidate.GetNameInfo(X509NameType.SimpleName, forIssuer: false));
                                 if (!string.IsNullOrEmpty(nm)) name = nm;
                                 else if (string.IsNullOrEmpty(name) || name == field.Name) name = CeiHolder.DisplayName(field.Name);
-                                issuer = c3.GetNameInfo(X509NameType.SimpleName, forIssuer: true);
-                                expires = c3.NotAfter;
+                                issuer = candidate.GetNameInfo(X509NameType.SimpleName, forIssuer: true);
+                                expires = candidate.NotAfter;
                                 var signedAt = field.Modified?.ToLocalTime() ?? DateTime.Now;
-                                changedAfter = signedAt > c3.NotAfter;
+                                changedAfter = signedAt > candidate.NotAfter;
                                 break;
                             }
                             catch { }
@@ -663,7 +663,7 @@ public static class SignatureVerifier
         // Document Time Stamp (ETSI 102 778-3 / PAdES, /SubFilter ETSI.RFC3161 or
         // a CAdES SubFilter wrapping an RFC 3161 token) — not an approval, so it
         // gets its own classification rather than reading as an unknown signer.
-        bool isTimestamp = field.SubFilter.Contains("ETSI", StringComparison.OrdinalIgnoreCase)
+        bool isPades = field.SubFilter.Contains("ETSI", StringComparison.OrdinalIgnoreCase)
                         || field.SubFilter.Contains("CAdES", StringComparison.OrdinalIgnoreCase)
                         || field.SubFilter.Contains("adbe.pkcs7", StringComparison.OrdinalIgnoreCase);
 
@@ -681,7 +681,7 @@ public static class SignatureVerifier
             coversAll,
             expires,
             changedAfter,
-            isTimestamp,
+            isPades,
             problems,
             trust,
             timestampTime,
@@ -698,8 +698,8 @@ public static class SignatureVerifier
     {
         ReadOnlySpan<byte> a = br[1] > 0 && br[0] >= 0 && (long)br[0] + br[1] <= data.Length
             ? data.AsSpan(br[0], br[1]) : default;
-        int beforeTake = br[2] >= 0 && br[2] <= data.Length ? Math.Min(br[3], data.Length - br[2]) : 0;
-        ReadOnlySpan<byte> b = beforeTake > 0 ? data.AsSpan(br[2], beforeTake) : default;
+        int secondLength = br[2] >= 0 && br[2] <= data.Length ? Math.Min(br[3], data.Length - br[2]) : 0;
+        ReadOnlySpan<byte> b = secondLength > 0 ? data.AsSpan(br[2], secondLength) : default;
         var result = new byte[a.Length + b.Length];
         a.CopyTo(result); b.CopyTo(result.AsSpan(a.Length));
         return result;

@@ -43,12 +43,12 @@ public static class StampAppearance {
                 // Three consecutive object numbers from firstExtra: the graphics state, the soft
                 // mask, then the image that refers to the mask by number, so firstExtra through
                 // firstExtra + 2 must be free in the caller's file.
-                int gs = firstExtra, mask = firstExtra + 1, image3 = firstExtra + 2;
+                int gs = firstExtra, mask = firstExtra + 1, imageNumber = firstExtra + 2;
                 extras.Add((gs, StampPecete.GhostExtGState()));
                 extras.Add((mask, StampPecete.MaskObject(image.Mask, image.Width, image.Height)));
-                extras.Add((image3, StampPecete.ImageObject(image.Rgb, image.Width, image.Height, mask)));
+                extras.Add((imageNumber, StampPecete.ImageObject(image.Rgb, image.Width, image.Height, mask)));
                 gsRes = $"/ExtGState << /GS0 {gs} 0 R >>";
-                sealRes = $"/XObject << /Pecete {image3} 0 R >>";
+                sealRes = $"/XObject << /Pecete {imageNumber} 0 R >>";
             }
         }
         // The outer q/Q pair keeps any graphics state a theme leaves set (colour, line width, Tc)
@@ -81,61 +81,61 @@ public static class StampAppearance {
     /// centred in the widget.</summary>
     static (List<string> Ops, List<string> Shadings) AcrobatFamily(double w, double h, string name, DateTime when, StampMeta meta, bool pecete, bool sealLoaded = false) {
         var ops = new List<string>();
-        var inner = Math.Max((w - 2 - Kinset) / 2, 24);
-        double fs = Math.Min(h * 0.42, 40), ltx = 1, rtx = 1 + inner + Kinset;
-        var nl = new List<string> { name };
+        var inner = Math.Max((w - 2 - ColumnGap) / 2, 24);
+        double fs = Math.Min(h * 0.42, 40), ltx = 1, rtx = 1 + inner + ColumnGap;
+        var nameLines = new List<string> { name };
         // Shrinks the name 0.4 points at a time until its wrapped lines, at 1.2 × size per row,
         // fit within h − 4, stopping above 7; e.g. h = 40 starts at 16.8 and one line passes at
         // once (16.8 × 1.2 = 20.16 ≤ 36).
-        while (fs > 7) { nl = WrapAcrobat(name, fs, inner - 2, 0.52, 4); if (nl.Count * fs * RowGamma <= h - 4) break; fs -= 0.4; }
+        while (fs > 7) { nameLines = WrapAcrobat(name, fs, inner - 2, 0.52, 4); if (nameLines.Count * fs * LineSpacing <= h - 4) break; fs -= 0.4; }
 
         // The details start at the name's final size (fs = 16.8 gives ss ≈ 8.96) and shrink the
         // same way until their lines fit within h − 4, never below 5.
         double ss = Math.Max(fs / 1.874, 5) + 0.4;
-        List<string> al;
+        List<string> detailLines;
         do {
             ss = Math.Max(ss - 0.4, 5);
-            al = WrapAcrobat($"Digitally signed by {name}", ss, inner - 2, 0.52, 5);
-            al.AddRange(WrapAcrobat($"Date: {AdobeDate(when)}", ss, inner - 2, 0.52, 3));
-            if (meta.Reason.Length > 0) al.AddRange(WrapAcrobat($"Reason: {Ascii(meta.Reason)}", ss, inner - 2, 0.52, 2));
-            if (meta.Location.Length > 0) al.AddRange(WrapAcrobat($"Location: {Ascii(meta.Location)}", ss, inner - 2, 0.52, 2));
-        } while (ss > 5 && al.Count * ss * RowGamma > h - 4);
+            detailLines = WrapAcrobat($"Digitally signed by {name}", ss, inner - 2, 0.52, 5);
+            detailLines.AddRange(WrapAcrobat($"Date: {AdobeDate(when)}", ss, inner - 2, 0.52, 3));
+            if (meta.Reason.Length > 0) detailLines.AddRange(WrapAcrobat($"Reason: {Ascii(meta.Reason)}", ss, inner - 2, 0.52, 2));
+            if (meta.Location.Length > 0) detailLines.AddRange(WrapAcrobat($"Location: {Ascii(meta.Location)}", ss, inner - 2, 0.52, 2));
+        } while (ss > 5 && detailLines.Count * ss * LineSpacing > h - 4);
 
         string site = Ascii("signer.example");
-        double laSize = Math.Min(h * 0.68, w * 0.28), adobeSize = Math.Max(4.2, laSize * 0.22);
-        double laBlock = laSize + 1.6 + adobeSize;
-        // Centres the seal and the site line as one block; trY is at least 1 so a tall block stays
+        double sealSize = Math.Min(h * 0.68, w * 0.28), siteSize = Math.Max(4.2, sealSize * 0.22);
+        double sealBlock = sealSize + 1.6 + siteSize;
+        // Centres the seal and the site line as one block; topGap is at least 1 so a tall block stays
         // inside the top edge.
-        double trY = Math.Max((h - laBlock) / 2, 1), baseY = h - trY - laSize;
-        double laX = (w - laSize) / 2;
-        double adY = baseY - 1.6 - adobeSize * 0.82;
+        double topGap = Math.Max((h - sealBlock) / 2, 1), baseY = h - topGap - sealSize;
+        double sealX = (w - sealSize) / 2;
+        double siteY = baseY - 1.6 - siteSize * 0.82;
         if (pecete && sealLoaded) {
             ops.Add("q");
             ops.Add("/GS0 gs");
-            // The image XObject fills the unit square, so scaling by laSize positions it as a
-            // laSize square with its lower-left corner at (laX, baseY).
-            ops.Add($"{F(laSize)} 0 0 {F(laSize)} {F(laX)} {F(baseY)} cm");
+            // The image XObject fills the unit square, so scaling by sealSize positions it as a
+            // sealSize square with its lower-left corner at (sealX, baseY).
+            ops.Add($"{F(sealSize)} 0 0 {F(sealSize)} {F(sealX)} {F(baseY)} cm");
             ops.Add("/Pecete Do");
             ops.Add("Q");
         } else if (!pecete) {
-            double tiSize = laSize * 0.92;
-            double tiW = HelveticaWidth("TS", tiSize, bold: true);
-            ops.AddRange(Text("TS", "HeBo", tiSize, (w - tiW) / 2, baseY + laSize * 0.12, "1 0.85 0.85"));
+            double monogramSize = sealSize * 0.92;
+            double monogramW = HelveticaWidth("TS", monogramSize, bold: true);
+            ops.AddRange(Text("TS", "HeBo", monogramSize, (w - monogramW) / 2, baseY + sealSize * 0.12, "1 0.85 0.85"));
         }
-        double aw = HelveticaWidth(site, adobeSize, bold: false);
-        ops.AddRange(Text(site, "Helv", adobeSize, (w - aw) / 2, adY, "1 0.85 0.85"));
+        double siteWidth = HelveticaWidth(site, siteSize, bold: false);
+        ops.AddRange(Text(site, "Helv", siteSize, (w - siteWidth) / 2, siteY, "1 0.85 0.85"));
 
-        double blockTop = CenteredBaseline(nl.Count, fs, h);
-        foreach (string line in nl) { ops.AddRange(Text(line, "Helv", fs, ltx, blockTop, "0 0 0")); blockTop -= fs * RowGamma; }
-        blockTop = CenteredBaseline(al.Count, ss, h);
-        foreach (string line in al) { ops.AddRange(Text(line, "Helv", ss, rtx, blockTop, "0 0 0")); blockTop -= ss * RowGamma; }
+        double blockTop = CenteredBaseline(nameLines.Count, fs, h);
+        foreach (string line in nameLines) { ops.AddRange(Text(line, "Helv", fs, ltx, blockTop, "0 0 0")); blockTop -= fs * LineSpacing; }
+        blockTop = CenteredBaseline(detailLines.Count, ss, h);
+        foreach (string line in detailLines) { ops.AddRange(Text(line, "Helv", ss, rtx, blockTop, "0 0 0")); blockTop -= ss * LineSpacing; }
         return (ops, new List<string>());
     }
 
     /// <summary>The first baseline of a block of lines centred vertically in the widget:
     /// the block's height is <c>(count − 1) × 1.2 × size + size</c>.</summary>
     static double CenteredBaseline(int count, double size, double h) {
-        double pitch = size * RowGamma;
+        double pitch = size * LineSpacing;
         double inkHeight = (Math.Max(count, 1) - 1) * pitch + size;
         // Centres the ink between the top of the first line and the last baseline, then drops by
         // 0.72 × size, roughly a cap height, to reach the first baseline.
@@ -214,8 +214,8 @@ public static class StampAppearance {
         // Tc spacing is added after every glyph, so the label runs wider than HelveticaWidth
         // predicts.
         o.AddRange(Tracked(Label(), "HeBo", tracking, tx, h * 0.735, "0.67 0.14 0.20", tracking * 0.26));
-        var (fitted, nameSize2) = Fit(name, nameSize, right, 0.50);
-        o.AddRange(Text(fitted, "TiBo", nameSize2, tx, h * 0.46, "0.09 0.08 0.08"));
+        var (fitted, fittedSize) = Fit(name, nameSize, right, 0.50);
+        o.AddRange(Text(fitted, "TiBo", fittedSize, tx, h * 0.46, "0.09 0.08 0.08"));
         // gold rule under the name
         o.Add($"0.72 0.56 0.26 RG {F(Math.Max(h * 0.005, 0.3))} w");
         o.Add($"{F(tx)} {F(h * 0.365)} m {F(rx)} {F(h * 0.365)} l S");
@@ -270,8 +270,8 @@ public static class StampAppearance {
         if (meta.Reason.Length > 0) lines.Add($"{Ascii(L10n.Get("stamp_reason"))}: {Ascii(meta.Reason)}");
         if (meta.Location.Length > 0) lines.Add($"{Ascii(L10n.Get("stamp_location"))}: {Ascii(meta.Location)}");
 
-        double tx2 = leftW + pad * 1.2;
-        double room = w - pad * 1.2 - tx2;
+        double detailsX = leftW + pad * 1.2;
+        double room = w - pad * 1.2 - detailsX;
         var wrapped = lines.SelectMany(line => Wrap(line, lineSize, room, 2)).ToList();
         // Only as many lines as fit between the pads at 1.3 × lineSize pitch are drawn; extras are
         // dropped without an ellipsis.
@@ -279,7 +279,7 @@ public static class StampAppearance {
         // Centres the visible lines around h / 2, lifted by 0.15 of a row.
         double ty = h / 2 + (visible / 2.0 - 1) * dy + dy * 0.15;
         foreach (string l in wrapped.Take(visible)) {
-            o.AddRange(Text(l, "Helv", lineSize, tx2, ty, "0.10 0.10 0.12"));
+            o.AddRange(Text(l, "Helv", lineSize, detailsX, ty, "0.10 0.10 0.12"));
             ty -= dy;
         }
         return (o, new List<string>());
@@ -298,8 +298,8 @@ public static class StampAppearance {
         o.Add($"{F(pad)} {F(h - pad)} m {F(w - pad)} {F(h - pad)} l S");
 
         o.AddRange(Tracked(Label(), "HeBo", label, pad, h * 0.700, "0.42 0.44 0.47", label * 0.22));
-        var (fitted, nameSize2) = Fit(name, nameSize, cw, 0.53);
-        o.AddRange(Text(fitted, "HeBo", nameSize2, pad, h * 0.395, "0.09 0.09 0.11"));
+        var (fitted, fittedSize) = Fit(name, nameSize, cw, 0.53);
+        o.AddRange(Text(fitted, "HeBo", fittedSize, pad, h * 0.395, "0.09 0.09 0.11"));
 
         o.AddRange(Text(Truncate(FriendlyDate(when), dateSize, cw), "Helv", dateSize, pad, h * 0.175, "0.42 0.44 0.47"));
         double tiny = Clamp(h * 0.072, 4.4, 8);
@@ -342,8 +342,8 @@ public static class StampAppearance {
         double nameSize = Clamp(h * 0.165, 9, 21);
         double dateSize = Clamp(h * 0.085, 5, 10);
         o.AddRange(Tracked(Label(), "TiBo", labelSize, tx, h * 0.715, "0.11 0.16 0.24", labelSize * 0.24));
-        var (fitted, nameSize2) = Fit(name, nameSize, right, 0.50);
-        o.AddRange(Text(fitted, "TiBo", nameSize2, tx, h * 0.455, "0.06 0.08 0.12"));
+        var (fitted, fittedSize) = Fit(name, nameSize, right, 0.50);
+        o.AddRange(Text(fitted, "TiBo", fittedSize, tx, h * 0.455, "0.06 0.08 0.12"));
         o.Add($"0.11 0.16 0.24 RG {F(Math.Max(h * 0.006, 0.35))} w");
         o.Add($"{F(tx)} {F(h * 0.36)} m {F(rx)} {F(h * 0.36)} l S");
         o.AddRange(Text(Truncate(FriendlyDate(when), dateSize, right), "TiRo", dateSize, tx, h * 0.215, "0.28 0.32 0.38"));
@@ -360,8 +360,8 @@ public static class StampAppearance {
 
     static (List<string> Ops, List<string> Sh) Executive(double w, double h, string name, DateTime when, StampMeta meta) {
         var o = new List<string>();
-        double pz = h * 0.130, stripe = Math.Max(h * 0.045, 2.2);
-        double tx = pz + stripe + h * 0.160, rx = w - pz;
+        double margin = h * 0.130, stripe = Math.Max(h * 0.045, 2.2);
+        double tx = margin + stripe + h * 0.160, rx = w - margin;
         double right = rx - tx;
 
         // Dark field with rounded corners
@@ -374,7 +374,7 @@ public static class StampAppearance {
         // Clipping to the rounded field first, then to the stripe, keeps the shading inside both;
         // "W n" sets the clip without painting the path.
         o.Add("W n");
-        o.Add($"{F(pz)} {F(pz)} {F(stripe)} {F(h - pz * 2)} re W n");
+        o.Add($"{F(margin)} {F(margin)} {F(stripe)} {F(h - margin * 2)} re W n");
         // The shading is defined from y = h down to y = 0 with Extend on both ends, so it paints
         // the whole clipped area.
         o.Add("/ShEdge sh");
@@ -384,8 +384,8 @@ public static class StampAppearance {
         double nameSize = Clamp(h * 0.18, 9, 23);
         double dateSize = Clamp(h * 0.085, 5, 10);
         o.AddRange(Tracked(Label(), "HeBo", labelSize, tx, h * 0.715, "0.55 0.74 0.95", labelSize * 0.22));
-        var (fitted, nameSize2) = Fit(name, nameSize, right, 0.53);
-        o.AddRange(Text(fitted, "HeBo", nameSize2, tx, h * 0.430, "1 1 1"));
+        var (fitted, fittedSize) = Fit(name, nameSize, right, 0.53);
+        o.AddRange(Text(fitted, "HeBo", fittedSize, tx, h * 0.430, "1 1 1"));
         o.AddRange(Text(Truncate(FriendlyDate(when), dateSize, right), "Helv", dateSize, tx, h * 0.215, "0.62 0.68 0.76"));
 
         double tiny = Clamp(h * 0.070, 4.4, 8);
@@ -533,9 +533,9 @@ public static class StampAppearance {
         return b.ToString();
     }
 
-    const double RowGamma = 1.2;
+    const double LineSpacing = 1.2;
 
-    const double Kinset = 4.4;
+    const double ColumnGap = 4.4;
 
     /// <summary>
     /// A flat per-character width estimate, not real font metrics: 0.56 × size for bold, 0.52 ×

@@ -16,7 +16,7 @@ public static class StampMetrics
     {
         // Width 100 clamps to 150 with height 150 / Aspect = 43.125, and width 600 gives 520 ×
         // 149.5.
-        var kappa = Math.Clamp(width, MinWidth, MaxWidth);
-        return new StampRect(x, y, kappa, kappa / Aspect);
+        var clampedWidth = Math.Clamp(width, MinWidth, MaxWidth);
+        return new StampRect(x, y, clampedWidth, clampedWidth / Aspect);
     }
 }

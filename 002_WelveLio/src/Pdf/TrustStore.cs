@@ -227,10 +227,10 @@ public static class TrustStore
         try
         {
             using var certificate = new X509Certificate2(leafDer);
-            using var x509 = new X509Chain();
-            x509.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-            x509.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-            x509.ChainPolicy.VerificationTime = at ?? DateTime.Now;
+            using var chainBuilder = new X509Chain();
+            chainBuilder.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+            chainBuilder.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            chainBuilder.ChainPolicy.VerificationTime = at ?? DateTime.Now;
 
             // Only the bundle's certificates are trusted as roots; everything else the signature
             // carried is offered as an intermediate.
@@ -238,7 +238,7 @@ public static class TrustStore
             {
                 try
                 {
-                    x509.ChainPolicy.CustomTrustStore.Add(new X509Certificate2(der));
+                    chainBuilder.ChainPolicy.CustomTrustStore.Add(new X509Certificate2(der));
                 }
                 catch
                 {
@@ -250,7 +250,7 @@ public static class TrustStore
             {
                 try
                 {
-                    x509.ChainPolicy.ExtraStore.Add(new X509Certificate2(der));
+                    chainBuilder.ChainPolicy.ExtraStore.Add(new X509Certificate2(der));
                 }
                 catch
                 {
@@ -259,12 +259,12 @@ public static class TrustStore
             }
             // Nothing is fetched from the network, so the result depends only on what is offered
             // here.
-            x509.ChainPolicy.DisableCertificateDownloads = true;
+            chainBuilder.ChainPolicy.DisableCertificateDownloads = true;
 
-            var built = x509.Build(certificate);
+            var built = chainBuilder.Build(certificate);
             // ChainElements is filled even when Build fails, so these names replace the leaf-based
             // holders whenever there is at least one.
-            var names = x509.ChainElements
+            var names = chainBuilder.ChainElements
                 .Select(e => e.Certificate.GetNameInfo(X509NameType.SimpleName, false))
                 .Where(n => !string.IsNullOrEmpty(n))
                 .ToList();
