@@ -363,21 +363,21 @@ internal sealed class HistoryPage : IDisposable
         }
         else
         {
-            var notSet = new StackPanel { Spacing = 12, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+            var placeholder = new StackPanel { Spacing = 12, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             if (!Alive(record))
-                notSet.Children.Add(new TextBlock { Text = L10n.Get("history_missing"), Opacity = 0.6, HorizontalAlignment = HorizontalAlignment.Center });
+                placeholder.Children.Add(new TextBlock { Text = L10n.Get("history_missing"), Opacity = 0.6, HorizontalAlignment = HorizontalAlignment.Center });
             else if (_loadingPreview == record.Id.ToString())
-                notSet.Children.Add(new ProgressRing { IsActive = true, Width = 28, Height = 28 });
+                placeholder.Children.Add(new ProgressRing { IsActive = true, Width = 28, Height = 28 });
             else
             {
-                notSet.Children.Add(Glyphs.Well("\uEA90", Brandkit.Crimson, 72));
+                placeholder.Children.Add(Glyphs.Well("\uEA90", Brandkit.Crimson, 72));
                 // Fire-and-forget. Duplicate starts are absorbed by the guard at the top of
                 // LoadPreview.
                 if (_showPreview) _ = LoadPreview(record);
                 // A load that has begun shows its spinner; the caller assigns what this returns.
                 if (_loadingPreview == record.Id.ToString()) return PreviewBody();
             }
-            content = notSet;
+            content = placeholder;
         }
         grid.Children.Add(new Border
         {

@@ -174,15 +174,15 @@ internal sealed class PlacePage : IDisposable
     private void MoveTo(PointerRoutedEventArgs e, bool commit = false)
     {
         var point = e.GetCurrentPoint(_overlay).Position;
-        var fromLeft = Scale();
+        var pixelsPerPoint = Scale();
         // Scale is zero while the box width is zero, and the divisions below would then yield
         // infinity.
-        if (fromLeft <= 0) return;
+        if (pixelsPerPoint <= 0) return;
         var stamp = _model.PendingStamp ?? StampMetrics.Sized(0, 0, 320);
-        var pdfX = _box.X + point.X / fromLeft;
+        var pdfX = _box.X + point.X / pixelsPerPoint;
         // In Move mode the pointer becomes the stamp's centre, so a drag starting away from the
         // centre makes the stamp jump on the first press.
-        var pdfY = _box.Y + (_pageImage.ActualHeight - point.Y) / fromLeft;
+        var pdfY = _box.Y + (_pageImage.ActualHeight - point.Y) / pixelsPerPoint;
         // Pixel Y grows downward and PDF Y grows upward, so Y is measured up from the image's
         // bottom edge. E.g. with a 612x792 box shown 306 px wide (scale 0.5, height 396), a press
         // at (100, 96) maps to (200, 600) points.

@@ -86,8 +86,8 @@ public static class ShellIntegration
             using var files = capabilities.CreateSubKey("FileAssociations"); files.SetValue(".pdf", ProgId);
             using var urls = capabilities.CreateSubKey("UrlAssociations"); urls.SetValue("welvelio", "WelveLio.Url");
         }
-        using (var cap = Registry.CurrentUser.CreateSubKey(@"Software\RegisteredApplications"))
-            cap.SetValue("WelveLio", @"Software\WelveLio\Capabilities");
+        using (var registeredApps = Registry.CurrentUser.CreateSubKey(@"Software\RegisteredApplications"))
+            registeredApps.SetValue("WelveLio", @"Software\WelveLio\Capabilities");
 
         using (var url = Registry.CurrentUser.CreateSubKey(@"Software\Classes\WelveLio.Url"))
         {

@@ -107,10 +107,10 @@ internal static class StampChip
 
         // Hit testing is off for the mark stack, so it never catches input meant for the columns
         // drawn over it.
-        var txt = new StackPanel { Spacing = 1.2 * s, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false };
-        txt.Children.Add(glyph);
+        var markStack = new StackPanel { Spacing = 1.2 * s, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false };
+        markStack.Children.Add(glyph);
         // The address sits under the mark, behind the signing block.
-        txt.Children.Add(new TextBlock { Text = "stamp.example", FontSize = Math.Max(7.5, 8.5 * s), Foreground = Brandkit.Brush(Pink), HorizontalAlignment = HorizontalAlignment.Center });
+        markStack.Children.Add(new TextBlock { Text = "stamp.example", FontSize = Math.Max(7.5, 8.5 * s), Foreground = Brandkit.Brush(Pink), HorizontalAlignment = HorizontalAlignment.Center });
 
         var nameBlock = new TextBlock
         {
@@ -150,7 +150,7 @@ internal static class StampChip
         var block = new Grid { Padding = new Thickness(8 * s, 4 * s, 8 * s, 4 * s) };
         // Both children share the single cell of this grid. The mark is added first so it draws
         // underneath, and the columns added after it cover it.
-        block.Children.Add(txt);
+        block.Children.Add(markStack);
         block.Children.Add(columns);
         return Sheet(block, Colors.White);
     }
@@ -267,14 +267,14 @@ internal static class StampChip
     private static Border Notary(string name, StampMeta meta, double s)
     {
         var ink = Windows.UI.Color.FromArgb(0xFF, 0x1C, 0x29, 0x3D);
-        // The outer ring's thickness has a floor of 1.6. The ring's margin of d/2 keeps its stroke
+        // The outer ring's thickness has a floor of 1.6. The ring's margin of ringStroke/2 keeps its stroke
         // within the 50*s box.
-        var d = Math.Max(1.6, 3 * s);
+        var ringStroke = Math.Max(1.6, 3 * s);
 
         // A notary embosser: concentric rings and a check — the mark with no text
         // in it, so what follows it reads as the certificate.
         var ring = new Grid { Width = 50 * s, Height = 50 * s, VerticalAlignment = VerticalAlignment.Center };
-        ring.Children.Add(new Ellipse { Stroke = Brandkit.Brush(ink), StrokeThickness = d, Margin = new Thickness(d / 2) });
+        ring.Children.Add(new Ellipse { Stroke = Brandkit.Brush(ink), StrokeThickness = ringStroke, Margin = new Thickness(ringStroke / 2) });
         ring.Children.Add(new Ellipse { Stroke = Brandkit.Brush(ink), StrokeThickness = Math.Max(0.7, 1 * s), Margin = new Thickness(5 * s) });
         ring.Children.Add(new TextBlock { Text = "✓", FontSize = 18 * s, FontWeight = FontWeights.Bold, Foreground = Brandkit.Brush(ink), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center });
 

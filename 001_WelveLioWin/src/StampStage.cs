@@ -60,15 +60,15 @@ internal static class StampStage
             Opacity = 0.55,
         };
 
-        var g = new Grid { HorizontalAlignment = HorizontalAlignment.Center };
+        var layers = new Grid { HorizontalAlignment = HorizontalAlignment.Center };
         // Added before the chip so the shadow paints underneath it.
-        g.Children.Add(shadow);
-        g.Children.Add(chip);
+        layers.Children.Add(shadow);
+        layers.Children.Add(chip);
 
         // A wide desk stretches and is at least 420 wide; otherwise it hugs the chip.
         var desk = new Border
         {
-            Child = g,
+            Child = layers,
             HorizontalAlignment = wide ? HorizontalAlignment.Stretch : HorizontalAlignment.Center,
             MinWidth = wide ? 420 : 0,
             Padding = wide ? new Thickness(28, 26, 28, 28) : new Thickness(16, 20, 16, 22),
