@@ -41,7 +41,7 @@ public static class CeiContactSession
                 {
                     // The connection is disposed on every path, so the chosen reader is released
                     // before the caller reconnects to it.
-                    using var card = Pcsc.Connect(reader, direct: false);
+                    using var card = Pcsc.Connect(reader, exclusive: false);
                     if (card is null) continue;
                     var atr = card.Atr();
                     if (CeiIdentityMap.LooksLikeCeiReader(reader, atr))
@@ -62,7 +62,7 @@ public static class CeiContactSession
         if (pin.Length != 4)
             throw new TokenException(TokenErrorKind.PinRequired, L10n.Get("card_pin"));
         var reader = FirstPresentReader() ?? throw TokenException.NotFound();
-        using var card = Pcsc.Connect(reader, direct: false)
+        using var card = Pcsc.Connect(reader, exclusive: false)
             ?? throw TokenException.NotFound();
         SignLog.Line("[cei] contact identity read start");
         SignLog.Line($"[cei] slot \"{reader}\" ATR {(card.Atr() is { Length: > 0 } atr ? Convert.ToHexString(atr) : "(none)")}");
@@ -106,7 +106,7 @@ public static class CeiContactSession
         lock (Pcsc.Gate)
         {
             var reader = FirstPresentReader() ?? throw TokenException.NotFound();
-            using var card = Pcsc.Connect(reader, direct: false) ?? throw TokenException.NotFound();
+            using var card = Pcsc.Connect(reader, exclusive: false) ?? throw TokenException.NotFound();
             SignLog.Line($"[cei] contact certificate read on \"{reader}\"");
             PrepareGenPki(card);
             return ReadSigningCertificate(card);
@@ -122,7 +122,7 @@ public static class CeiContactSession
         lock (Pcsc.Gate)
         {
             var reader = FirstPresentReader() ?? throw TokenException.NotFound();
-            using var card = Pcsc.Connect(reader, direct: false) ?? throw TokenException.NotFound();
+            using var card = Pcsc.Connect(reader, exclusive: false) ?? throw TokenException.NotFound();
             SignLog.Line($"[cei] contact sign on \"{reader}\"");
             PrepareGenPki(card);
             // The certificate is read under GenPKI before VERIFY, both to name the holder and to check
@@ -234,14 +234,14 @@ public static class CeiContactSession
 
     private static byte[] ComputeSignature(Pcsc.Card card, byte[] digest, byte[] certificate)
     {
-        const byte usage = 0x8E;
-        // MSE SET for digital signature selects the card's key reference and usage 8E.
+        const byte keyRef = 0x8E;
+        // MSE SET for digital signature selects the card's key reference 8E.
         var set = Tlv(0x80, [0xFF, 0x20, 0x08, 0x00])
-                   .Concat(Tlv(0x84, [usage])).ToArray();
-        var set_ = card.Send(0x22, 0x41, 0xA4, set);
-        if (!set_.Ok)
+                   .Concat(Tlv(0x84, [keyRef])).ToArray();
+        var mse = card.Send(0x22, 0x41, 0xA4, set);
+        if (!mse.Ok)
             throw new TokenException(TokenErrorKind.SigningFailed,
-                $"The card rejected the signing key (SW {set_.Sw:X4}).");
+                $"The card rejected the signing key (SW {mse.Sw:X4}).");
 
         // Internal authenticate over the bare hash first. If the card hands back
         // nothing, set the PSO signing environment and compute the signature over
@@ -250,7 +250,7 @@ public static class CeiContactSession
         // The fallback runs when the card fails INTERNAL AUTHENTICATE or answers it with no data.
         if (!raw.Ok || raw.Data.Length == 0)
         {
-            var wrapped = Tlv(0x80, [0x54]).Concat(Tlv(0x84, [usage])).ToArray();
+            var wrapped = Tlv(0x80, [0x54]).Concat(Tlv(0x84, [keyRef])).ToArray();
             if (card.Send(0x22, 0x41, 0xB6, wrapped).Ok)
             {
                 // A SHA-384 digest is already 48 bytes, so it goes in unchanged. A shorter digest

@@ -63,13 +63,13 @@ public static class Pcsc
     /// Powers a reader up and returns the card behind it, or null if the reader is empty or busy.
     /// Disposing the result powers it down and releases the context.
     /// </summary>
-    public static Card? Connect(string reader, bool direct = false)
+    public static Card? Connect(string reader, bool exclusive = false)
     {
         if (SCardEstablishContext(ScardScopeUser, 0, 0, out var ctx) != ScardSSuccess) return null;
         // Receives the protocol the card actually negotiated.
         var protocol = 0;
         // T=0 or T=1, never RAW.
-        var share = direct ? ScardShareExclusive : ScardShareShared;
+        var share = exclusive ? ScardShareExclusive : ScardShareShared;
         if (SCardConnect(ctx, reader, share, ScardProtocolT0 | ScardProtocolT1, out var card, ref protocol) != ScardSSuccess)
         {
             // No Card owns the context yet, so it is released here.
@@ -145,8 +145,8 @@ public static class Pcsc
                 list.AddRange(data);
             }
             // Under T=0 a command that carries data is sent without its Le byte.
-            var withData = t0 && data != null && data.Length > 0 && le.HasValue;
-            if (le.HasValue && !withData) list.Add((byte)le.Value);
+            var omitLe = t0 && data != null && data.Length > 0 && le.HasValue;
+            if (le.HasValue && !omitLe) list.Add((byte)le.Value);
             return list.ToArray();
         }
 
@@ -190,7 +190,7 @@ public static class Pcsc
                 throw new TokenException(TokenErrorKind.Io, $"The card did not answer INS {ins:X2}.");
             // The status word is always the last two bytes of the answer.
             var sw = (ushort)((recv[n - 2] << 8) | recv[n - 1]);
-            var data1 = recv[..(n - 2)];
+            var payload = recv[..(n - 2)];
 
             // SW 61xx: the card has more bytes ready; fetch them with GET RESPONSE and append them.
             if (GetResponseLe(sw) is { } more)
@@ -198,22 +198,22 @@ public static class Pcsc
                 // Recursive, so a further 61xx keeps chaining; the final status word is the last
                 // part's.
                 var rest = Send(0xC0, 0, 0, null, more);
-                var data2 = new byte[data1.Length + rest.Data.Length];
-                data1.CopyTo(data2, 0);
-                rest.Data.CopyTo(data2, data1.Length);
-                return new(rest.Sw, data2);
+                var combined = new byte[payload.Length + rest.Data.Length];
+                payload.CopyTo(combined, 0);
+                rest.Data.CopyTo(combined, payload.Length);
+                return new(rest.Sw, combined);
             }
 
             // T=0 with data: the Le was not sent, so an empty 90 00 may still owe the body.
             if (isT0 && data != null && data.Length > 0 && expectedLength is { } want)
-                if (sw == 0x9000 && data1.Length == 0 && want > 0)
+                if (sw == 0x9000 && payload.Length == 0 && want > 0)
                 {
                     // If this answer has no body, the original empty 90 00 is returned instead.
                     var reply = Send(0xC0, 0, 0, null, want);
                     if (reply.Data.Length != 0)
                         return reply;
                 }
-            return new(sw, data1);
+            return new(sw, payload);
         }
 
         public void Dispose()

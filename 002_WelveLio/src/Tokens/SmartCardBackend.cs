@@ -35,7 +35,7 @@ public sealed class SmartCardBackend : ITokenBackend
                 {
                     try
                     {
-                        using var card = Pcsc.Connect(slot, direct: false);
+                        using var card = Pcsc.Connect(slot, exclusive: false);
                         if (card == null) continue;
                         var atr = card.Atr();
                         // Contact CEI cards are skipped without a placeholder because another
@@ -75,7 +75,7 @@ public sealed class SmartCardBackend : ITokenBackend
                     if (!identity.Id.StartsWith("smartcard." + slot + ".", StringComparison.Ordinal)) continue;
                     try
                     {
-                        using var card = Pcsc.Connect(slot, direct: false);
+                        using var card = Pcsc.Connect(slot, exclusive: false);
                         if (card == null) continue;
                         var atr = card.Atr();
                         if (CeiIdentityMap.MatchesContactAtr(atr) || IsUnsupportedJava(atr)) continue;
@@ -111,8 +111,8 @@ public sealed class SmartCardBackend : ITokenBackend
                 foreach (var slot in Pcsc.ListReaders())
                 {
                     if (!identity.Id.StartsWith("smartcard." + slot + ".", StringComparison.Ordinal)) continue;
-                    // A direct connection is tried first, then a shared one.
-                    using var card = Pcsc.Connect(slot, direct: true) ?? Pcsc.Connect(slot, direct: false);
+                    // An exclusive connection is tried first, then a shared one.
+                    using var card = Pcsc.Connect(slot, exclusive: true) ?? Pcsc.Connect(slot, exclusive: false);
                     if (card == null) continue;
                     var atr = card.Atr();
                     if (CeiIdentityMap.MatchesContactAtr(atr)) continue;   // contact CEI, not contactless
@@ -124,7 +124,7 @@ public sealed class SmartCardBackend : ITokenBackend
                     // the Windows CNG fallback.
                     var profile = LoadProfile(card, slot, Hex(atr), atr);
 
-                    VerifyPin(card, 0x11, pinBlock);
+                    VerifyPin(card, UserPinRef, pinBlock);
                     try
                     {
                         byte[] sig;
@@ -132,12 +132,12 @@ public sealed class SmartCardBackend : ITokenBackend
                         {
                             // The signature PIN may follow only when the chosen key map record
                             // names 0x83.
-                            sig = ComputeSignature(card, digest, signedAttrsSet, profile, allowSignaturePin: profile.PinRef == 0x83);
+                            sig = ComputeSignature(card, digest, signedAttrsSet, profile, allowSignaturePin: profile.PinRef == SignaturePinRef);
                         }
                         catch (SignaturePinNeeded)
                         {
                             SignLog.Line("[smartcard] user PIN left the signing key locked; trying the signature PIN once");
-                            VerifyPin(card, 0x83, pinBlock);
+                            VerifyPin(card, SignaturePinRef, pinBlock);
                             // The second attempt disallows the signature PIN, so it is tried at
                             // most once.
                             sig = ComputeSignature(card, digest, signedAttrsSet, profile, allowSignaturePin: false);
@@ -258,7 +258,7 @@ public sealed class SmartCardBackend : ITokenBackend
 
     private static byte PinReference(IdPrimeSigning.KeyMapRecord? record)
     {
-        return record == null ? (byte)0x11 : IdPrimeSigning.PinRefFor(record.Value.PinIndex);
+        return record == null ? UserPinRef : IdPrimeSigning.PinRefFor(record.Value.PinIndex);
     }
 
     private readonly record struct IndexEntry(ushort FileId, int Length, string Name, string Directory, int? CertId)
@@ -544,7 +544,7 @@ public sealed class SmartCardBackend : ITokenBackend
     {
         var candidates = IdPrimeSigning.CandidateKeyRefs(profile.CertId, profile.KeyRef, profile.MapKeys, profile.IdPrime940);
         var le = CandidateLengths(profile.ModulusBytes);
-        var hashTemplates = IdPrimeSigning.HashTemplate(digest);
+        var hashTemplate = IdPrimeSigning.HashTemplate(digest);
         var digestInfo = IdPrimeSigning.Sha256DigestInfo(digest);
 
         SignLog.Line($"[smartcard] {card.ProtocolName} cert={profile.CertId} mapped={profile.KeyRef?.ToString("X2") ?? "-"} 940={profile.IdPrime940} keys {string.Join(",", candidates.Select(k => k.ToString("X2")))} Le {string.Join(",", le)}");
@@ -563,11 +563,11 @@ public sealed class SmartCardBackend : ITokenBackend
                 // PSO CDS over the hash the card now holds.
                 foreach (int? hashLe in new int?[] { null, 32 })
                 {
-                    var pack = card.Send(0x2A, 0x90, 0xA0, hashTemplates, hashLe);
-                    if (!pack.Ok) { last = $"PSO HASH key {keyRef:X2} {description} SW {pack.Sw:X4}"; continue; }
-                    if (pack.Data.Length == 0) SignLog.Line($"[smartcard] PSO HASH key {keyRef:X2} {description} accepted, no echo");
-                    else if (IdPrimeSigning.EchoLooksLikeDigest(pack.Data, digest)) SignLog.Line($"[smartcard] PSO HASH key {keyRef:X2} {description} echo {pack.Data.Length} bytes");
-                    else SignLog.Line($"[smartcard] PSO HASH key {keyRef:X2} {description} echo {Convert.ToHexString(pack.Data)} (continuing)");
+                    var psoHash = card.Send(0x2A, 0x90, 0xA0, hashTemplate, hashLe);
+                    if (!psoHash.Ok) { last = $"PSO HASH key {keyRef:X2} {description} SW {psoHash.Sw:X4}"; continue; }
+                    if (psoHash.Data.Length == 0) SignLog.Line($"[smartcard] PSO HASH key {keyRef:X2} {description} accepted, no echo");
+                    else if (IdPrimeSigning.EchoLooksLikeDigest(psoHash.Data, digest)) SignLog.Line($"[smartcard] PSO HASH key {keyRef:X2} {description} echo {psoHash.Data.Length} bytes");
+                    else SignLog.Line($"[smartcard] PSO HASH key {keyRef:X2} {description} echo {Convert.ToHexString(psoHash.Data)} (continuing)");
 
                     // The echo check only logs. Signing proceeds even when the echo does not match
                     // the digest.
