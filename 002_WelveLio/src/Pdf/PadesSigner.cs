@@ -88,11 +88,11 @@ public static class PadesSigner
         var certDer = await backend.CertificateAsync(request.Identity);
         var holderName = certDer is not null ? CeiHolder.DisplayName(CeiHolder.CommonName(certDer) ?? request.Identity.CommonName) : request.Identity.CommonName;
         // CAdES is declared only when the certificate is known before signing.
-        var mode = certDer is not null ? "ETSI.CAdES.detached" : "adbe.pkcs7.detached";
+        var subFilter = certDer is not null ? "ETSI.CAdES.detached" : "adbe.pkcs7.detached";
 
         var sig = new StringBuilder("<<\n");
         sig.Append("/Type /Sig\n/Filter /Adobe.PPKLite\n");
-        sig.Append(CultureInfo.InvariantCulture, $"/SubFilter /{mode}\n");
+        sig.Append(CultureInfo.InvariantCulture, $"/SubFilter /{subFilter}\n");
         sig.Append(CultureInfo.InvariantCulture, $"/ByteRange {byteRangeLiteral}\n");
         sig.Append(CultureInfo.InvariantCulture, $"/Contents <{contentsLiteral}>\n");
         sig.Append(CultureInfo.InvariantCulture, $"/M (D:{PdfDate()})\n");
@@ -479,7 +479,7 @@ public static class PadesSigner
         }
         var dict = $"<< /Type /XRef /Size {size} /W [1 4 1] /Index [{XRefIndexLiteral(grouped)}]";
         dict += $" /Root {root.Pdf} /Prev {prev}";
-        if (info is { } info2) dict += " /Info " + info2.Pdf;
+        if (info is { } infoRef) dict += " /Info " + infoRef.Pdf;
         var id = FileIdHex();
         // The first ID element of the original file is kept and only the second element is
         // replaced.
@@ -535,7 +535,7 @@ public static class PadesSigner
         // edges, and each slot moves it up 100. For example, slot 2 on 612 wide gives x 264, y
         // 228.
         var box = PdfReader.PageBox(data, pageIndex) ?? (0, 0, 612, 792);
-        return new StampRect(box.X + box.Width - 320 - 28, box.Y + 28 + slot * 100, 320, 92);
+        return new StampRect(box.X + box.Width - StampMetrics.Width - 28, box.Y + 28 + slot * 100, StampMetrics.Width, StampMetrics.Height);
     }
 
     private static string OutputPath(string source, string suffix)

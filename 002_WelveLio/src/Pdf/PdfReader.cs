@@ -62,8 +62,8 @@ public sealed class PdfReader
 
     public List<PdfRef> PageRefs()
     {
-        var rootDict = Dict(CurrentTrailer.Root);
-        var pagesRef = rootDict.Ref("Pages");
+        var catalog = Dict(CurrentTrailer.Root);
+        var pagesRef = catalog.Ref("Pages");
         if (pagesRef is null) throw new PdfSignException("Catalog is missing /Pages.");
         return CollectPages(pagesRef.Value);
     }
@@ -72,11 +72,11 @@ public sealed class PdfReader
 
     private List<PdfRef> CollectPages(PdfRef rf, HashSet<int> ancestors)
     {
-        var rootDict = Dict(rf);
-        if (rootDict.Name("Type") == "Page") return [rf];
+        var pageNode = Dict(rf);
+        if (pageNode.Name("Type") == "Page") return [rf];
         if (!ancestors.Add(rf.Number)) throw new PdfSignException($"Page tree node {rf.Number} contains itself.");
         var pages = new List<PdfRef>();
-        foreach (var kid in rootDict.Refs("Kids")) pages.AddRange(CollectPages(kid, ancestors));
+        foreach (var kid in pageNode.Refs("Kids")) pages.AddRange(CollectPages(kid, ancestors));
         ancestors.Remove(rf.Number);
         return pages;
     }
@@ -156,8 +156,8 @@ public sealed class PdfReader
                 int? generation = scanner.ScanInt();
                 if (entryOffset is null || generation is null) break;
                 scanner.SkipWhitespaceAndComments();
-                string flag = scanner.ScanNameLike();
-                if (flag == "n")
+                string entryType = scanner.ScanNameLike();
+                if (entryType == "n")
                 {
                     locations[first.Value + i] = new PdfReader.Location(PdfReader.LocationKind.Offset, entryOffset.Value, generation.Value);
                 }
@@ -276,7 +276,7 @@ public sealed class PdfReader
         var direct = dict.Int("Length");
         if (direct is int length) return length;
         var indirect = dict.Ref("Length");
-        if (indirect is PdfRef methodRef && Object(methodRef).IntValue is int resolved) return resolved;
+        if (indirect is PdfRef lengthRef && Object(lengthRef).IntValue is int resolved) return resolved;
         throw new PdfSignException("Stream is missing /Length.");
     }
     private PdfObject ReadCompressed(int streamNumber, int index)

@@ -256,7 +256,7 @@ public struct PdfScanner(byte[] data, int index)
     {
         Index++;
         int depth = 1;
-        var out_ = new List<byte>();
+        var stringBytes = new List<byte>();
         while (Index < _data.Length && depth > 0)
         {
             byte b = _data[Index++];
@@ -266,10 +266,10 @@ public struct PdfScanner(byte[] data, int index)
                 // A backslash before an end of line continues the string; one to three octal digits
                 // give the byte of that value.
                 if (e is (byte)'\r' or (byte)'\n') { if (e == (byte)'\r' && Index < _data.Length && _data[Index] == (byte)'\n') Index++; continue; }
-                if (e is >= (byte)'0' and <= (byte)'7') { int v = e - '0'; for (int k = 0; k < 2 && Index < _data.Length && _data[Index] is >= (byte)'0' and <= (byte)'7'; k++) v = v * 8 + _data[Index++] - '0'; out_.Add((byte)v); continue; }
+                if (e is >= (byte)'0' and <= (byte)'7') { int v = e - '0'; for (int k = 0; k < 2 && Index < _data.Length && _data[Index] is >= (byte)'0' and <= (byte)'7'; k++) v = v * 8 + _data[Index++] - '0'; stringBytes.Add((byte)v); continue; }
                 // Other escapes than n, r, t, b and f keep the escaped byte, so \( and \\ add a
                 // literal '(' or '\'.
-                out_.Add(e switch { (byte)'n' => (byte)'\n', (byte)'r' => (byte)'\r', (byte)'t' => (byte)'\t', (byte)'b' => 8, (byte)'f' => 12, var x => x });
+                stringBytes.Add(e switch { (byte)'n' => (byte)'\n', (byte)'r' => (byte)'\r', (byte)'t' => (byte)'\t', (byte)'b' => 8, (byte)'f' => 12, var x => x });
                 continue;
             }
             // Unescaped parentheses nest, so "(a(b)c)" yields "a(b)c".
@@ -285,12 +285,12 @@ public struct PdfScanner(byte[] data, int index)
                     break;
                 }
             }
-            out_.Add(b);
+            stringBytes.Add(b);
         }
         // A byte order mark makes it UTF-16BE text; other bytes map one to one (PDFDocEncoding is
         // Latin-1 for the letters), so binary strings keep their bytes.
-        if (out_ is [0xFE, 0xFF, ..]) return Encoding.BigEndianUnicode.GetString(out_.ToArray(), 2, out_.Count - 2);
-        return Encoding.Latin1.GetString(out_.ToArray());
+        if (stringBytes is [0xFE, 0xFF, ..]) return Encoding.BigEndianUnicode.GetString(stringBytes.ToArray(), 2, stringBytes.Count - 2);
+        return Encoding.Latin1.GetString(stringBytes.ToArray());
     }
 
     private byte[] ScanHexString()
@@ -324,8 +324,8 @@ public struct PdfScanner(byte[] data, int index)
         int start = Index;
         // Looks ahead for "num gen R". If "R" does not follow, Index returns to just after the
         // first token, so "12 0 obj" yields 12 and leaves "0 obj".
-        var num1 = ScanNumberToken() ?? throw new PdfSignException("Expected a PDF number.");
-        int p2 = Index;
+        var numberText = ScanNumberToken() ?? throw new PdfSignException("Expected a PDF number.");
+        int afterNumber = Index;
         SkipWhitespaceAndComments();
         int save = Index;
         if (ScanInt() is int gen)
@@ -334,18 +334,18 @@ public struct PdfScanner(byte[] data, int index)
             if (Index < _data.Length && _data[Index] == (byte)'R')
             {
                 Index++;
-                int.TryParse(num1, NumberStyles.Integer, CultureInfo.InvariantCulture, out int n);
+                int.TryParse(numberText, NumberStyles.Integer, CultureInfo.InvariantCulture, out int n);
                 return new PdfRefObj(new PdfRef(n, gen));
             }
             Index = save;
         }
-        Index = p2;
+        Index = afterNumber;
         // "1.2.3" parses as neither real nor int and throws.
-        if (num1.Contains('.') && double.TryParse(num1, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+        if (numberText.Contains('.') && double.TryParse(numberText, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
         {
-            return new PdfReal(num1);
+            return new PdfReal(numberText);
         }
-        if (int.TryParse(num1, NumberStyles.Integer, CultureInfo.InvariantCulture, out int v))
+        if (int.TryParse(numberText, NumberStyles.Integer, CultureInfo.InvariantCulture, out int v))
         {
             return new PdfInt(v);
         }

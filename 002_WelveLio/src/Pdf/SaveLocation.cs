@@ -77,23 +77,23 @@ public static class SaveLocation
     public static string SignedPath(string source, string suffix, string folder)
     {
         var stem = Path.GetFileNameWithoutExtension(source);
-        var archived = StripCounter(stem);
+        var unnumbered = StripCounter(stem);
 
         // The suffix test runs on the counter-stripped stem. With suffix " Signed", "report Signed
         // (3).pdf" counts as already signed and leads to "report Signed (1).pdf" and onwards.
-        if (string.IsNullOrEmpty(suffix) || !archived.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
+        if (string.IsNullOrEmpty(suffix) || !unnumbered.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
             return Path.Combine(folder, stem + suffix + ".pdf");
 
         var original = Path.GetFullPath(source);
         for (var n = 1; n <= 999; n++)
         {
-            var candidate = Path.Combine(folder, $"{archived} ({n}).pdf");
+            var candidate = Path.Combine(folder, $"{unnumbered} ({n}).pdf");
             // The source itself is never a candidate — even if it already carries a counter.
             if (string.Equals(Path.GetFullPath(candidate), original, StringComparison.OrdinalIgnoreCase)) continue;
             if (!File.Exists(candidate)) return candidate;
         }
 
-        return Path.Combine(folder, archived + "-" + Guid.NewGuid().ToString("N")[..6] + ".pdf");
+        return Path.Combine(folder, unnumbered + "-" + Guid.NewGuid().ToString("N")[..6] + ".pdf");
     }
 
     /// <summary>

@@ -29,10 +29,10 @@ public static class ValidationTail
         var newer = new PdfReader(data);
         // Sections are taken newest first, so the leading run starting at or past signedEnd is the
         // appended part. There must be at least one, and not every section may qualify.
-        var newEntries = newer.Sections.TakeWhile(s => s.StartXRef >= signedEnd).ToList();
-        if (newEntries.Count == 0 || newEntries.Count == newer.Sections.Count) return false;
-        if (newEntries.Any(s => s.Freed.Count > 0 || s.Hybrid || s.Trailer.Encrypted)) return false;
-        var prev = newEntries[^1].Trailer.Prev;
+        var appendedSections = newer.Sections.TakeWhile(s => s.StartXRef >= signedEnd).ToList();
+        if (appendedSections.Count == 0 || appendedSections.Count == newer.Sections.Count) return false;
+        if (appendedSections.Any(s => s.Freed.Count > 0 || s.Hybrid || s.Trailer.Encrypted)) return false;
+        var prev = appendedSections[^1].Trailer.Prev;
         // The oldest appended section must chain back into the signed bytes, to exactly the newest
         // xref of the signed revision, leaving no gap.
         if (prev is not int prevStart || prevStart >= signedEnd) return false;
@@ -45,14 +45,14 @@ public static class ValidationTail
         // must match the signed version canonically.
         if (root.Number != priorRoot.Number) return false;
         var old = signed.Dict(priorRoot);
-        if (newer.Object(root) is not PdfDict prevCatalog || !SameExceptValidation(old, prevCatalog)) return false;
-        var roles = Reachable(newer, prevCatalog);
+        if (newer.Object(root) is not PdfDict newCatalog || !SameExceptValidation(old, newCatalog)) return false;
+        var roles = Reachable(newer, newCatalog);
         var allowed = new HashSet<int>();
         if (newer.CurrentTrailer.Info is { } info) allowed.Add(info.Number);
         // The newest revision is already covered by newer. Each earlier appended revision, cut
         // after its first %%EOF, adds roles for DSS objects it reached. TryAdd keeps the newest
         // role.
-        foreach (var section in newEntries.Skip(1))
+        foreach (var section in appendedSections.Skip(1))
         {
             var rev = Revision(data, section.StartXRef);
             if (rev <= 0) return false;
@@ -68,16 +68,16 @@ public static class ValidationTail
         try { prevRoles = Reachable(signed, old); }
         catch { prevRoles = new Dictionary<int, Role>(); }
         var prevInfo = signed.CurrentTrailer.Info?.Number;
-        var prevEntries = new Dictionary<int, (bool Free, int Id)>();
-        foreach (var s in newEntries)
-            foreach (var (num, free, id) in s.Entries) prevEntries.TryAdd(num, (free, id));
-        foreach (var (number, (free, id)) in prevEntries)
+        var appendedEntries = new Dictionary<int, (bool Compressed, int OffsetOrStream)>();
+        foreach (var s in appendedSections)
+            foreach (var (num, compressed, offsetOrStream) in s.Entries) appendedEntries.TryAdd(num, (compressed, offsetOrStream));
+        foreach (var (number, (compressed, offsetOrStream)) in appendedEntries)
         {
-            if (free)
+            if (compressed)
             {
-                if (!prevEntries.TryGetValue(id, out var again) || again.Free) return false;
+                if (!appendedEntries.TryGetValue(offsetOrStream, out var objectStream) || objectStream.Compressed) return false;
             }
-            else if (id < signedEnd) return false;
+            else if (offsetOrStream < signedEnd) return false;
             if (number == root.Number) continue;
             var obj = newer.Object(new PdfRef(number, 0));
             // A signed object may be redefined only if it was Info, part of the old DSS, or an
