@@ -278,11 +278,11 @@ public partial class App : Application
         }
         try
         {
-            var act = AppInstance.GetCurrent().GetActivatedEventArgs();
+            var activatedArgs = AppInstance.GetCurrent().GetActivatedEventArgs();
             // Only a protocol activation is consulted; a file activation carries no contract.
-            if (act is not null && act.Kind == ExtendedActivationKind.Protocol &&
-                act.Data is Windows.ApplicationModel.Activation.IProtocolActivatedEventArgs pp && pp.Uri is not null)
-                return Envelope.ContractLink.Parse(pp.Uri.OriginalString);
+            if (activatedArgs is not null && activatedArgs.Kind == ExtendedActivationKind.Protocol &&
+                activatedArgs.Data is Windows.ApplicationModel.Activation.IProtocolActivatedEventArgs protocolArgs && protocolArgs.Uri is not null)
+                return Envelope.ContractLink.Parse(protocolArgs.Uri.OriginalString);
         }
         catch { }
         return null;
@@ -298,12 +298,12 @@ public partial class App : Application
         if (activation is null) yield break;
 
         if (activation.Kind == ExtendedActivationKind.Protocol &&
-            activation.Data is Windows.ApplicationModel.Activation.IProtocolActivatedEventArgs pp &&
-            pp.Uri is not null)
+            activation.Data is Windows.ApplicationModel.Activation.IProtocolActivatedEventArgs protocolArgs &&
+            protocolArgs.Uri is not null)
         {
             // This goes through LaunchPdfs, so the welvelio: parsing and the existence check are
             // the same as on the command line.
-            foreach (var p in LaunchPdfs(new[] { pp.Uri.ToString() })) yield return p;
+            foreach (var p in LaunchPdfs(new[] { protocolArgs.Uri.ToString() })) yield return p;
             yield break;
         }
         if (activation.Kind == ExtendedActivationKind.File &&

@@ -148,16 +148,16 @@ public sealed class AppModel
                 // A batch never asks about collisions. An existing output always gets a keep-both
                 // name.
                 if (File.Exists(dest)) dest = SaveLocation.KeepingBoth(dest);
-                var r = await PadesSigner.SignAsync(new SignRequest(item.Working, mode, identity, Pin,
+                var signedPath = await PadesSigner.SignAsync(new SignRequest(item.Working, mode, identity, Pin,
                     Settings.Meta, Settings.SafeSuffix, Settings.Theme, dest,
                     TimestampPolicy.AttemptQualified), backend);
-                SignedFileCheck.Require(r);
-                var existing = ExistingSignatures.Scan(r);
-                History.Add(r, identity.CommonName, existing.Count, true);
+                SignedFileCheck.Require(signedPath);
+                var existing = ExistingSignatures.Scan(signedPath);
+                History.Add(signedPath, identity.CommonName, existing.Count, true);
                 // Filing happens before the row is marked Signed, so an exception here puts the
                 // row into Failed.
-                if (Settings.AutoFileSigned) await Vault.FileAsync(r);
-                item.SignedPath = r; item.State = BatchState.Signed;
+                if (Settings.AutoFileSigned) await Vault.FileAsync(signedPath);
+                item.SignedPath = signedPath; item.State = BatchState.Signed;
                 // The position is 1-based, for example "batch signed 3/12".
                 SignLog.Line($"batch signed {BatchItems.IndexOf(item) + 1}/{BatchItems.Count}");
             }
@@ -664,12 +664,12 @@ public sealed class AppModel
             var box = PdfReader.PageBox(bytes, last) ?? (0, 0, 612, 792);
             // On a 612-wide page at x 0, x is 612 − 320 − 28 = 264, and y is 28 above the bottom
             // edge.
-            SetPlacement(last, new StampRect(box.Item1 + box.Item3 - 320.0 - 28.0, box.Item2 + 28, 320, 92));
+            SetPlacement(last, new StampRect(box.X + box.Width - StampMetrics.Width - 28.0, box.Y + 28, StampMetrics.Width, StampMetrics.Height));
         }
         catch
         {
             // This fallback matches the default for a 612-wide page, but on page 0.
-            SetPlacement(0, new StampRect(264, 28, 320, 92));
+            SetPlacement(0, new StampRect(264, 28, StampMetrics.Width, StampMetrics.Height));
         }
     }
 

@@ -341,9 +341,9 @@ internal sealed class PlacePage : IDisposable
         _size = new Slider
         {
             Minimum = StampMetrics.MinWidth,
-            Maximum = 520,
+            Maximum = StampMetrics.MaxWidth,
             StepFrequency = 5,
-            Value = Math.Clamp(_model.PendingStamp?.Width ?? StampMetrics.Width, StampMetrics.MinWidth, 520),
+            Value = Math.Clamp(_model.PendingStamp?.Width ?? StampMetrics.Width, StampMetrics.MinWidth, StampMetrics.MaxWidth),
         };
         _size.ValueChanged += SizeChanged;
         sizing.Children.Add(_size);
@@ -375,7 +375,7 @@ internal sealed class PlacePage : IDisposable
         if (_model.PendingStamp is not { } stamp) return;
         if (Math.Abs(stamp.Width - e.NewValue) < 1) return;
         var resized = StampMetrics.Sized(stamp.X + (stamp.Width - e.NewValue) / 2,
-            stamp.Y + (stamp.Height - e.NewValue / 3.4782608695652173) / 2, e.NewValue);
+            stamp.Y + (stamp.Height - e.NewValue / StampMetrics.Aspect) / 2, e.NewValue);
         _model.SetPlacement(_model.PendingPage, Clamp(resized, _box));
     }
 }

@@ -690,7 +690,7 @@ internal static class SettingsSheet
         var panel = new StackPanel { Spacing = 14 };
         // The log is read once when the page is built. The byte count and the trace box show that
         // snapshot, while sending reads the log afresh.
-        var honmai = SignLog.Read();
+        var logText = SignLog.Read();
 
         var toggle = new ToggleSwitch
         {
@@ -752,7 +752,7 @@ internal static class SettingsSheet
         meta.Children.Add(MetaLine(L10n.Get("diagnostics_included_version"),
             $"{Brand.Version} ({Brand.Build}) · Windows {AppUpdate.CurrentArch()}"));
         meta.Children.Add(MetaLine(L10n.Get("diagnostics_included_trace"),
-            honmai.Length == 0 ? L10n.Get("diagnostics_empty") : $"{honmai.Length} B"));
+            logText.Length == 0 ? L10n.Get("diagnostics_empty") : $"{logText.Length} B"));
         meta.Children.Add(MetaLine(L10n.Get("diagnostics_included_device"),
             System.Environment.MachineName));
         meta.Children.Add(MetaLine(L10n.Get("diagnostics_included_account"),
@@ -830,7 +830,7 @@ internal static class SettingsSheet
 
         var trace = new TextBox
         {
-            Text = honmai,
+            Text = logText,
             IsReadOnly = true,
             AcceptsReturn = true,
             FontFamily = new FontFamily("Cascadia Mono"),
@@ -846,7 +846,7 @@ internal static class SettingsSheet
         var traceStack = new StackPanel { Spacing = 10 };
         traceStack.Children.Add(new TextBlock { Text = L10n.Get("diagnostics_trace"), FontWeight = FontWeights.SemiBold });
         // The empty note is decided once, from the snapshot taken at build time.
-        if (honmai.Length == 0)
+        if (logText.Length == 0)
             traceStack.Children.Add(new TextBlock { Text = L10n.Get("diagnostics_empty"), Opacity = 0.65 });
         traceStack.Children.Add(trace);
         traceStack.Children.Add(clear);

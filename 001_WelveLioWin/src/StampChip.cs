@@ -27,7 +27,7 @@ internal static class StampChip
         var s = height / 92.0;
         // The width is a fixed multiple of the height, so the aspect never depends on the name or
         // the theme. At height 92 the width is 320.
-        var width = height * 3.4782608695652173;
+        var width = height * StampMetrics.Aspect;
         // A hyphenated name gets a zero-width break point after the hyphen so the
         // wrap can land mid-name instead of pushing past the chip's right edge.
         var display = SoftBreak(string.IsNullOrWhiteSpace(name) ? "WelveLio" : name);

@@ -156,14 +156,14 @@ internal static class UpdateSheet
         stack.Children.Add(now);
         stack.Children.Add(later);
 
-        var card2 = new Border
+        var panel = new Border
         {
             Child = stack, Background = Brandkit.Brush(Brandkit.Paper),
             BorderBrush = new SolidColorBrush(Color.FromArgb(0x5A, 0xB8, 0x8F, 0x42)), BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(28), Padding = new Thickness(36, 32, 36, 28),
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, MaxWidth = 480,
         };
-        layer.Children.Add(card2);
+        layer.Children.Add(panel);
         return layer;
     }
 
