@@ -1,7 +1,7 @@
 namespace WelveLio.Crypto;
 
 /// <summary>
-/// The cloud-wallet holder, for the signing visible text.
+/// The CEI card holder, for the signature's visible text.
 /// <para>The name is remembered once and kept for the signatures that follow.</para>
 /// </summary>
 public static class CeiHolder

@@ -6,11 +6,10 @@ public static class CmsBuilder
 {
     public static PreparedCms Prepare(byte[] documentDigest, DateTime? signingTime = null, byte[]? signingCertificateDer = null)
     {
-        byte[] digest = documentDigest;
-        byte[] attrs = AttributeBody(digest, signingTime ?? DateTime.UtcNow, signingCertificateDer);
+        byte[] attrs = AttributeBody(documentDigest, signingTime ?? DateTime.UtcNow, signingCertificateDer);
         // The token signs the SET-tagged form, and Detached embeds the same body under implicit
         // tag [0], so both must come from one Prepare call.
-        return new PreparedCms(documentDigest, Der.Wrap(0x31, attrs), attrs);
+        return new PreparedCms(documentDigest, Der.Wrap(Der.TSet, attrs), attrs);
     }
     public static byte[] Detached(
         PreparedCms prepared,

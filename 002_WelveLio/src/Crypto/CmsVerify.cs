@@ -309,9 +309,7 @@ namespace WelveLio.Crypto
             }
             digestOid = ReadFirstOid(digestNode.Value.Body) ?? "";
             sigOid = ReadFirstOid(sigAlg.Value.Body) ?? "";
-            signature = value.Value.Tag == DerTags.OctetString
-                        ? value.Value.Body
-                        : value.Value.Body;
+            signature = value.Value.Body;
             // The unsigned attributes may carry an id-aa-signatureTimeStampToken; the first one
             // found is kept and other attributes are skipped.
             if (DerParser.PeekTag(signerReader) is byte s1 && s1 == DerTags.ContextSpecificConstructedTag1)
