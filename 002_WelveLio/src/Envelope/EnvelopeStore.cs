@@ -158,7 +158,7 @@ public sealed class EnvelopeStore
     public async Task<(string Id, string Link)> CreateAsync(Draft draft)
     {
         var token = RequireToken();
-        var account = await EnsureAccountKeyAsync()!;
+        var account = await EnsureAccountKeyAsync();
 
         var original = await File.ReadAllBytesAsync(draft.SourcePath);
         // Fields are numbered from 1 in draft order. The same names go into the metadata, where a
@@ -180,7 +180,7 @@ public sealed class EnvelopeStore
             named.Select(n => new EnvelopeMetadata.Signer(
                 n.s.Id, n.s.Name.Trim(), n.s.Email.Trim().ToLowerInvariant(),
                 draft.Sequential ? n.s.Order : 1, n.Field, n.s.Page,
-                (IReadOnlyList<double>)new[] { n.s.Rect.MinX, n.s.Rect.MinY, n.s.Rect.MaxX, n.s.Rect.MaxY })).ToList());
+                new[] { n.s.Rect.MinX, n.s.Rect.MinY, n.s.Rect.MaxX, n.s.Rect.MaxY })).ToList());
 
         // Emails are trimmed and lower-cased first, so the lookup keys and the metadata agree.
         var publicKeys = await _api.LookupKeysAsync(token, metadata.Signers.Select(s => s.Email));
@@ -225,7 +225,7 @@ public sealed class EnvelopeStore
     public async Task<Opened> OpenAsync(string id, byte[]? linkKey = null)
     {
         var token = RequireToken();
-        var account = await EnsureAccountKeyAsync()!;
+        var account = await EnsureAccountKeyAsync();
         var detail = await _api.DetailAsync(token, id);
         byte[] key;
         // The link key is used only when the server holds no wrap for this account and the caller

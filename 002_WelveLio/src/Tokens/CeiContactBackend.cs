@@ -47,7 +47,7 @@ public sealed class CeiContactBackend : ITokenBackend
             // Until a holder name is known, the identity carries a generic name and a pending
             // status. The last argument is true in that case.
             var name = CeiHolder.Name ?? L10n.Get("token_cei_contact_name");
-            return (IReadOnlyList<SigningIdentity>)new[]
+            return new[]
             {
                 new SigningIdentity(
                     Id, name,
