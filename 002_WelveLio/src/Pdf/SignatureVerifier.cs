@@ -500,9 +500,9 @@ public static class SignatureVerifier
                 // Only the first signer is examined.
                 var first = signedCms.SignerInfos[0];
 
-                // 2. The signature carries a digest of the signed bytes. It must be
-                //    the SHA of bytes we actually extracted — not internal
-                //    consistency, which any signer can fake by editing the octets.
+                // The signature carries a digest of the signed bytes. It must be
+                // the SHA of bytes we actually extracted — not internal
+                // consistency, which any signer can fake by editing the octets.
                 byte[]? claimed = null;
                 var digestAttribute = first.SignedAttributes.OfType<Pkcs9MessageDigest>().FirstOrDefault();
                 if (digestAttribute is not null) claimed = digestAttribute.MessageDigest;
@@ -547,8 +547,7 @@ public static class SignatureVerifier
                     // Changed after means the signing time is later than the certificate's expiry.
                     changedAfter = (field.Modified?.ToLocalTime() ?? DateTime.Now) > certificate.NotAfter;
 
-                    // 3. The signature over the attributes must check out with
-                    //    the signer key.
+                    // The signature over the attributes must check out with the signer key.
                     try { first.CheckSignature(verifySignatureOnly: true); integrity = true; }
                     catch { integrity = false; }
                     // Used when CheckSignature rejects the signature, trying the bytes and
@@ -660,9 +659,8 @@ public static class SignatureVerifier
         if (!digestOk) problems.Add(L10n.Get("verify_problem_digest"));
         if (!integrity) problems.Add(L10n.Get("verify_problem_signature"));
 
-        // Document Time Stamp (ETSI 102 778-3 / PAdES, /SubFilter ETSI.RFC3161 or
-        // a CAdES SubFilter wrapping an RFC 3161 token) — not an approval, so it
-        // gets its own classification rather than reading as an unknown signer.
+        // A CMS-based SubFilter (adbe.pkcs7.*, ETSI.CAdES.detached, ETSI.RFC3161), as opposed to
+        // the legacy adbe.x509.rsa_sha1 form.
         bool isPades = field.SubFilter.Contains("ETSI", StringComparison.OrdinalIgnoreCase)
                         || field.SubFilter.Contains("CAdES", StringComparison.OrdinalIgnoreCase)
                         || field.SubFilter.Contains("adbe.pkcs7", StringComparison.OrdinalIgnoreCase);
