@@ -85,7 +85,7 @@ internal static class StampCapture
     private static UIElement HomeHero(string signer, ElementTheme theme)
     {
         var box = new StackPanel { Spacing = 22, Padding = new Thickness(48, 56, 48, 56), MaxWidth = 720, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-        box.Children.Add(StampStage.Wrap(StampChip.Build(signer, StampMeta.Empty, default(StampTheme), 86), default(StampTheme), -2.5, true));
+        box.Children.Add(StampStage.Wrap(StampChip.Build(signer, StampMeta.Empty, StampTheme.Standard, 86), StampTheme.Standard, -2.5, true));
         box.Children.Add(new TextBlock { Text = L10n.Get("home_tagline"), HorizontalAlignment = HorizontalAlignment.Center, Foreground = Brandkit.Brush(Brandkit.Ink), Opacity = 0.78, FontSize = 16, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center });
         return box;
     }
