@@ -4,7 +4,7 @@ using WelveLio.Win;
 
 namespace WelveLio.Tests;
 
-/// <summary>The app's jobs through its view model (AppModel, linked in from 001_WelveLioWin), driven in the
+/// <summary>The app's jobs through its view model (AppModel, linked in from WelveLioWin), driven in the
 /// order MainWindow drives it, on a device of its own (Online.Device) with the stand-in API and TSA.</summary>
 public class AppModelTests
 {
