@@ -609,7 +609,7 @@ internal static class SettingsSheet
             foreach (var identity in model.Tokens.Identities)
             {
                 var captured = identity;
-                // Reference comparison against the selected identity marks at most one row. The
+                // Identities are records, so the row equal in value to the selected one is marked. The
                 // accent border shows which one it is.
                 var chosen = model.Tokens.Selected == captured;
                 var row = new Button

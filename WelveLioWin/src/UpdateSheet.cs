@@ -17,7 +17,7 @@ internal static class UpdateSheet
     public static UIElement Build(AppRelease release, Action onLater, Action onApplied)
     {
         var layer = new Grid();
-        // The scrim carries the brand's seal-red wash so the card doesn't read as foreground chrome.
+        // The scrim is a wash of the near-black seal ink, dimming the window behind the card.
         layer.Children.Add(new Border
         {
             Background = Brandkit.Brush(Brandkit.Wash(Brandkit.SealInk, 0x8C)),
